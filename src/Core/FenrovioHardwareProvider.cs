@@ -322,6 +322,8 @@ namespace NortaTia.Core
 
             lock (gate)
             {
+                // Sensor values are read fresh from the hardware before anything is collected.
+                updateVisitor.VisitComputer(computer);
                 var result = new List<Metric>();
 
                 AddSelected(result, "cpu.temp.hfo", "CPU Package (HFO)", hfoSnapshot.CpuTemperature, "°C", 1, 110);
