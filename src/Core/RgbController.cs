@@ -112,7 +112,7 @@ public sealed class ThermaltakeRiingPlusRgbControllerDriver : IRgbControllerDriv
         }
     }
 
-    static void Exchange(FileStream stream, RgbUsbHidDiscovery.HidInfo device, byte[] command)
+    internal static void Exchange(FileStream stream, RgbUsbHidDiscovery.HidInfo device, byte[] command)
     {
         // Byte 0 is the HID report ID, left at zero, and the command starts at offset 1. The whole
         // fixed-length report is always written, zero-padded.

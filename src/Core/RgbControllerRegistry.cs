@@ -46,7 +46,7 @@ public static class RgbControllerRegistry
             .Where(c => !(c.VendorId.Equals("264A", StringComparison.OrdinalIgnoreCase)
                 && int.TryParse(c.ProductId, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var pid)
                 && ((pid >= 0x2260 && pid <= 0x2270) || pid == 0x232B)))
-            .Where(c => !seen.Contains("USB:" + c.VendorId + ":" + c.ProductId))
+            .Where(c => !seen.Any(id => id.StartsWith("USB:" + c.VendorId + ":" + c.ProductId + ":", StringComparison.OrdinalIgnoreCase)))
             .Select(c => new RgbControllerInfo($"USB:{c.VendorId}:{c.ProductId}:{c.InstanceId}", VendorName(c.VendorId), c.Name, false, RgbCapabilities.None, Array.Empty<RgbChannel>(), "Wykryto urządzenie USB; brak zweryfikowanego sterownika NortaTia."));
         // Aura candidates come first, then Quad, then the generic USB ones; supported controllers
         // are not part of the result.
