@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         twoColumns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });
         twoColumns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         var icons = MakeColumn(Tr("Ikony", "Icons"), showScrollbar: false, bottomPadding: 4);
-        var sounds = MakeColumn(Tr("Dźwięki systemowe", "System sounds"), Tr("Wycisz wszystkie", "Mute all"), MuteAllWindowsSounds);
+        var sounds = MakeColumn(Tr("Dźwięki systemowe", "System sounds"), Tr("Wycisz wszystkie", "Mute all"), PersonalizationPage.MuteAllSounds);
         var viewportHeight = PageScroll.ActualHeight;
         // Before layout ActualHeight is 0, so a small or unmeasured viewport gets a fixed 620;
         // otherwise the column fills the view less 145 for the title, never under 420 (for example
@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             var iconPath = @"Software\Classes\CLSID\" + clsid + @"\DefaultIcon";
             var row = MakeEntry(Tr(name, english), Tr("Ikona pulpitu", "Desktop icon"), LoadDesktopIcon(clsid));
             row.Actions.Children.Add(SmallButton(Tr("Zmień", "Change"), () => ChangeIcon(iconPath)));
-            row.Actions.Children.Add(SmallButton(Tr("Przywróć", "Restore"), () => RestoreRegistryIcon(iconPath)));
+            row.Actions.Children.Add(SmallButton(Tr("Przywróć", "Restore"), () => IconEntry(iconPath).RestoreIcon()));
             icons.Panel.Children.Add(row.Row);
         }
         var folderLabel = Txt(Tr("Ikona wybranego folderu", "Selected folder icon"), 17, true);
@@ -105,11 +105,8 @@ public partial class MainWindow : Window
                     var row = MakeEntry(title, string.IsNullOrEmpty(soundFile) ? Tr("Brak dźwięku", "No sound") : soundFile);
                     row.Actions.Children.Add(SmallButton("▶", () => PreviewSound(keyPath)));
                     row.Actions.Children.Add(SmallButton(Tr("Zmień", "Change"), () => ChangeSound(keyPath)));
-                    row.Actions.Children.Add(SmallButton(Tr("Wycisz", "Mute"), () => SaveSound(keyPath, "")));
-                    // Restore uses the value captured by SaveSound; if this key was never changed
-                    // in the session, or had no value, it writes an empty string, which mutes the
-                    // event.
-                    row.Actions.Children.Add(SmallButton(Tr("Przywróć", "Restore"), () => SaveSound(keyPath, soundPrevious.TryGetValue(keyPath, out var old) ? old : "")));
+                    row.Actions.Children.Add(SmallButton(Tr("Wycisz", "Mute"), () => SoundEntry(keyPath).ClearSound()));
+                    row.Actions.Children.Add(SmallButton(Tr("Przywróć", "Restore"), () => SoundEntry(keyPath).RestoreSound()));
                     sounds.Panel.Children.Add(row.Row);
                 }
             }

@@ -135,7 +135,7 @@ public partial class MainWindow : Window
     /// Settings are saved before the RGB effect stops and the tray icon goes, so the stored
     /// lighting state is the one the user last saw rather than the stopped one.
     /// </summary>
-    private void OnWindowClosing(object a, System.ComponentModel.CancelEventArgs __)
+    private void OnWindowClosing(object? a, System.ComponentModel.CancelEventArgs __)
     {
         SaveAppSettings();
         SaveLightingSettings();
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
         DisposeTrayIcon();
     }
 
-    private void OnWindowStateChanged(object a, System.EventArgs __)
+    private void OnWindowStateChanged(object? a, System.EventArgs __)
     {
         // Home is rebuilt on every state change, including minimize and restore, so its layout
         // matches the new window size.
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnRefreshTimerTick(object a, System.EventArgs __)
+    private void OnRefreshTimerTick(object? a, System.EventArgs __)
     {
         RefreshHardware();
         // Home and Monitoring are rebuilt with fresh readings; any other page picks them
@@ -178,7 +178,7 @@ public partial class MainWindow : Window
         else if (current == "Cooling") UpdateCoolingRpmLabels();
     }
 
-    private void OnWindowShown(object a, System.EventArgs __)
+    private void OnWindowShown(object? a, System.EventArgs __)
     {
         // Starting minimized needs both the setting and a "--startup" argument in any letter case,
         // so a manual launch always opens the window normally.
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
     /// Hardware is restored only after the refresh timer stops, so no tick can read or drive a fan
     /// mid-teardown. Only PWM controls this session touched go back to their defaults.
     /// </summary>
-    private void OnWindowClosed(object a, System.EventArgs __)
+    private void OnWindowClosed(object? a, System.EventArgs __)
     {
         wallpaperTimer?.Stop();
         refreshTimer.Stop();
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
         public int Weekday { get; set; } = 1;
         public int Hour { get; set; } = 9;
         public bool Random { get; set; }
-        public string Fit { get; set; } = "Wypełnienie";
+        public string Fit { get; set; } = "Fill";
         /// <summary>
         /// -1 means no wallpaper from Files has been shown yet.
         /// </summary>

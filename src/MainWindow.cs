@@ -59,8 +59,7 @@ private readonly Dictionary<string, LightingSettingsData> lightingSettings =
 private string? lastLightingControllerId;
 private NotifyIcon? trayIcon;
 private bool restoringFromTray;
-private WallpaperScheduleSettings wallpaperSchedule =
-    new();
+private WallpaperScheduleSettings? wallpaperSchedule;
 private readonly Dictionary<string, WallpaperScheduleSettings> monitorSchedules =
     new(StringComparer.OrdinalIgnoreCase);
 private readonly Dictionary<string, string> monitorSelections =
@@ -78,12 +77,9 @@ private bool wallpaperDownloadFinished;
 private readonly FenrovioMultiVendorGpuFan gpuFanControl = new();
 private const string GpuControlKey =
     "gpu.nvml.0";
-private FenrovioHardwareProvider hardware = new();
-private Computer? fenrovioComputer;
+private FenrovioHardwareProvider? hardware;
 private readonly DispatcherTimer refreshTimer =
     new() { Interval = TimeSpan.FromSeconds(2) };
-private IReadOnlyList<Metric>? liveMetrics;
-private IReadOnlyList<FenrovioHardwareProvider.FanChannel>? liveFans;
 private string? hardwareError;
 private bool refreshing;
 /// <summary>
@@ -101,12 +97,12 @@ private readonly string[] headerPaths = {
 private readonly string[] labels = { "Home", "Monitoring", "Lighting", "Cooling", "Personalization", "Settings" };
 private string current = "Home";
 private DispatcherTimer? rgbEffectTimer;
-private string selectedTheme = "Dark";
+private string selectedTheme = "DARK";
 private bool startWithWindows;
 private bool startMinimized;
 private bool minimizeToTrayEnabled;
 private int transparencyPercent = 100;
-private string language = "English";
+private string language = "ENG";
 private bool useFahrenheit;
 private string selectedFan = "Auto";
 private readonly Dictionary<string, string> fanModes =
@@ -175,6 +171,7 @@ private void InitializeComponent()
     PageTitle = new System.Windows.Controls.TextBlock();
     ReportProblemLabel = new System.Windows.Controls.TextBlock();
     ReportProblemButton = new Button { Content = ReportProblemLabel };
+    ReportProblemButton.Click += OpenDiagnosticReport_Click;
     PageContent = new StackPanel();
     PageScroll = new ScrollViewer { Content = PageContent };
     var header = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
@@ -196,6 +193,7 @@ private void InitializeComponent()
     root.Children.Add(NavStack);
     root.Children.Add(body);
     Content = root;
+    Title = StartupRegistryName;
 }
 /// <summary>
 /// Settings are stored per user under local, non-roaming app data.
