@@ -20,9 +20,10 @@ public partial class MainWindow
     private void Lighting()
     {
         var root = new StackPanel { Margin = new Thickness(0, 0, 16, 0) };
-        // Guards queueColorUpdate from saving while settings are being restored. Nothing in this
-        // method sets it to true, so as written that save path is never skipped.
-        var restoringLightingSettings = false;
+        lightingPage = new bh(this);
+        // Guards queueColorUpdate from saving while settings are being restored:
+        // SelectRgbController and RestoreControllerSettings raise it while they fill the controls.
+        restoringLightingSettings = false;
         device = Txt(Tr("Kontrolery RGB/ARGB", "RGB/ARGB controllers"), 16, true);
         status = Txt(Tr("Sprawdzanie połączenia...", "Checking connection..."), 13, false);
         status.TextWrapping = TextWrapping.Wrap;
@@ -90,6 +91,7 @@ public partial class MainWindow
                 // colorValue is declared inside the loop, so each closure keeps its own swatch
                 // color rather than the last one.
                 swatch.MouseLeftButtonUp += (_, _) => paletteColor = colorValue;
+                swatch.MouseLeftButtonUp += new SwatchClickHandler { color = colorValue, owner = lightingPage }.OnSwatchClicked;
                 palette.Children.Add(swatch);
             }
         var c1 = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
@@ -113,9 +115,9 @@ public partial class MainWindow
         s2.Children.Add(c2);
         tileOne = new System.Windows.Controls.Border { Child = s1, CornerRadius = new CornerRadius(12), Padding = new Thickness(14, 25, 14, 25), Margin = new Thickness(8, 0, 8, 0), Cursor = System.Windows.Input.Cursors.Hand };
         tileTwo = new System.Windows.Controls.Border { Child = s2, CornerRadius = new CornerRadius(12), Padding = new Thickness(14, 25, 14, 25), Margin = new Thickness(8, 0, 8, 0), Cursor = System.Windows.Input.Cursors.Hand };
-        // First throws if no theme matches settings.Theme, so the stored theme id has to be one
-        // that ThemeCatalog.All contains.
-        var accentColor = ThemeCatalog.Brush(ThemeCatalog.All.First(theme => theme.Id == settings.Theme).Accent).Color;
+        // First throws if no theme matches selectedTheme, so it has to be a name that
+        // ThemeCatalog.All contains.
+        var accentColor = ThemeCatalog.Brush(ThemeCatalog.All.First(theme => theme.Name == selectedTheme).Accent).Color;
         tileAccent = accentColor;
         // Clicking a tile, focusing its hex box and pressing its preview swatch all do the same
         // thing: they make that slot active and accent it with its current color.
@@ -129,18 +131,20 @@ public partial class MainWindow
         colorGrid.Children.Add(tileOne);
         colorGrid.Children.Add(tileTwo);
         UpdateColorTiles();
-        var brightness = new System.Windows.Controls.Slider { Minimum = 0, Maximum = 100, Value = 80, MinWidth = 220, MaxWidth = 430, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        brightness = new System.Windows.Controls.Slider { Minimum = 0, Maximum = 100, Value = 80, MinWidth = 220, MaxWidth = 430, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         var bb = new System.Windows.Controls.WrapPanel { Margin = new Thickness(0, 70, 0, 8), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
         // Placeholders so the controller SelectionChanged lambda can be written before the real
         // delegates exist. They are reassigned near the effect lists and after
         // RestoreControllerSettings is defined.
         Action refreshVendorEffects = () => { };
         Action restoreControllerSettings = () => { };
+        controllerChoice.SelectionChanged += lightingPage.OnControllerSelectionReset;
         controllerChoice.SelectionChanged += (_, _) => {
             // The order matters here. Zones are refreshed for the chosen controller before the
             // protection checks may clear activeRgbController, and settings are restored before
-            // the mode and effect list are refreshed.
-            activeRgbController = controllerChoice.SelectedItem as RgbControllerInfo;
+            // the mode and effect list are refreshed. The list holds the controllers' names, in
+            // the order of availableControllers.
+            activeRgbController = availableControllers.ElementAtOrDefault(controllerChoice.SelectedIndex);
             RefreshControllerZones();
             // With the protection mode on, a PRISM HID or Kraken programming controller stays
             // visible in the list but is not made active.
@@ -159,9 +163,9 @@ public partial class MainWindow
         Func<bool> applySelectedEffect = () => false;
         // These flags record what was last applied. effectActive gates runEffect, and staticActive
         // makes later color edits rewrite the device.
-        var effectActive = false;
-        var staticActive = false;
-        var rgbOff = false;
+        effectActive = false;
+        staticActive = false;
+        rgbOff = false;
         // liveWriteBusy together with the shared liveSpeedRunning flag keeps live timer writes
         // from overlapping.
         var liveWriteBusy = false;
@@ -171,9 +175,8 @@ public partial class MainWindow
             // For a Kraken in programming mode, every write path needs the confirmation and a
             // successfully started cooldown first. Otherwise it logs and returns.
             if (activeRgbController?.Type == RgbControllerType.NzxtKrakenProgramming) if (!CallbackDialog(AppText.CooldownProgrammingConfirm, UiMode.Caution) || !TryStartCoolerCooldown()) { AppendLog("Sterowanie diodami CPU wyłączone w cooldownie."); return; }
-            // After Turn off RGB, Apply color is refused until RGB is turned back on. Nothing in
-            // this method sets rgbOff back to false.
-            if (rgbOff) { AppendLog(Tr("Włącz RGB ponownie, aby uniknąć odświeżania koloru w speedzie.", "Turn RGB back on to avoid color refreshes in the speed.")); return; }
+            // Apply color is what turns RGB back on after Turn off RGB.
+            rgbOff = false;
             effectActive = false;
             staticActive = true;
             // runEffect returns at once unless effectActive is true, and this handler has just set
@@ -195,7 +198,7 @@ public partial class MainWindow
             if (activeRgbController?.Type != RgbControllerType.NzxtKrakenProgramming) WriteActiveRgb(new RgbControllerDevice(activeRgbController!), true);
             AppendLog(Tr("RGB wyłączony dla wybranego kontrolera.", "RGB turned off for the selected controller."));
         });
-        Style(apply, true); Style(off, false);
+        StyleButton(apply, true); StyleButton(off, false);
         bb.Children.Add(apply);
         bb.Children.Add(off);
         // Gives the same spacing to every button added to bb so far.
@@ -210,7 +213,7 @@ public partial class MainWindow
         left.Children.Add(paletteLabel);
         left.Children.Add(palette);
         left.Children.Add(colorGrid);
-        var speed = new System.Windows.Controls.Slider { Minimum = 1, Maximum = 100, Value = 50, MinWidth = 220, MaxWidth = 430, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        speed = new System.Windows.Controls.Slider { Minimum = 1, Maximum = 100, Value = 50, MinWidth = 220, MaxWidth = 430, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         var tools = new System.Windows.Controls.Grid { Margin = new Thickness(0, 8, 0, 0) };
         tools.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
         tools.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(16) });
@@ -358,6 +361,7 @@ public partial class MainWindow
         };
         ttPixels.TextChanged += (_, _) => UpdatePreviewTopology();
         brightness.ValueChanged += (_, _) => SyncFanSpeedToBrightness();
+        speed.ValueChanged += lightingPage.OnSpeedChangedLive;
         SyncEffectSpeedMode();
         var effectRow = new System.Windows.Controls.WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 10, 0, 8) };
         var runBtn = Btn(Tr("Ustaw efekt", "Apply effect"), () => {
@@ -399,9 +403,9 @@ public partial class MainWindow
             if (effects.SelectedIndex > 24 && !ThermaltakeActive() && !(activeRgbController?.Manufacturer == "Lian Li Industrial" && effects.SelectedItem is ComboBoxItem asusItem && asusItem.Tag is int { } asusMode && asusMode >= 0) && !(effects.SelectedIndex is >= 17 and <= 19 or >= 20 and <= 33))
             {
                 CaptureControllerMemory();
-                runEffect();
                 effectActive = true;
                 staticActive = false;
+                runEffect();
                 return true;
             }
             // Re-reads both hex fields and the Thermaltake profile before writing, so the write
@@ -410,11 +414,11 @@ public partial class MainWindow
             // Indices above 24 on a controller that is not Thermaltake go to the preset effect
             // path, and its result is returned as is.
             if (effects.SelectedIndex > 24 && !ThermaltakeActive()) return TryStartPresetEffect(effects.SelectedIndex);
-            if (rgbOff) return false;
+            // The flags are set before runEffect, which writes only while an effect is active.
             CaptureControllerMemory();
-            runEffect();
             effectActive = true;
             staticActive = false;
+            runEffect();
             return true;
         };
         // Writes once right away, then restarts the 180 ms live timer. Calls close together push
@@ -449,14 +453,14 @@ public partial class MainWindow
             catch (Exception e) { AppendLog(Tr("Efekt RGB: ", "RGB effect: ") + e.Message); }
             finally { liveWriteBusy = false; Interlocked.Exchange(ref liveSpeedRunning, 0); }
         };
-        // Saves both colors as the colors' ToString text. Nothing in this method calls it, and its
-        // placeholder is declared but never used before this point.
+        // Saves both colors with the rest of the controller's settings. Nothing in this method
+        // calls it; the page's state object gets it with runEffect.
         queueColorUpdate = () => {
             if (restoringLightingSettings) return;
-            settings.PrimaryHex = primaryColor.ToString();
-            settings.SecondaryHex = secondaryColor.ToString();
-            KontrolerStore.Save(settings);
+            PersistLightingSettings();
         };
+        lightingPage.runEffect = runEffect;
+        lightingPage.queueColorUpdate = queueColorUpdate;
         hex.TextChanged += (_, _) => ConfineZoneToRam();
         hex2.TextChanged += (_, _) => ConfineZoneToRam();
         brightness.ValueChanged += (_, _) => ConfineZoneToRam();
@@ -466,7 +470,7 @@ public partial class MainWindow
         effects.SelectionChanged += (_, _) => ConfineZoneToRam();
         zone.SelectionChanged += (_, _) => ConfineZoneToRam();
         effectOptions.Unloaded += (_, _) => { liveTimer.Stop(); };
-        Style(runBtn, true);
+        StyleButton(runBtn, true);
 
         var effectCard = Card(effectOptions);
         effectCard.Margin = new Thickness(0, 0, 0, 16);
@@ -503,9 +507,9 @@ public partial class MainWindow
         speed.ValueChanged += (_, _) => Save();
         effects.SelectionChanged += (_, _) => { Save(); RefreshControllerMode(); };
         zone.SelectionChanged += (_, _) => Save();
-        // Restores saved settings only after every control and handler exists, so the restored
-        // values fire the normal change handlers.
-        RestoreControllerSettings();
+        // Finds the controllers only after every control and handler exists. Picking one restores
+        // its saved settings, so the restored values fire the normal change handlers.
+        DiscoverRgb();
         Add(root);
     }
 }

@@ -84,12 +84,13 @@ public partial class MainWindow : Window
         return [selected];
     }
     /// <summary>
-    /// Partial input fails to parse while typing. The preview simply keeps its last valid colour.
+    /// Partial input fails to parse while typing. The preview and the slot's colour simply keep
+    /// their last valid colour.
     /// </summary>
-    private void Hex_TextChanged(object sender, TextChangedEventArgs e) { try { preview.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex.Text)); } catch { } }
+    private void Hex_TextChanged(object sender, TextChangedEventArgs e) { try { preview.Background = new SolidColorBrush(primaryColor = (Color)ColorConverter.ConvertFromString(hex.Text)); } catch { } }
     private void Hex_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => activeColor = 2;
     private void Hex_GotColor1Focus(object sender, KeyboardFocusChangedEventArgs e) { activeColor = 1; }
-    private void Hex2_TextChanged(object sender, TextChangedEventArgs e) { try { preview2.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex2.Text)); } catch { } }
+    private void Hex2_TextChanged(object sender, TextChangedEventArgs e) { try { preview2.Background = new SolidColorBrush(secondaryColor = (Color)ColorConverter.ConvertFromString(hex2.Text)); } catch { } }
     private void PickColor2_Click(object sender, MouseButtonEventArgs e)
     {
         activeColor = 2;

@@ -623,6 +623,8 @@ namespace NortaTia
                     // Maps the 0–100 slider to three hardware speed steps: below 34 is 0, below 67
                     // is 1, otherwise 2.
                     byte speedLevel = (byte)(speed.Value < 34d ? 0 : speed.Value < 67d ? 1 : 2);
+                    // What the software animations below read on every frame.
+                    RgbEffectState effectState = new RgbEffectState { selected = selected, color = color, color2 = color2, brightnessPercent = brightnessPercent, mode = mode, page = this };
                     // Modes 240–244 are software animations. A 300 ms timer writes a static colour
                     // each frame instead of using a hardware mode.
                     if (acd() && mode.Item2 >= 240 && mode.Item2 <= 244)
@@ -633,108 +635,19 @@ namespace NortaTia
                         RgbControllerInfo controller = activeRgbController;
                         IRgbControllerDriver driver = RgbControllerRegistry.GetDriver(controller);
                         string[] targetZones = abc().ToArray();
-                        int frame = 0;
                         DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
-                        timer.Tick += (_, _) =>
-                        {
-                            if (aba.current != "Lighting" || activeRgbController?.Id != controller.Id)
-                            {
-                                aba.StopRgbEffect();
-                                return;
-                            }
-                            try
-                            {
-                                frame++;
-                                // Speed is read live on every tick, so dragging the slider changes
-                                // the animation rate without reapplying.
-                                double time = frame * (0.16 + speed.Value / 110d);
-                                double wave = (1d + Math.Sin(time * 2.5)) / 2d;
-                                Color current = color;
-                                byte level = brightnessPercent;
-                                switch (mode.Item2)
-                                {
-                                    case 240:
-                                        // Breathing between 8% and 100% of the chosen brightness,
-                                        // kept within the 0–100 percent range.
-                                        level = (byte)Math.Clamp((int)Math.Round(brightnessPercent * (0.08 + 0.92 * wave)), 0, 100);
-                                        break;
-                                    case 241:
-                                        level = (byte)(Math.Sin(time * 6d) > 0d ? brightnessPercent : 0);
-                                        break;
-                                    case 242:
-                                        // Linear blend of the two colours along the wave. For
-                                        // example, wave 0.5 gives the midpoint of each channel.
-                                        current = Color.FromRgb(
-                                            (byte)Math.Round(color.R * (1d - wave) + color2.R * wave),
-                                            (byte)Math.Round(color.G * (1d - wave) + color2.G * wave),
-                                            (byte)Math.Round(color.B * (1d - wave) + color2.B * wave));
-                                        break;
-                                    case 243:
-                                        current = hv(time * 45d % 360d, 1d);
-                                        break;
-                                    case 244:
-                                        // Switches colour every 6 frames, which is 1.8 s at 300
-                                        // ms.
-                                        current = frame % 12 < 6 ? color : color2;
-                                        level = (byte)Math.Clamp((int)Math.Round(brightnessPercent * (0.12 + 0.88 * wave)), 0, 100);
-                                        break;
-                                }
-                                foreach (string zone in targetZones)
-                                {
-                                    driver.SetStatic(controller, zone, current.R, current.G, current.B, level);
-                                }
-                            }
-                            catch
-                            {
-                                // Any driver error ends the animation rather than retrying on
-                                // every tick.
-                                aba.StopRgbEffect();
-                            }
-                        };
+                        timer.Tick += new RgbStaticEffectAnimation { controller = controller, driver = driver, targetZones = targetZones, state = effectState }.OnTick;
                         aba.rgbEffectTimer = timer;
                         timer.Start();
                     }
                     else if (activeRgbController?.Manufacturer == "ASUS" && mode.Item2 >= 240 && mode.Item2 <= 244)
                     {
                         string[] targetZones = abc().ToArray();
-                        int frame = 0;
                         DispatcherTimer timer = new DispatcherTimer();
                         // A higher speed gives a shorter interval, held between 220 and 650 ms.
                         // For example, speed 50 gives 450 ms.
                         timer.Interval = TimeSpan.FromMilliseconds(Math.Clamp(650 - (int)(speed.Value * 4d), 220, 650));
-                        timer.Tick += (_, _) =>
-                        {
-                            // This checks only the vendor, not the Id, so switching to another
-                            // ASUS controller keeps the animation going on the now-active one.
-                            if (aba.current != "Lighting" || activeRgbController?.Manufacturer != "ASUS")
-                            {
-                                aba.StopRgbEffect();
-                                return;
-                            }
-                            try
-                            {
-                                frame++;
-                                double time = frame * (0.15 + speed.Value / 130d);
-                                foreach (string zone in targetZones)
-                                {
-                                    if (activeRgbController == null)
-                                    {
-                                        break;
-                                    }
-                                    // Only zones whose name parses as a byte are sent as software
-                                    // pixels. Other zones are skipped every frame.
-                                    if (byte.TryParse(zone, out _) &&
-                                        RgbControllerRegistry.GetDriver(activeRgbController) is AsusAuraUsbRgbControllerDriver aura)
-                                    {
-                                        aura.SetSoftwarePixels(activeRgbController, zone, mode.Item2, color, color2, brightnessPercent, time);
-                                    }
-                                }
-                            }
-                            catch
-                            {
-                                aba.StopRgbEffect();
-                            }
-                        };
+                        timer.Tick += new AuraSoftwareEffectAnimation { targetZones = targetZones, state = effectState }.OnTick;
                         aba.rgbEffectTimer = timer;
                         timer.Start();
                     }
