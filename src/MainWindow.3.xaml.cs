@@ -224,7 +224,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         // Settings are saved before the window closes, while its state is still available.
-        Closing += (_, _) => { SaveAppSettings(); SaveLightingSettings(); StopRgbEffect(); DisposeTrayIcon(); };
+        Closing += OnWindowClosing;
         InitializeComponent();
         LoadInstallerPreferences();
         LoadObservedFans();
@@ -234,46 +234,12 @@ public partial class MainWindow : Window
         ApplyTheme();
         ShowPage();
         WallpaperSettings();
-        StateChanged += (_, _) =>
-        {
-            if (WindowState == WindowState.Minimized && minimizeToTrayEnabled) MinimizeToTray();
-            if (current == "Home") ShowPage();
-        };
-        SizeChanged += (_, _) =>
-        {
-            // Rebuilds Home only after a height change above 85 pixels, which avoids a rebuild on
-            // every resize event.
-            if (current == "Home" && IsLoaded && Math.Abs(ActualHeight - lastHomeHeight) > 85) { lastHomeHeight = ActualHeight; ShowPage(); }
-        };
-        refreshTimer.Tick += (_, _) =>
-        {
-            RefreshHardware();
-            if (current == "Home" || current == "Monitoring") ShowPage();
-            else if (current == "Cooling") UpdateCoolingRpmLabels();
-        };
+        StateChanged += OnWindowStateChanged;
+        SizeChanged += OnWindowSizeChanged;
+        refreshTimer.Tick += OnRefreshTimerTick;
         Loaded += MainWindow_Loaded;
-        ContentRendered += (_, _) =>
-        {
-            // Starts minimized only when the setting is on and the process was launched with
-            // --startup, so a manual launch always shows the window.
-            if (startMinimized && Environment.GetCommandLineArgs().Any(a => a.Equals("--startup", StringComparison.OrdinalIgnoreCase)))
-            {
-                WindowState = WindowState.Minimized;
-                if (minimizeToTrayEnabled) MinimizeToTray();
-            }
-        };
-        Closed += (_, _) =>
-        {
-            wallpaperTimer?.Stop();
-            refreshTimer.Stop();
-            // Disarms the GPU curve before disposing its control, and returns every touched PWM
-            // channel to default before the provider is disposed.
-            armedFanCurves.Remove(GpuControlKey);
-            gpuFanControl.Dispose();
-            if (hardware is not null) foreach (string control in touchedPwmControls) hardware.RestoreDefault(control);
-            hardware?.Dispose();
-            fenrovioComputer?.Close();
-        };
+        ContentRendered += OnWindowShown;
+        Closed += OnWindowClosed;
     }
 
     private void MainWindow_Loaded(object sender, RoutedEventArgs e)
