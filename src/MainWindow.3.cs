@@ -230,11 +230,24 @@ public partial class MainWindow : Window
         if (!WallpaperIntervals.Contains(s.Interval)) s.Interval = "1 godzina";
         s.Hour = Math.Clamp(s.Hour, 0, 23);
         s.Weekday = Math.Clamp(s.Weekday, 0, 6);
-        if (target == null) wallpaperSchedule = s;
+        // The desktop's schedule is loaded first, from the constructor, so the monitors' schedules
+        // are loaded with it and resume after a restart without the wallpaper page being opened.
+        if (target == null) { wallpaperSchedule = s; try { LoadMonitorSchedules(MultiMonitorWallpaper.GetMonitors()); } catch { } }
         else monitorSchedules[target] = s;
         // Loading an enabled schedule starts the timer, so schedules resume after the app starts.
         if (s.Enabled) { StartWallpaperTimer(); }
         return s;
+    }
+
+    /// <summary>
+    /// WallpaperSettings reads settingsMonitorId, so it is pointed at each monitor in turn and then
+    /// put back to the value it had before.
+    /// </summary>
+    private void LoadMonitorSchedules(IEnumerable<MultiMonitorWallpaper.Monitor> monitors)
+    {
+        var previous = settingsMonitorId;
+        try { foreach (var m in monitors) { settingsMonitorId = m.Id; WallpaperSettings(); } }
+        finally { settingsMonitorId = previous; }
     }
 
     private void SaveWallpaperSettings()

@@ -304,13 +304,12 @@ public partial class MainWindow
         effectOptions.Children.Add(ttProfile);
         var pixelLabel = Txt("Thermaltake — liczba LED na porcie", 12, false);
         ttLedCount = new System.Windows.Controls.ComboBox { Margin = new Thickness(0, 2, 0, 10), MinHeight = 30 };
-        ttLedCount.Items.Add("Wybierz liczbę diod");
         // This runs while building the page, and activeRgbController was set to null above. So the
-        // list offered here is always 9, 12 and 18, and the pixel label below starts collapsed.
-        foreach (var item in activeRgbController?.Name == "Riing Trio USB" ? new[] { "30", "60" } : new[] { "9", "12", "18" })
-            ttLedCount.Items.Add(item);
-        ttLedCount.SelectedIndex = 0;
-        ttProfile.SelectionChanged += (_, _) => ApplyThermaltakeProfile();
+        // list offered here is 9, 12 and 18 until SelectRgbController picks a Riing Trio, and the
+        // pixel label below starts collapsed.
+        RefreshTtLedCounts();
+        // A profile presets the port's LED count where it is known, then the count is applied.
+        ttProfile.SelectionChanged += (sender, e) => { Profile_SelectionChanged(sender, e); ApplyThermaltakeProfile(); };
         pixelLabel.Visibility = activeRgbController?.Manufacturer == "Thermaltake" ? Visibility.Visible : Visibility.Collapsed;
         ttLedCount.Visibility = pixelLabel.Visibility;
         effectOptions.Children.Add(pixelLabel);

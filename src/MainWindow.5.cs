@@ -26,11 +26,11 @@ public partial class MainWindow : Window
         settings.Index = -1;
         selectedQueueIndex = -1;
         // An empty queue turns its schedule off. The shared timer is stopped only if no
-        // per-monitor schedule still needs it.
+        // per-monitor schedule or the wallpaper schedule still needs it.
         if (settings.Files.Count == 0 && settings.Enabled)
         {
             settings.Enabled = false;
-            if (!monitorSchedules.Values.Any(x => x.Enabled)) wallpaperTimer?.Stop();
+            if (!monitorSchedules.Values.Any(x => x.Enabled) && wallpaperSchedule?.Enabled != true) wallpaperTimer?.Stop();
         }
         SaveWallpaperSettings();
         RenderQueue();
@@ -150,6 +150,7 @@ public partial class MainWindow : Window
         // before RestoreControllerSettings, which sets it again itself.
         restoringLightingSettings = true;
         activeRgbController = index >= 0 && index < availableControllers.Length ? availableControllers[index] : null;
+        RefreshTtLedCounts();
         RefreshVendorEffects();
         zone.Items.Clear();
         if (activeRgbController is { Channels.Count: > 0 } selected)

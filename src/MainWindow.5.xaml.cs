@@ -63,7 +63,7 @@ public partial class MainWindow
         FanChannel? selectedApiFan = liveFans.FirstOrDefault(fan => fan.Id == selectedFanId);
         // The "gpu.group" id matches no live fan, so its name comes from the row label. With no
         // rows the default tuple's label is null, which gives an empty string.
-        selectedFan = selectedApiFan?.Name ?? allRows.FirstOrDefault().label ?? "";
+        selectedFan = selectedApiFan?.Name ?? allRows.FirstOrDefault(row => row.id == selectedFanId).label ?? "";
         coolingRpmLabels.Clear();
         // The label list is cleared first so that only the rows reported here keep RPM labels.
         ReportFanChannels(systemRows.Take(7));

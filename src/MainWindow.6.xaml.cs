@@ -133,17 +133,7 @@ public partial class MainWindow : Window
         if (detectedMonitors.Count > 0 && !detectedMonitors.Any(m => m.Id == selectedWallpaperMonitorId))
             selectedWallpaperMonitorId = detectedMonitors[0].Id;
 
-        // WallpaperSettings reads settingsMonitorId, so it is pointed at each monitor in turn and
-        // then put back to the value it had before.
-        var previousSettingsMonitor = settingsMonitorId;
-
-        foreach (var m in detectedMonitors)
-        {
-            settingsMonitorId = m.Id;
-            WallpaperSettings();
-        }
-
-        settingsMonitorId = previousSettingsMonitor;
+        LoadMonitorSchedules(detectedMonitors);
 
         foreach (var m in detectedMonitors)
         {

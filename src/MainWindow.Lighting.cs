@@ -147,6 +147,21 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// The LED counts offered for a Thermaltake port: 30 or 60 for the Riing Trio fans, whose
+    /// driver takes no other count, and 9, 12 or 18 otherwise. The list is only refilled when the
+    /// picked controller changes between the two, so a chosen count stays otherwise.
+    /// </summary>
+    private void RefreshTtLedCounts()
+    {
+        var counts = activeRgbController?.Name == "Riing Trio USB" ? new[] { "30", "60" } : new[] { "9", "12", "18" };
+        if (ttLedCount.Items.Contains(counts[0])) return;
+        ttLedCount.Items.Clear();
+        ttLedCount.Items.Add("Wybierz liczbę diod");
+        foreach (var item in counts) ttLedCount.Items.Add(item);
+        ttLedCount.SelectedIndex = 0;
+    }
+
+    /// <summary>
     /// Static and Off have no speed, so the slider is only live for the moving effects.
     /// </summary>
     private void SyncEffectSpeedMode() => speed.IsEnabled = SelectedEffect() is not ("Statyczny" or "Wyłączony");

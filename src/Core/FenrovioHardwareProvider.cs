@@ -553,13 +553,13 @@ namespace NortaTia.Core
         }
 
         /// <summary>
-        /// Updates every top-level hardware node. Sub-hardware is not visited, since VisitHardware
-        /// does not traverse further.
+        /// Updates every hardware node and its sub-hardware: a motherboard root cannot update
+        /// itself, its fans and temperatures sit on its chips (sub-hardware).
         /// </summary>
         private sealed class FullHardwareUpdateVisitor : IVisitor
         {
             public void VisitComputer(IComputer computer) => computer.Traverse(this);
-            public void VisitHardware(IHardware hardware) => hardware.Update();
+            public void VisitHardware(IHardware hardware) { hardware.Update(); foreach (var sub in hardware.SubHardware) VisitHardware(sub); }
             public void VisitSensor(ISensor sensor) { }
             public void VisitParameter(IParameter parameter) { }
         }

@@ -24,7 +24,7 @@ namespace HFO.Hardware
         /// their parts, and here the CPU package, the first drive and the memory load.</summary>
         public SensorSnapshot Read()
         {
-            foreach (var hardware in Computer.Hardware) hardware.Update();
+            foreach (var hardware in Computer.Hardware.SelectMany(Walk)) hardware.Update();
             var snapshot = new SensorSnapshot();
             foreach (var hardware in Computer.Hardware.SelectMany(Walk))
             {

@@ -61,10 +61,11 @@ namespace LibreHardwareMonitor.Hardware
             Update();
         }
 
+        /// <summary>Re-reads this hardware's own sensors. As in the real library, a board root's
+        /// Update does not reach its chips: each sub-hardware is updated on its own.</summary>
         public void Update()
         {
             foreach (var sensor in Sensors.Cast<HwmonSensor>()) sensor.Read();
-            foreach (var sub in SubHardware) sub.Update();
         }
 
         /// <summary>The N of every prefixN+suffix file, in order (temp1_input, temp2_input, ...).</summary>
