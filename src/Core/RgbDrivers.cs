@@ -223,32 +223,51 @@ public sealed class RazerChromaArgbRgbControllerDriver : IRgbControllerDriver
 }
 
 /// <summary>
-/// Cooler Master ARGB LED controller (2516:1011): 65-byte reports; a set-mode report (0x80 0x01)
-/// per header carries the mode, speed, brightness and colour, and 0x80 0x02 applies it.
+/// What the two Cooler Master ARGB controllers share: discovery by product id, the port checks, the
+/// firmware's effect table and speed steps. Each one builds its own reports.
 /// </summary>
-public sealed class CoolerMasterArgbRgbControllerDriver : IRgbControllerDriver
+public abstract class CoolerMasterRgbControllerDriver(string driverId, ushort productId, string name, int ports) : IRgbControllerDriver
 {
-    static readonly object Gate = new();
+    protected static readonly object Gate = new();
 
-    public string DriverId => "nortatia.coolermaster.argb";
+    public string DriverId => driverId;
 
-    static IEnumerable<RgbUsbHidDiscovery.HidInfo> Devices() => RgbUsbHidDiscovery.Scan(coolerMasterOnly: true).Where(d => d.ProductId == 0x1011 && d.OutputLength >= 65);
+    IEnumerable<RgbUsbHidDiscovery.HidInfo> Devices() => RgbUsbHidDiscovery.Scan(coolerMasterOnly: true).Where(d => d.ProductId == productId && d.OutputLength >= 65);
 
     public IReadOnlyList<RgbControllerInfo> Discover() => Devices().GroupBy(d => d.Path, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
-        .Select(d => new RgbControllerInfo(RgbHid.Id(d), "Cooler Master", "ARGB LED Controller", true, RgbCapabilities.StaticColor | RgbCapabilities.HardwareEffects | RgbCapabilities.Brightness | RgbCapabilities.Speed,
-            Enumerable.Range(1, 4).Select(i => new RgbChannel(i.ToString(), "ARGB " + i)).ToArray(), "Cooler Master USB HID")).ToArray();
+        .Select(d => new RgbControllerInfo(RgbHid.Id(d), "Cooler Master", name, true, RgbCapabilities.StaticColor | RgbCapabilities.HardwareEffects | RgbCapabilities.Brightness | RgbCapabilities.Speed,
+            Enumerable.Range(1, ports).Select(i => new RgbChannel(i.ToString(), "ARGB " + i)).ToArray(), "Cooler Master USB HID")).ToArray();
 
     public void SetStatic(RgbControllerInfo controller, string channel, byte r, byte g, byte b, byte brightness)
         => SetEffect(controller, channel, 1, r, g, b, 0, 0, 0, brightness, 50, false);
 
     public void SetEffect(RgbControllerInfo controller, string channel, byte effectId, byte r, byte g, byte b, byte r2, byte g2, byte b2, byte brightness, byte speed, bool rainbow)
     {
-        if (!controller.Controllable || controller.Manufacturer != "Cooler Master" || !int.TryParse(channel, out var port) || port is < 1 or > 4 || !controller.Channels.Any(c => c.Id == channel))
+        if (!controller.Controllable || controller.Manufacturer != "Cooler Master" || !int.TryParse(channel, out var port) || port < 1 || port > ports || !controller.Channels.Any(c => c.Id == channel))
             throw new InvalidOperationException("Nieobsługiwany port Cooler Master.");
-        var mode = CoolerMasterModes.Mode(effectId);
+        // Page ids: 0 off, 1 static, 2 breathing, 3 blink, 22 colour change, 26 rainbow wave.
+        byte mode = effectId switch
+        {
+            0 or 1 => 0x01, 2 => 0x02, 3 => 0x03, 22 => 0x04, 26 => 0x05,
+            _ => throw new NotSupportedException("Nieobsługiwany efekt Cooler Master.")
+        };
         var d = RgbHid.Find(Devices(), controller);
-        byte[] set = [0, 0x80, 0x01, (byte)port, mode, CoolerMasterModes.Speed(speed), effectId == 0 ? (byte)0 : (byte)(Math.Min(brightness, (byte)100) * 255 / 100), r, g, b];
-        lock (Gate) RgbHid.Write(d.Path, d.OutputLength, set, [0, 0x80, 0x02, (byte)port]);
+        // Five speed steps, 0 slowest; off is the static mode at zero brightness.
+        Write(d, port, mode, (byte)(Math.Min(speed, (byte)100) * 4 / 100), effectId == 0 ? (byte)0 : (byte)(Math.Min(brightness, (byte)100) * 255 / 100), r, g, b);
+    }
+
+    protected abstract void Write(RgbUsbHidDiscovery.HidInfo device, int port, byte mode, byte speed, byte level, byte r, byte g, byte b);
+}
+
+/// <summary>
+/// Cooler Master ARGB LED controller (2516:1011): 65-byte reports; a set-mode report (0x80 0x01)
+/// per header carries the mode, speed, brightness and colour, and 0x80 0x02 applies it.
+/// </summary>
+public sealed class CoolerMasterArgbRgbControllerDriver() : CoolerMasterRgbControllerDriver("nortatia.coolermaster.argb", 0x1011, "ARGB LED Controller", 4)
+{
+    protected override void Write(RgbUsbHidDiscovery.HidInfo d, int port, byte mode, byte speed, byte level, byte r, byte g, byte b)
+    {
+        lock (Gate) RgbHid.Write(d.Path, d.OutputLength, [0, 0x80, 0x01, (byte)port, mode, speed, level, r, g, b], [0, 0x80, 0x02, (byte)port]);
     }
 }
 
@@ -256,47 +275,12 @@ public sealed class CoolerMasterArgbRgbControllerDriver : IRgbControllerDriver
 /// Cooler Master ARGB Gen 2 A1 (2516:0173): 65-byte reports; 0x80 0x0B sets a channel's mode,
 /// speed, brightness and colour.
 /// </summary>
-public sealed class CoolerMasterGen2A1RgbControllerDriver : IRgbControllerDriver
+public sealed class CoolerMasterGen2A1RgbControllerDriver() : CoolerMasterRgbControllerDriver("nortatia.coolermaster.argb-gen2-a1", 0x0173, "ARGB Gen 2 A1", 3)
 {
-    static readonly object Gate = new();
-
-    public string DriverId => "nortatia.coolermaster.argb-gen2-a1";
-
-    static IEnumerable<RgbUsbHidDiscovery.HidInfo> Devices() => RgbUsbHidDiscovery.Scan(coolerMasterOnly: true).Where(d => d.ProductId == 0x0173 && d.OutputLength >= 65);
-
-    public IReadOnlyList<RgbControllerInfo> Discover() => Devices().GroupBy(d => d.Path, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
-        .Select(d => new RgbControllerInfo(RgbHid.Id(d), "Cooler Master", "ARGB Gen 2 A1", true, RgbCapabilities.StaticColor | RgbCapabilities.HardwareEffects | RgbCapabilities.Brightness | RgbCapabilities.Speed,
-            Enumerable.Range(1, 3).Select(i => new RgbChannel(i.ToString(), "ARGB " + i)).ToArray(), "Cooler Master USB HID")).ToArray();
-
-    public void SetStatic(RgbControllerInfo controller, string channel, byte r, byte g, byte b, byte brightness)
-        => SetEffect(controller, channel, 1, r, g, b, 0, 0, 0, brightness, 50, false);
-
-    public void SetEffect(RgbControllerInfo controller, string channel, byte effectId, byte r, byte g, byte b, byte r2, byte g2, byte b2, byte brightness, byte speed, bool rainbow)
+    protected override void Write(RgbUsbHidDiscovery.HidInfo d, int port, byte mode, byte speed, byte level, byte r, byte g, byte b)
     {
-        if (!controller.Controllable || controller.Manufacturer != "Cooler Master" || !int.TryParse(channel, out var port) || port is < 1 or > 3 || !controller.Channels.Any(c => c.Id == channel))
-            throw new InvalidOperationException("Nieobsługiwany kanał Cooler Master.");
-        var mode = CoolerMasterModes.Mode(effectId);
-        var d = RgbHid.Find(Devices(), controller);
-        byte[] set = [0, 0x80, 0x0B, (byte)(port - 1), mode, CoolerMasterModes.Speed(speed), effectId == 0 ? (byte)0 : (byte)(Math.Min(brightness, (byte)100) * 255 / 100), r, g, b];
-        lock (Gate) RgbHid.Write(d.Path, d.OutputLength, set);
+        lock (Gate) RgbHid.Write(d.Path, d.OutputLength, [0, 0x80, 0x0B, (byte)(port - 1), mode, speed, level, r, g, b]);
     }
-}
-
-/// <summary>
-/// Cooler Master controllers get the general effect list of the page; these are the entries
-/// their firmware has.
-/// </summary>
-internal static class CoolerMasterModes
-{
-    // Page ids: 0 off, 1 static, 2 breathing, 3 blink, 22 colour change, 26 rainbow wave.
-    internal static byte Mode(byte effectId) => effectId switch
-    {
-        0 or 1 => 0x01, 2 => 0x02, 3 => 0x03, 22 => 0x04, 26 => 0x05,
-        _ => throw new NotSupportedException("Nieobsługiwany efekt Cooler Master.")
-    };
-
-    // Five speed steps, 0 slowest.
-    internal static byte Speed(byte speed) => (byte)(Math.Min(speed, (byte)100) * 4 / 100);
 }
 
 /// <summary>
