@@ -34,8 +34,8 @@ namespace NortaTia.Native
 namespace NortaTia.Core
 {
     /// <summary>
-    /// Imported with using static by the lighting part; the drivers open their devices through
-    /// HidSharp, so no native call is declared here.
+    /// Imported with using static by the lighting part; the drivers declare the native calls they
+    /// make themselves, so none is declared here.
     /// </summary>
     internal static class NativeMethods
     {

@@ -322,8 +322,9 @@ namespace NortaTia.Core
 
             lock (gate)
             {
-                // Sensor values are read fresh from the hardware before anything is collected.
-                updateVisitor.VisitComputer(computer);
+                // Sensor values are read fresh from the hardware before anything is collected; the
+                // HFO service has already refreshed its computer in Read().
+                if (directComputer is not null) updateVisitor.VisitComputer(computer);
                 var result = new List<Metric>();
 
                 AddSelected(result, "cpu.temp.hfo", "CPU Package (HFO)", hfoSnapshot.CpuTemperature, "°C", 1, 110);
