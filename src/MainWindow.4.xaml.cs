@@ -195,7 +195,9 @@ public partial class MainWindow
             // The Kraken in programming mode is not written here. For any other controller,
             // activeRgbController must not be null, because the ! only silences the compiler
             // check.
-            if (activeRgbController?.Type != RgbControllerType.NzxtKrakenProgramming) WriteActiveRgb(new RgbControllerDevice(activeRgbController!), true);
+            // A failed write leaves its error in the status line, so success is said only
+            // after a write that went through.
+            if (activeRgbController?.Type != RgbControllerType.NzxtKrakenProgramming) { WriteActiveRgb(new RgbControllerDevice(activeRgbController!), true); if (status.Visibility == Visibility.Visible) return; }
             AppendLog(Tr("RGB wyłączony dla wybranego kontrolera.", "RGB turned off for the selected controller."));
         });
         StyleButton(apply, true); StyleButton(off, false);
@@ -349,8 +351,10 @@ public partial class MainWindow
         hex.TextChanged += (_, _) => {
             ApplyHexValue();
             ApplyLivePreview();
-            // Color 1 edits rewrite the device after either a static or an effect apply. Color 2
-            // edits below do so only after a static apply.
+            // Both colours reach the device through the live write that ApplyLivePreview queues
+            // once a colour or an effect is applied. runEffect writes at once only while an
+            // effect is applied, so the Color 2 handler below, which calls it only after a static
+            // apply, leaves the write to the queue.
             if (effectActive || staticActive) runEffect();
         };
         hex2.TextChanged += (_, _) => {
@@ -361,6 +365,7 @@ public partial class MainWindow
         ttPixels.TextChanged += (_, _) => UpdatePreviewTopology();
         brightness.ValueChanged += (_, _) => SyncFanSpeedToBrightness();
         speed.ValueChanged += lightingPage.OnSpeedChangedLive;
+        ttPixels.TextChanged += lightingPage.OnPixelsChangedLive;
         SyncEffectSpeedMode();
         var effectRow = new System.Windows.Controls.WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 10, 0, 8) };
         var runBtn = Btn(Tr("Ustaw efekt", "Apply effect"), () => {

@@ -326,7 +326,7 @@ public partial class MainWindow : Window
 
     private bool IsRiingPlusDpsg =>
         activeRgbController?.Manufacturer == "Thermaltake" &&
-        NortaTia.Core.RgbControllerRegistry.GetDriver(activeRgbController) is NortaTia.Core.ThermaltakeRiingPlusRgbControllerDriver;
+        NortaTia.Core.RgbControllerRegistry.GetDriver(activeRgbController) is NortaTia.Core.ThermaltakeRiingPlusRgbControllerDriver or NortaTia.Core.ThermaltakeDpsgRgbControllerDriver;
     private void Profile_SelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         // For Riing Plus or DPSG drivers, profiles 1 and 3 select the LED count at index 2. Every

@@ -109,18 +109,18 @@ public partial class MainWindow
     /// <summary>
     /// The one device write of the page. Off is ApplyRgb's black static path, an applied effect is
     /// applied again whole (hardware mode, software timer or Thermaltake LED colours), and
-    /// otherwise the first colour goes to each chosen channel.
+    /// otherwise, while a static colour is applied and RGB is not off, the first colour goes to
+    /// each chosen channel.
     /// </summary>
     private void WriteActiveRgb(RgbControllerDevice device, bool off)
     {
         if (off) { ApplyRgb(true); return; }
         if (effectActive) { lightingPage.ApplyEffect(); return; }
+        if (!staticActive || rgbOff) return;
         StopRgbEffect();
-        var channels = SelectedChannels();
         var color = (Color)ColorConverter.ConvertFromString(hex.Text.Trim());
-        var driver = RgbControllerRegistry.GetDriver(device.Controller);
-        foreach (var channel in channels)
-            driver.SetStatic(device.Controller, channel, color.R, color.G, color.B, (byte)Math.Clamp(Math.Round(brightness.Value), 0, 100));
+        foreach (var channel in SelectedChannels())
+            ApplySelectedRgbColor(channel, color, (byte)Math.Clamp(Math.Round(brightness.Value), 0, 100));
     }
 
     /// <summary>

@@ -68,7 +68,9 @@ namespace NortaTia
                     Color shade = primary;
                     if (isThermaltake)
                     {
-                        switch (effect)
+                        // The Riing Trio list is Off, Static, Per-LED, so its index 2 is the
+                        // per-LED case.
+                        switch (activeRgbController?.Name == "Riing Trio USB" && effect == 2 ? 8 : effect)
                         {
                             case 8:
                                 // Per-LED colours come from free text split on commas, semicolons,
@@ -210,7 +212,8 @@ namespace NortaTia
                                 break;
                         }
                     }
-                    else if (isAsus)
+                    // Razer's list has the ASUS indexes: Off, Static, Breathing, Colour cycle, Rainbow wave.
+                    else if (isAsus || activeRgbController?.Manufacturer == "Razer")
                     {
                         switch (effect)
                         {
@@ -620,9 +623,9 @@ namespace NortaTia
                         RenderPreview();
                         return;
                     }
-                    // Maps the 0–100 slider to three hardware speed steps: below 34 is 0, below 67
-                    // is 1, otherwise 2.
-                    byte speedLevel = (byte)(speed.Value < 34d ? 0 : speed.Value < 67d ? 1 : 2);
+                    // Maps the 0–100 slider to three speed steps on the drivers' 0–100 scale:
+                    // below 34 is 0, below 67 is 50, otherwise 100.
+                    byte speedLevel = (byte)(speed.Value < 34d ? 0 : speed.Value < 67d ? 50 : 100);
                     // What the software animations below read on every frame.
                     RgbEffectState effectState = new RgbEffectState { selected = selected, color = color, color2 = color2, brightnessPercent = brightnessPercent, mode = mode, page = this };
                     // Modes 240–244 are software animations. A 300 ms timer writes a static colour
@@ -702,7 +705,7 @@ namespace NortaTia
                         // and the message shows in effectStatus until the next good write.
                         Color color = (Color)ColorConverter.ConvertFromString(hex.Text.Trim());
                         Color color2 = (Color)ColorConverter.ConvertFromString(hex2.Text.Trim());
-                        byte speedLevel = (byte)(speed.Value < 34d ? 0 : speed.Value < 67d ? 1 : 2);
+                        byte speedLevel = (byte)(speed.Value < 34d ? 0 : speed.Value < 67d ? 50 : 100);
                         aco();
                         if (activeRgbController?.Manufacturer == "Thermaltake" && mode.Item2 == 8)
                         {

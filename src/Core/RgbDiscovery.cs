@@ -59,7 +59,7 @@ public static class MsiMysticLightHidDiscovery
 }
 
 /// <summary>
-/// Opens a HID path and moves whole reports; shared by the drivers added beside the first ones.
+/// Opens a HID path through the Windows HID calls and moves whole output or feature reports.
 /// Byte 0 of every report is its report id.
 /// </summary>
 internal static class RgbHid
@@ -183,9 +183,15 @@ public static class AsusAuraHidTransport
             var request = new byte[65]; request[0] = 0xEC; request[1] = 0xB0;
             stream.Write(request, 0, request.Length);
             var reply = new byte[65];
+            // A reply that has not come within 600 ms counts as none, so a silent board does not
+            // hold discovery.
+            using var timeout = new CancellationTokenSource(TimeSpan.FromMilliseconds(600));
+            var read = 0;
+            try { read = stream.ReadAsync(reply, timeout.Token).AsTask().GetAwaiter().GetResult(); }
+            catch (OperationCanceledException) { }
             // The configuration table starts at byte 4 of the 0x30 reply: byte 0x02 of it is the
             // number of ARGB headers, byte 0x1B the number of mainboard LEDs.
-            if (stream.Read(reply, 0, reply.Length) < 33 || reply[1] != 0x30) throw new IOException("Kontroler ASUS nie zwrócił konfiguracji.");
+            if (read < 33 || reply[1] != 0x30) throw new IOException("Kontroler ASUS nie zwrócił konfiguracji.");
             // The table does not hold the length of the strips on the headers; each is given the
             // 120 LEDs that direct mode can address.
             return new Configuration(reply[4 + 0x1B], Enumerable.Repeat(120, reply[4 + 0x02]).ToArray());
