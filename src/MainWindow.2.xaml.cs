@@ -330,9 +330,17 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("Folder icons require an ICO file.");
         var ini = Path.Combine(folder, "desktop.ini");
         // An existing desktop.ini is backed up once per change, overwriting any earlier backup, so
-        // RestoreFolderIcon can put it back. Its attributes are reset first, as writing over a hidden
-        // or system file (and over a backup copied from one) is refused.
-        if (File.Exists(ini)) { File.SetAttributes(ini, FileAttributes.Normal); File.Copy(ini, ini + ".nortatia.bak", true); }
+        // RestoreFolderIcon can put it back. The copy keeps the file's attributes, so a restore
+        // gives back the hidden or system file it found; as writing over a hidden or system file
+        // is refused, an old backup's attributes are reset before it is overwritten, and the
+        // file's own after it is copied.
+        var backup = ini + ".nortatia.bak";
+        if (File.Exists(ini))
+        {
+            if (File.Exists(backup)) File.SetAttributes(backup, FileAttributes.Normal);
+            File.Copy(ini, backup, true);
+            File.SetAttributes(ini, FileAttributes.Normal);
+        }
         // The marker comment lets RestoreFolderIcon delete only files this code wrote when no
         // backup exists. Unicode encoding writes UTF-16 with a BOM.
         File.WriteAllText(ini, "[.ShellClassInfo]\r\nIconResource=" + icon + ",0\r\n; NortaTia managed\r\n", System.Text.Encoding.Unicode);

@@ -37,6 +37,7 @@ public partial class MainWindow : Window
         // whole desktop (settingsMonitorId null).
         settingsMonitorId = string.IsNullOrEmpty(selectedWallpaperMonitorId) ? null : selectedWallpaperMonitorId;
         settings = WallpaperSettings();
+        wallpaperFit = settings.Fit;
         selectedQueueIndex = -1;
         Add(topNav);
 
