@@ -37,9 +37,9 @@ public partial class MainWindow : Window
         var gpuMetric = allMetrics.FirstOrDefault(m => m.Label == "GPU Temperature");
         var moboMetric = allMetrics.FirstOrDefault(m => m.Label == "Motherboard");
 
-        if (cpuMetric != null) temps.Add((MetricTitle(cpuMetric.Label), MetricValue(cpuMetric)));
-        if (moboMetric != null) temps.Add((MetricTitle(moboMetric.Label), MetricValue(moboMetric)));
-        if (gpuMetric != null) temps.Add((Tr("GPU 1 — rdzeń", "GPU 1 — core"), MetricValue(gpuMetric)));
+        if (cpuMetric != null) temps.Add((MetricTitle(cpuMetric.Label), FormatMetric(cpuMetric)));
+        if (moboMetric != null) temps.Add((MetricTitle(moboMetric.Label), FormatMetric(moboMetric)));
+        if (gpuMetric != null) temps.Add((Tr("GPU 1 — rdzeń", "GPU 1 — core"), FormatMetric(gpuMetric)));
 
         // With no computer, the hardware list is empty, so the GPU, drive and GPU-fan entries are
         // all skipped.
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         }
 
         foreach (var fan in allMetrics.Where(static m => m.Label is "CPU FAN" or "PUMP FAN" or "SYS FAN"))
-            fans.Add((MetricTitle(fan.Label), MetricValue(fan)));
+            fans.Add((MetricTitle(fan.Label), FormatMetric(fan)));
 
         // Only GPU fans with a finite, non-negative RPM count, and the fastest one is shown. A
         // detected GPU with no such reading still gets a "— RPM" tile.
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             tiles.Add((Tr("Obciążenie GPU", "GPU load"), gpuLoad.ToString("0.#") + " %"));
         var ram = allMetrics.FirstOrDefault(m => m.Label == "RAM Usage");
         if (ram != null)
-            tiles.Add((MetricTitle(ram.Label), MetricValue(ram)));
+            tiles.Add((MetricTitle(ram.Label), FormatMetric(ram)));
 
         // The height falls back to 900 before layout, giving (900 - 300) / 4 = 150, kept within
         // 142..195. A normal (non-maximised) window adds 15, capped at 211, so 195 becomes 210.

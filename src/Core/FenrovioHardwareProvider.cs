@@ -323,8 +323,17 @@ namespace NortaTia.Core
             lock (gate)
             {
                 // Sensor values are read fresh from the hardware before anything is collected; the
-                // HFO service has already refreshed its computer in Read().
-                if (directComputer is not null) updateVisitor.VisitComputer(computer);
+                // HFO service has already refreshed its computer in Read(). With no service, the
+                // board and GPU readings it would give come from the computer just refreshed.
+                if (directComputer is not null)
+                {
+                    updateVisitor.VisitComputer(computer);
+                    foreach (var h in All())
+                    {
+                        HFO.Hardware.MotherboardSensors.Read(h, hfoSnapshot);
+                        HFO.Hardware.GpuSensors.Read(h, hfoSnapshot);
+                    }
+                }
                 var result = new List<Metric>();
 
                 AddSelected(result, "cpu.temp.hfo", "CPU Package (HFO)", hfoSnapshot.CpuTemperature, "°C", 1, 110);

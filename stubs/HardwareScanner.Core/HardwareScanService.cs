@@ -1,6 +1,6 @@
 // Stand-in for HardwareScanner.Core.HardwareScanService from the maker's HardwareScanner library
 // (not available), written from its caller, the diagnostic report window: a plain-text report of
-// a Computer's hardware and sensors. It names no user and no machine.
+// a Computer's hardware and sensors, each hardware read afresh first. It names no user and no machine.
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -24,6 +24,8 @@ namespace HardwareScanner.Core
 
         private static void Append(StringBuilder report, IHardware hardware, string indent)
         {
+            // The window's refresh is paused while the report is open, so the readings are taken now.
+            hardware.Update();
             report.AppendLine().AppendLine($"{indent}[{hardware.HardwareType}] {hardware.Name} ({hardware.Identifier})");
             foreach (var sensor in hardware.Sensors)
                 report.AppendLine($"{indent}  {sensor.SensorType,-12} {sensor.Name}: " +

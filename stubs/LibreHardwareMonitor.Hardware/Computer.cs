@@ -1,6 +1,7 @@
 // Stand-in for LibreHardwareMonitor.Hardware.Computer (LibreHardwareMonitorLib, not served by the
 // package registry). It reads the Linux hwmon tree instead of the Windows drivers: by default
-// /sys/class/hwmon, or the folder named by the NORTATIA_HWMON_ROOT environment variable.
+// /sys/class/hwmon, or the folder named by the NORTATIA_HWMON_ROOT environment variable. The memory
+// hardware reads /proc/meminfo.
 namespace LibreHardwareMonitor.Hardware
 {
     public class Computer : IComputer
@@ -21,7 +22,7 @@ namespace LibreHardwareMonitor.Hardware
         /// <summary>
         /// One hardware per hwmonN folder, typed from its name file. Board chips (Super I/O,
         /// ACPI zones) become sub-hardware of one Motherboard, as the real library arranges them;
-        /// chips of no known kind are left out. No tree, no hardware.
+        /// chips of no known kind are left out. The memory is one hardware more. No tree, no hardware.
         /// </summary>
         public void Open()
         {
@@ -50,9 +51,10 @@ namespace LibreHardwareMonitor.Hardware
                 if (kind == HardwareType.SuperIO) board.Add(hardware);
                 else Hardware.Add(hardware);
             }
+            if (IsMemoryEnabled) Hardware.Add(HwmonHardware.Memory());
             if (board.Count > 0)
             {
-                Hardware.Insert(0, new HwmonHardware(Motherboard.BoardName.Read(root), board.ToArray()));
+                Hardware.Insert(0, new HwmonHardware(HardwareType.Motherboard, Motherboard.BoardName.Read(root), new Identifier("motherboard"), [], board.ToArray()));
             }
         }
 

@@ -1,6 +1,9 @@
 // Stand-in for the hardware and sensor classes of LibreHardwareMonitorLib (not served by the
 // package registry), reading one Linux hwmon folder: tempN_input/_label (millidegrees), fanN_input
-// (RPM), inN_input (millivolts) and pwmN/pwmN_enable (0-255, shown and set as percent).
+// (RPM), inN_input (millivolts) and pwmN/pwmN_enable (0-255, shown and set as percent), each indexed
+// by its channel as the real library does (temp1 is index 0, in0 is index 0). It adds the loads Linux
+// gives: "CPU Total" on a CPU (busy share of /proc/stat between two updates), "GPU Core" on an amdgpu
+// (device/gpu_busy_percent) and the "Memory" load of the memory hardware (used share of /proc/meminfo).
 using System.Globalization;
 
 namespace LibreHardwareMonitor.Hardware
@@ -13,15 +16,20 @@ namespace LibreHardwareMonitor.Hardware
         public ISensor[] Sensors { get; }
         public IHardware[] SubHardware { get; }
 
-        /// <summary>A board root that only holds its chips.</summary>
-        public HwmonHardware(string name, IHardware[] chips)
+        /// <summary>Hardware that is no hwmon folder: a board root that only holds its chips, or the memory.</summary>
+        public HwmonHardware(HardwareType type, string name, Identifier identifier, ISensor[] sensors, IHardware[] subHardware)
         {
-            HardwareType = HardwareType.Motherboard;
+            HardwareType = type;
             Name = name;
-            Identifier = new Identifier("motherboard");
-            Sensors = [];
-            SubHardware = chips;
+            Identifier = identifier;
+            Sensors = sensors;
+            SubHardware = subHardware;
+            Update();
         }
+
+        /// <summary>The system memory with its "Memory" load.</summary>
+        public static HwmonHardware Memory() => new(HardwareType.Memory, "Generic Memory", new Identifier("ram"),
+            [new HwmonSensor("Memory", new Identifier("ram", "load", "0"), 0, SensorType.Load, MemoryUsed, null)], []);
 
         public HwmonHardware(string dir, string chip, HardwareType type)
         {
@@ -33,30 +41,36 @@ namespace LibreHardwareMonitor.Hardware
             Name = ReadText(Path.Combine(dir, "device", "model")) ?? ReadText(Path.Combine(dir, "device", "product_name")) ?? chip;
 
             var sensors = new List<ISensor>();
-            void AddAll(string prefix, string suffix, SensorType sensorType, string defaultName, float scale)
+            // The index is the chip's channel: temp, fan and pwm count from 1, in from 0.
+            void AddAll(string prefix, string suffix, SensorType sensorType, string defaultName, float scale, int first)
             {
-                int index = 0;
                 foreach (int n in Numbers(dir, prefix, suffix))
                 {
                     string label = ReadText(Path.Combine(dir, $"{prefix}{n}_label")) ?? $"{defaultName} #{n}";
-                    sensors.Add(new HwmonSensor(label, new Identifier("hwmon", hwmon, sensorType.ToString().ToLowerInvariant(), index.ToString()),
-                        index++, sensorType, Path.Combine(dir, $"{prefix}{n}{suffix}"), scale, null));
+                    string file = Path.Combine(dir, $"{prefix}{n}{suffix}");
+                    sensors.Add(new HwmonSensor(label, new Identifier("hwmon", hwmon, sensorType.ToString().ToLowerInvariant(), (n - first).ToString()),
+                        n - first, sensorType, () => ReadNumber(file, scale), null));
                 }
             }
-            AddAll("temp", "_input", SensorType.Temperature, "Temperature", 1000f);
-            AddAll("fan", "_input", SensorType.Fan, "Fan", 1f);
-            AddAll("in", "_input", SensorType.Voltage, "Voltage", 1000f);
+            AddAll("temp", "_input", SensorType.Temperature, "Temperature", 1000f, 1);
+            AddAll("fan", "_input", SensorType.Fan, "Fan", 1f, 1);
+            AddAll("in", "_input", SensorType.Voltage, "Voltage", 1000f, 0);
 
-            int controlIndex = 0;
             foreach (int n in Numbers(dir, "pwm", ""))
             {
                 string pwm = Path.Combine(dir, $"pwm{n}");
                 // pwmN drives fanN, so the control takes the fan's label where the chip gives one.
                 string label = ReadText(Path.Combine(dir, $"fan{n}_label")) ?? $"Fan Control #{n}";
                 var control = File.Exists(pwm + "_enable") ? new HwmonControl(pwm) : null;
-                sensors.Add(new HwmonSensor(label, new Identifier("hwmon", hwmon, "control", controlIndex.ToString()),
-                    controlIndex++, SensorType.Control, pwm, 2.55f, control));
+                sensors.Add(new HwmonSensor(label, new Identifier("hwmon", hwmon, "control", (n - 1).ToString()),
+                    n - 1, SensorType.Control, () => ReadNumber(pwm, 2.55f), control));
             }
+
+            string busy = Path.Combine(dir, "device", "gpu_busy_percent");
+            if (type == HardwareType.Cpu)
+                sensors.Add(new HwmonSensor("CPU Total", new Identifier("hwmon", hwmon, "load", "0"), 0, SensorType.Load, CpuBusy(), null));
+            else if (chip == "amdgpu" && File.Exists(busy))
+                sensors.Add(new HwmonSensor("GPU Core", new Identifier("hwmon", hwmon, "load", "0"), 0, SensorType.Load, () => ReadNumber(busy, 1f), null));
             Sensors = sensors.ToArray();
             Update();
         }
@@ -67,6 +81,38 @@ namespace LibreHardwareMonitor.Hardware
         {
             foreach (var sensor in Sensors.Cast<HwmonSensor>()) sensor.Read();
         }
+
+        /// <summary>The busy share of all CPUs since the previous call, from the first line of
+        /// /proc/stat; none before a second call, and the last share while no time has passed.</summary>
+        private static Func<float?> CpuBusy()
+        {
+            long lastIdle = 0, lastTotal = 0;
+            float? load = null;
+            return () =>
+            {
+                // cpu user nice system idle iowait irq softirq steal (guest time is inside user).
+                var ticks = (ReadText("/proc/stat") ?? "").Split('\n')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                    .Skip(1).Take(8).Select(t => long.TryParse(t, out long v) ? v : 0).ToArray();
+                if (ticks.Length < 5) return null;
+                long idle = ticks[3] + ticks[4], total = ticks.Sum();
+                if (lastTotal > 0 && total > lastTotal) load = 100f * (total - lastTotal - (idle - lastIdle)) / (total - lastTotal);
+                (lastIdle, lastTotal) = (idle, total);
+                return load;
+            };
+        }
+
+        /// <summary>The used share of MemTotal (what MemAvailable does not cover), from /proc/meminfo.</summary>
+        private static float? MemoryUsed()
+        {
+            var kb = (ReadText("/proc/meminfo") ?? "").Split('\n').Select(l => l.Split(':', 2)).Where(p => p.Length == 2)
+                .ToDictionary(p => p[0], p => long.TryParse(p[1].Trim().Split(' ')[0], out long v) ? v : 0);
+            return kb.TryGetValue("MemTotal", out long total) && total > 0 && kb.TryGetValue("MemAvailable", out long available)
+                ? 100f * (total - available) / total : null;
+        }
+
+        /// <summary>An unreadable or non-numeric file (a sensor that faults) gives no value.</summary>
+        private static float? ReadNumber(string file, float scale) =>
+            float.TryParse(ReadText(file), NumberStyles.Float, CultureInfo.InvariantCulture, out float raw) ? raw / scale : null;
 
         /// <summary>The N of every prefixN+suffix file, in order (temp1_input, temp2_input, ...).</summary>
         private static IEnumerable<int> Numbers(string dir, string prefix, string suffix) =>
@@ -84,7 +130,7 @@ namespace LibreHardwareMonitor.Hardware
         }
     }
 
-    internal sealed class HwmonSensor(string name, Identifier identifier, int index, SensorType type, string file, float scale, IControl? control) : ISensor
+    internal sealed class HwmonSensor(string name, Identifier identifier, int index, SensorType type, Func<float?> read, IControl? control) : ISensor
     {
         public string Name => name;
         public Identifier Identifier => identifier;
@@ -93,9 +139,7 @@ namespace LibreHardwareMonitor.Hardware
         public float? Value { get; private set; }
         public IControl? Control => control;
 
-        /// <summary>An unreadable or non-numeric file (a sensor that faults) gives no value.</summary>
-        internal void Read() =>
-            Value = float.TryParse(HwmonHardware.ReadText(file), NumberStyles.Float, CultureInfo.InvariantCulture, out float raw) ? raw / scale : null;
+        internal void Read() => Value = read();
     }
 
     /// <summary>

@@ -27,6 +27,19 @@ public class CoolingTests
     }
 
     [Fact]
+    public void Fans_PairsPwmNWithFanNAcrossAGap()
+    {
+        using var tree = new HwmonTree().Chip(0, "it8686",
+            ("fan1_input", "1000"), ("fan2_input", "2000"), ("fan3_input", "3000"), ("fan4_input", "4000"),
+            ("pwm1", "100"), ("pwm1_enable", "2"), ("pwm3", "100"), ("pwm3_enable", "2"), ("pwm4", "100"), ("pwm4_enable", "2"));
+        using var provider = new FenrovioHardwareProvider(HwmonTree.Open());
+
+        var fans = provider.Fans().Select(f => (f.Name, f.Rpm, f.CanControl));
+
+        Assert.Equal([("Fan Control #1", 1000, true), ("Fan Control #3", 3000, true), ("Fan Control #4", 4000, true), ("Fan #2", 2000, false)], fans);
+    }
+
+    [Fact]
     public void Fans_ControlsClaimFansCpuFirstAndPumpByKind()
     {
         using var tree = new HwmonTree().Chip(0, "nct6687",

@@ -19,13 +19,15 @@ public class HomeTests
             ("cpu.temp.hfo", "CPU Temperature", 45.0),
             ("gpu.temp.hfo", "GPU Temperature", 55.0),
             ("mb.temp.selected", "Motherboard", 35.0),
-            ("unavailable.RAM Usage", "RAM Usage", null),
             ("disk.temp.hfo", "SSD Temperature", 40.0),
             ("cpu.fan", "CPU FAN", 1200.0),
             // No pump and no case fan: the GPU's hot spot (amdgpu's "junction") and fan fill in.
             ("gpu.temp.1", "GPU Hotspot Temperature", 70.0),
             ("gpu.rpm.0", "GPU Fan", 1500.0),
-        ], tiles.Select(t => (t.Key, t.Label, t.Value)));
+        ], tiles.Where(t => t.Label != "RAM Usage").Select(t => (t.Key, t.Label, t.Value)));
+        // The memory load is this machine's own (/proc/meminfo).
+        Assert.Equal(("ram.load.hfo", "RAM Usage"), (tiles[3].Key, tiles[3].Label));
+        Assert.InRange(tiles[3].Value.GetValueOrDefault(-1), 0, 100);
     }
 }
 

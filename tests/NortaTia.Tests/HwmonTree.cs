@@ -50,9 +50,10 @@ public sealed class HwmonTree : IDisposable
         .Chip(3, "nvme", ("temp1_input", "40000"), ("temp1_label", "Composite"))
         .Chip(4, "BAT0", ("in0_input", "12000"));
 
+    /// <summary>The tree's hardware; memory is left off, its load is this machine's own (/proc/meminfo).</summary>
     public static Computer Open()
     {
-        var computer = new Computer { IsCpuEnabled = true, IsMotherboardEnabled = true, IsGpuEnabled = true, IsStorageEnabled = true, IsMemoryEnabled = true };
+        var computer = new Computer { IsCpuEnabled = true, IsMotherboardEnabled = true, IsGpuEnabled = true, IsStorageEnabled = true };
         computer.Open();
         return computer;
     }

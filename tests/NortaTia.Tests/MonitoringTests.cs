@@ -20,7 +20,7 @@ public class MonitoringTests
 
         Assert.Equal(("Package id 0", 45.0, "°C"), (metrics["cpu.temp.0"].Label, metrics["cpu.temp.0"].Value, metrics["cpu.temp.0"].Unit));
         Assert.Equal(("CPU Fan", 1200.0, "RPM"), (metrics["mb.rpm.0"].Label, metrics["mb.rpm.0"].Value, metrics["mb.rpm.0"].Unit));
-        Assert.Equal((1.2, "V"), (Math.Round(metrics["mb.voltage.0"].Value!.Value, 3), metrics["mb.voltage.0"].Unit));
+        Assert.Equal((1.2, "V"), (Math.Round(metrics["mb.voltage.1"].Value!.Value, 3), metrics["mb.voltage.1"].Unit));
         Assert.Equal(("junction", 70.0), (metrics["gpu.temp.1"].Label, metrics["gpu.temp.1"].Value));
         Assert.Equal(("gpu.rpm.0", 1500.0), ("gpu.rpm.0", metrics["gpu.rpm.0"].Value));
         Assert.Equal(("Composite", 40.0), (metrics["disk.temp.0"].Label, metrics["disk.temp.0"].Value));
@@ -116,10 +116,15 @@ public class MonitoringTests
 
         tree.Write(0, "temp1_input", "61000");
         tree.Write(1, "temp2_input", "39000");
+        tree.Write(1, "fan1_input", "1900");
+        tree.Write(2, "temp1_input", "58000");
 
         var metrics = Read(provider);
         Assert.Equal(61.0, metrics["cpu.temp.0"].Value);
         Assert.Equal(39.0, metrics["mb.temp.selected"].Value);
+        // The HFO board and GPU readings come from the same refresh, not the one before.
+        Assert.Equal((1900.0, 1900.0), (metrics["cpu.fan"].Value, metrics["mb.rpm.0"].Value));
+        Assert.Equal(58.0, metrics["gpu.temp.hfo"].Value);
     }
 
     [Fact]
