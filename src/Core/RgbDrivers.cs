@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace NortaTia.Core;
 
 /// <summary>
@@ -27,20 +25,24 @@ public sealed class GigabyteFusion2RgbControllerDriver : IRgbControllerDriver
             throw new InvalidOperationException("Nieobsługiwana strefa Gigabyte.");
         if (effectId > 5) throw new NotSupportedException("Nieobsługiwany efekt Gigabyte.");
         var d = RgbHid.Find(Devices(), controller);
-        // Zone n is header 0x20 + n - 1 with bit n - 1 in the zone mask. Off is a black static
-        // colour; double blink is blink with two flashes; effect types: 1 static, 2 pulse,
-        // 3 flash, 4 colour cycle.
+        // Zone n is header 0x20 + n - 1 with bit n - 1 in the zone mask (bytes 2-5). Off is a
+        // black static colour; double blink is blink with two flashes; effect types (byte 11):
+        // 1 static, 2 pulse, 3 flash, 4 colour cycle. Byte 12 is the brightness, 13 the minimum.
         var p = new byte[64];
         p[0] = 0xCC; p[1] = (byte)(0x20 + zone - 1); p[2] = (byte)(1 << (zone - 1));
-        p[7] = effectId switch { 0 or 1 => (byte)1, 2 => (byte)2, 3 or 4 => (byte)3, _ => (byte)4 };
-        p[8] = (byte)(Math.Min(brightness, (byte)100) * 255 / 100);
-        // Colours are little-endian 0x00RRGGBB words.
-        if (effectId != 0) { p[10] = b; p[11] = g; p[12] = r; }
-        // Faster speed gives shorter fade and hold times, in milliseconds.
+        p[11] = effectId switch { 0 or 1 => (byte)1, 2 => (byte)2, 3 or 4 => (byte)3, _ => (byte)4 };
+        p[12] = (byte)(Math.Min(brightness, (byte)100) * 255 / 100);
+        // Colour 0 is the little-endian 0x00RRGGBB word at bytes 14-17.
+        if (effectId != 0) { p[14] = b; p[15] = g; p[16] = r; }
+        // Faster speed gives shorter fade-in, fade-out and hold words (from byte 22), in ms.
         ushort fade = (ushort)(1600 - Math.Min(speed, (byte)100) * 12), hold = (ushort)(fade / 2);
-        if (effectId >= 2) { p[18] = (byte)fade; p[19] = (byte)(fade >> 8); p[20] = (byte)fade; p[21] = (byte)(fade >> 8); p[22] = (byte)hold; p[23] = (byte)(hold >> 8); }
-        p[26] = effectId switch { 3 => (byte)1, 4 => (byte)2, 5 => (byte)7, _ => (byte)0 };
-        lock (Gate) RgbHid.SetFeatures(d.Path, d.FeatureLength, p, [0xCC, 0x28, 0xFF]);
+        if (effectId >= 2) { p[22] = (byte)fade; p[23] = (byte)(fade >> 8); p[24] = (byte)fade; p[25] = (byte)(fade >> 8); p[26] = (byte)hold; p[27] = (byte)(hold >> 8); }
+        // Effect parameters from byte 30: the colour cycle's colour count, then for the flashes
+        // the double-flash flag (31) and the flash count (32).
+        if (effectId == 5) p[30] = 7;
+        if (effectId is 3 or 4) { p[31] = (byte)(effectId - 3); p[32] = (byte)(effectId - 2); }
+        // The apply report selects zones 0-7; the 0x5711 chip's mask also covers its zones 8-10.
+        lock (Gate) RgbHid.SetFeatures(d.Path, d.FeatureLength, p, [0xCC, 0x28, 0xFF, d.ProductId == 0x5711 ? (byte)0x07 : (byte)0]);
     }
 }
 
@@ -113,8 +115,9 @@ public sealed class NzxtHue2RgbControllerDriver : IRgbControllerDriver
         // 0x09, rainbow flow 0x0B, rainbow pulse 0x0D. Off is a black fixed colour.
         byte mode = effectId switch { 0 or 1 => 0x00, 2 => 0x07, 3 => 0x06, 4 => 0x01, 5 => 0x02, 6 => 0x0B, 7 => 0x0D, 8 => 0x09, 9 => 0x08, 10 => 0x03, _ => 0x05 };
         (byte R, byte G, byte B)[] colors = effectId == 0 ? [(0, 0, 0)] : effectId is 4 or 11 or 12 ? [(r, g, b), (r2, g2, b2)] : [(r, g, b)];
-        // Byte 3 moves the alternating pattern for effect 12; speed runs 0 (slowest) to 4.
-        var p = new List<byte> { 0x28, 0x03, (byte)(1 << (port - 1)), effectId == 12 ? (byte)0x08 : (byte)0, mode, (byte)(Math.Min(speed, (byte)100) * 4 / 100), 0, (byte)colors.Length, 0, 0 };
+        // Channel bit, 0x28, mode, speed 0 (slowest) to 4, the moving flag (left off only for the
+        // still alternating effect 11), direction 0, colour count and 0; the colours follow.
+        var p = new List<byte> { 0x28, 0x03, (byte)(1 << (port - 1)), 0x28, mode, (byte)(Math.Min(speed, (byte)100) * 4 / 100), effectId == 11 ? (byte)0 : (byte)1, 0, (byte)colors.Length, 0 };
         foreach (var c in colors) p.AddRange([RgbHid.Scale(c.G, brightness), RgbHid.Scale(c.R, brightness), RgbHid.Scale(c.B, brightness)]);
         lock (Gate) RgbHid.Write(d.Path, d.OutputLength, [.. p]);
     }
@@ -122,8 +125,8 @@ public sealed class NzxtHue2RgbControllerDriver : IRgbControllerDriver
 
 /// <summary>
 /// Lian Li UNI HUB SL Infinity (0CF2:A102): reports with id 0xE0. Each of the four ports has an
-/// inner and an outer ring channel; both get the colours (0x30 + channel, in R, B, G order)
-/// and then the mode (0x10 + channel).
+/// inner and an outer ring channel; both get the start message (0x10 0x60, the port, four fans),
+/// the colours (0x30 + channel, in R, B, G order) and then the mode (0x10 + channel).
 /// </summary>
 public sealed class LianLiSlInfinityRgbControllerDriver : IRgbControllerDriver
 {
@@ -158,6 +161,7 @@ public sealed class LianLiSlInfinityRgbControllerDriver : IRgbControllerDriver
             var colors = new byte[2 + (d.OutputLength - 2) / 3 * 3];
             colors[0] = 0xE0; colors[1] = (byte)(0x30 + ring);
             for (var i = 2; i < colors.Length; i += 3) { colors[i] = r; colors[i + 1] = b; colors[i + 2] = g; }
+            reports.Add([0xE0, 0x10, 0x60, (byte)port, 4]);
             reports.Add(colors);
             reports.Add([0xE0, (byte)(0x10 + ring), effectId == 0 ? (byte)1 : effectId, pace, 0, level]);
         }
@@ -167,8 +171,8 @@ public sealed class LianLiSlInfinityRgbControllerDriver : IRgbControllerDriver
 
 /// <summary>
 /// Razer Chroma ARGB controller (1532:0F1F): 90-byte feature reports of the Razer protocol,
-/// extended-matrix effect (class 0x0F, command 0x02) per ARGB channel, then its brightness
-/// (0x0F, 0x04).
+/// extended-matrix effect (class 0x0F, command 0x02) per ARGB channel (LED id 0x1A to 0x1F),
+/// then its brightness (0x0F, 0x04).
 /// </summary>
 public sealed class RazerChromaArgbRgbControllerDriver : IRgbControllerDriver
 {
@@ -191,21 +195,21 @@ public sealed class RazerChromaArgbRgbControllerDriver : IRgbControllerDriver
             throw new InvalidOperationException("Nieobsługiwany kanał Razer.");
         if (effectId > 4) throw new NotSupportedException("Nieobsługiwany efekt Razer.");
         var d = RgbHid.Find(Devices(), controller);
-        var led = (byte)(port - 1);
-        // Arguments: storage 0x01, LED id, effect, then effect-specific bytes. Static and
-        // breathing carry one colour; the wave takes a direction and a speed (lower is faster).
+        var led = (byte)(0x19 + port);
+        // Arguments: storage 0x00 (not saved), LED id, effect, then effect-specific bytes. Static
+        // and breathing carry one colour; the wave takes a direction and a speed (lower is faster).
         byte[] args = effectId switch
         {
-            1 => [0x01, led, 0x01, 0, 0, 0x01, r, g, b],
-            2 => [0x01, led, 0x02, 0x01, 0, 0x01, r, g, b],
-            4 => [0x01, led, 0x04, 0x01, (byte)(0x60 - Math.Min(speed, (byte)100) * 0x50 / 100), 0],
-            _ => [0x01, led, effectId, 0, 0, 0]
+            1 => [0, led, 0x01, 0, 0, 0x01, r, g, b],
+            2 => [0, led, 0x02, 0x01, 0, 0x01, r, g, b],
+            4 => [0, led, 0x04, 0x01, (byte)(0x60 - Math.Min(speed, (byte)100) * 0x50 / 100), 0],
+            _ => [0, led, effectId, 0, 0, 0]
         };
         lock (Gate)
         {
             using var handle = RgbHid.Open(d.Path);
             RgbHid.SetFeature(handle, Report(0x02, args, d.FeatureLength));
-            RgbHid.SetFeature(handle, Report(0x04, [0x01, led, (byte)(Math.Min(brightness, (byte)100) * 255 / 100)], d.FeatureLength));
+            RgbHid.SetFeature(handle, Report(0x04, [0, led, (byte)(Math.Min(brightness, (byte)100) * 255 / 100)], d.FeatureLength));
         }
     }
 
@@ -223,10 +227,10 @@ public sealed class RazerChromaArgbRgbControllerDriver : IRgbControllerDriver
 }
 
 /// <summary>
-/// What the two Cooler Master ARGB controllers share: discovery by product id, the port checks, the
-/// firmware's effect table and speed steps. Each one builds its own reports.
+/// What the two Cooler Master ARGB controllers share: discovery by product id, the port checks and
+/// speed steps. Each one maps the page's effects to its own mode values and builds its own reports.
 /// </summary>
-public abstract class CoolerMasterRgbControllerDriver(string driverId, ushort productId, string name, int ports) : IRgbControllerDriver
+public abstract class CoolerMasterRgbControllerDriver(string driverId, ushort productId, string name, int ports, Dictionary<byte, byte> modes) : IRgbControllerDriver
 {
     protected static readonly object Gate = new();
 
@@ -245,48 +249,47 @@ public abstract class CoolerMasterRgbControllerDriver(string driverId, ushort pr
     {
         if (!controller.Controllable || controller.Manufacturer != "Cooler Master" || !int.TryParse(channel, out var port) || port < 1 || port > ports || !controller.Channels.Any(c => c.Id == channel))
             throw new InvalidOperationException("Nieobsługiwany port Cooler Master.");
-        // Page ids: 0 off, 1 static, 2 breathing, 3 blink, 22 colour change, 26 rainbow wave.
-        byte mode = effectId switch
-        {
-            0 or 1 => 0x01, 2 => 0x02, 3 => 0x03, 22 => 0x04, 26 => 0x05,
-            _ => throw new NotSupportedException("Nieobsługiwany efekt Cooler Master.")
-        };
+        // Page ids 0 off, 1 static, 2 breathing and 26 rainbow wave have a mode on both devices;
+        // neither has a blink (3) or colour change (22) mode on its ARGB ports.
+        if (!modes.TryGetValue(effectId, out var mode)) throw new NotSupportedException("Nieobsługiwany efekt Cooler Master.");
         var d = RgbHid.Find(Devices(), controller);
-        // Five speed steps, 0 slowest; off is the static mode at zero brightness.
-        Write(d, port, mode, (byte)(Math.Min(speed, (byte)100) * 4 / 100), effectId == 0 ? (byte)0 : (byte)(Math.Min(brightness, (byte)100) * 255 / 100), r, g, b);
+        // Five speed steps, 0 slowest; brightness 0-255.
+        Write(d, port, mode, (byte)(Math.Min(speed, (byte)100) * 4 / 100), (byte)(Math.Min(brightness, (byte)100) * 255 / 100), r, g, b);
     }
 
     protected abstract void Write(RgbUsbHidDiscovery.HidInfo device, int port, byte mode, byte speed, byte level, byte r, byte g, byte b);
 }
 
 /// <summary>
-/// Cooler Master ARGB LED controller (2516:1011): 65-byte reports; a set-mode report (0x80 0x01)
-/// per header carries the mode, speed, brightness and colour, and 0x80 0x02 applies it.
+/// Cooler Master ARGB LED controller (2516:1011): 65-byte reports; 0x80 0x01 0x01 selects the
+/// ARGB effects, then 0x80 0x0B 0x02 gives a header (bit 0-3) its mode, the fixed-colour flag
+/// 0x10, speed, brightness and colour. Modes: 0x0B off, 0x0A static, 0x04 breathing, 0x01 rainbow wave.
 /// </summary>
-public sealed class CoolerMasterArgbRgbControllerDriver() : CoolerMasterRgbControllerDriver("nortatia.coolermaster.argb", 0x1011, "ARGB LED Controller", 4)
+public sealed class CoolerMasterArgbRgbControllerDriver() : CoolerMasterRgbControllerDriver("nortatia.coolermaster.argb", 0x1011, "ARGB LED Controller", 4, new() { [0] = 0x0B, [1] = 0x0A, [2] = 0x04, [26] = 0x01 })
 {
     protected override void Write(RgbUsbHidDiscovery.HidInfo d, int port, byte mode, byte speed, byte level, byte r, byte g, byte b)
     {
-        lock (Gate) RgbHid.Write(d.Path, d.OutputLength, [0, 0x80, 0x01, (byte)port, mode, speed, level, r, g, b], [0, 0x80, 0x02, (byte)port]);
+        lock (Gate) RgbHid.Write(d.Path, d.OutputLength, [0, 0x80, 0x01, 0x01], [0, 0x80, 0x0B, 0x02, (byte)(1 << (port - 1)), mode, 0x10, speed, level, r, g, b]);
     }
 }
 
 /// <summary>
-/// Cooler Master ARGB Gen 2 A1 (2516:0173): 65-byte reports; 0x80 0x0B sets a channel's mode,
-/// speed, brightness and colour.
+/// Cooler Master ARGB Gen 2 A1 (2516:0173): 65-byte reports; 0x80 0x03 0x02 gives a channel
+/// (bit 0-2, all sub-channels) its mode, speed, brightness and colour, random colours off. Modes:
+/// 0x09 off, 0x01 static, 0x04 breathing, 0x00 spectrum (rainbow wave).
 /// </summary>
-public sealed class CoolerMasterGen2A1RgbControllerDriver() : CoolerMasterRgbControllerDriver("nortatia.coolermaster.argb-gen2-a1", 0x0173, "ARGB Gen 2 A1", 3)
+public sealed class CoolerMasterGen2A1RgbControllerDriver() : CoolerMasterRgbControllerDriver("nortatia.coolermaster.argb-gen2-a1", 0x0173, "ARGB Gen 2 A1", 3, new() { [0] = 0x09, [1] = 0x01, [2] = 0x04, [26] = 0x00 })
 {
     protected override void Write(RgbUsbHidDiscovery.HidInfo d, int port, byte mode, byte speed, byte level, byte r, byte g, byte b)
     {
-        lock (Gate) RgbHid.Write(d.Path, d.OutputLength, [0, 0x80, 0x0B, (byte)(port - 1), mode, speed, level, r, g, b]);
+        lock (Gate) RgbHid.Write(d.Path, d.OutputLength, [0, 0x80, 0x03, 0x02, (byte)(1 << (port - 1)), 0xFF, mode, speed, level, r, g, b, 0]);
     }
 }
 
 /// <summary>
-/// Thermaltake Riing Trio controller (264A:2135-2145): the Riing Plus exchange (0xFE 0x33, then
-/// the 0x32 0x52 command, each acknowledged), with fans of 30 LEDs; per-LED colours are sent in
-/// pages of one report each.
+/// Thermaltake Riing Trio controller (264A:2135-2145): fans of 30 LEDs and only the per-LED mode;
+/// after the 0xFE 0x33 start message the colours are sent in pages of one report each, and no
+/// reply is awaited.
 /// </summary>
 public sealed class ThermaltakeRiingTrioRgbControllerDriver : IRgbControllerDriver
 {
@@ -324,14 +327,15 @@ public sealed class ThermaltakeRiingTrioRgbControllerDriver : IRgbControllerDriv
     {
         var port = Port(controller, channel);
         if (effectId is not (0 or 1 or 8)) throw new NotSupportedException("Nieobsługiwany efekt Riing Trio.");
-        int leds = 0;
+        int leds;
+        lock (Gate) LedCounts.TryGetValue(controller.Id + "|" + channel, out leds);
         // Effect 8 repeats the colour on every LED and needs the count chosen for this port.
-        if (effectId == 8) { lock (Gate) LedCounts.TryGetValue(controller.Id + "|" + channel, out leds); if (leds == 0) throw new InvalidOperationException("Wybierz liczbę diod podłączonego urządzenia Thermaltake."); }
+        if (effectId == 8 && leds == 0) throw new InvalidOperationException("Wybierz liczbę diod podłączonego urządzenia Thermaltake.");
         var device = RgbHid.Find(Devices(), controller);
         var color = effectId == 0 ? ((byte)0, (byte)0, (byte)0) : (RgbHid.Scale(r, brightness), RgbHid.Scale(g, brightness), RgbHid.Scale(b, brightness));
-        if (effectId == 8) { Send(device, port, Enumerable.Repeat(color, leds).ToArray()); return; }
-        // Static and off are the full-colour mode 0x19 with one G, R, B triple.
-        lock (Gate) Exchange(device, [0x32, 0x52, (byte)port, 0x19, color.Item2, color.Item1, color.Item3]);
+        // The device has no static mode: static and off repeat the colour too, on the chosen
+        // count or, with none chosen, on the 60 LEDs of two fans.
+        Send(device, port, Enumerable.Repeat(color, leds == 0 ? 60 : leds).ToArray());
     }
 
     static int Port(RgbControllerInfo controller, string channel)
@@ -343,24 +347,15 @@ public sealed class ThermaltakeRiingTrioRgbControllerDriver : IRgbControllerDriv
 
     static void Send(RgbUsbHidDiscovery.HidInfo device, int port, (byte R, byte G, byte B)[] colors)
     {
-        // Per-LED mode 0x24: each page holds as many G, R, B triples as fit after the report id
-        // and the six header bytes (page count and page number included).
-        var perPage = (device.OutputLength - 7) / 3;
-        var pages = (colors.Length + perPage - 1) / perPage;
-        lock (Gate)
-            for (var page = 0; page < pages; page++)
-            {
-                var command = new List<byte> { 0x32, 0x52, (byte)port, 0x24, (byte)pages, (byte)(page + 1) };
-                foreach (var (r, g, b) in colors.Skip(page * perPage).Take(perPage)) command.AddRange([g, r, b]);
-                Exchange(device, [.. command]);
-            }
-    }
-
-    static void Exchange(RgbUsbHidDiscovery.HidInfo device, byte[] command)
-    {
-        using var handle = RgbHid.Open(device.Path);
-        using var stream = new FileStream(handle, FileAccess.ReadWrite, Math.Max(8, device.OutputLength), false);
-        ThermaltakeRiingPlusRgbControllerDriver.Exchange(stream, device, [0xfe, 0x33]);
-        ThermaltakeRiingPlusRgbControllerDriver.Exchange(stream, device, command);
+        // Per-LED mode 0x24: after the report id, 0x32 0x52, the port, 0x24, 0x03, the page
+        // number (from 1) and a zero, so each page's up to 19 G, R, B triples start at byte 8.
+        var reports = new List<byte[]> { new byte[] { 0, 0xFE, 0x33 } };
+        for (var page = 0; page * 19 < colors.Length; page++)
+        {
+            var report = new List<byte> { 0, 0x32, 0x52, (byte)port, 0x24, 0x03, (byte)(page + 1), 0 };
+            foreach (var (r, g, b) in colors.Skip(page * 19).Take(19)) report.AddRange([g, r, b]);
+            reports.Add([.. report]);
+        }
+        lock (Gate) RgbHid.Write(device.Path, device.OutputLength, [.. reports]);
     }
 }
