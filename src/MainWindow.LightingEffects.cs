@@ -44,7 +44,9 @@ namespace NortaTia
                 {
                     secondary = Colors.Orange;
                 }
-                int effect = effects.SelectedIndex;
+                // The Riing Trio list is Off, Static, Per-LED, so its index 2 is the Thermaltake
+                // per-LED case 8.
+                int effect = activeRgbController?.Name == "Riing Trio USB" && effects.SelectedIndex == 2 ? 8 : effects.SelectedIndex;
                 bool isThermaltake = activeRgbController?.Manufacturer == "Thermaltake";
                 bool isLianLi = activeRgbController?.Manufacturer == "Lian Li";
                 bool isNzxt = activeRgbController?.Manufacturer == "NZXT";
@@ -68,9 +70,7 @@ namespace NortaTia
                     Color shade = primary;
                     if (isThermaltake)
                     {
-                        // The Riing Trio list is Off, Static, Per-LED, so its index 2 is the
-                        // per-LED case.
-                        switch (activeRgbController?.Name == "Riing Trio USB" && effect == 2 ? 8 : effect)
+                        switch (effect)
                         {
                             case 8:
                                 // Per-LED colours come from free text split on commas, semicolons,
