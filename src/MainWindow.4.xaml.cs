@@ -302,6 +302,8 @@ public partial class MainWindow
         ttProfile.SelectedIndex = 0;
         tt.Visibility = ThermaltakeActive() ? Visibility.Visible : Visibility.Collapsed;
         ttProfile.Visibility = tt.Visibility;
+        // The label then follows its list, which RefreshControllerMode shows for a Thermaltake controller.
+        tt.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(nameof(Visibility)) { Source = ttProfile });
         effectOptions.Children.Add(tt);
         effectOptions.Children.Add(ttProfile);
         var pixelLabel = Txt("Thermaltake — liczba LED na porcie", 12, false);
@@ -314,6 +316,7 @@ public partial class MainWindow
         ttProfile.SelectionChanged += (sender, e) => { Profile_SelectionChanged(sender, e); ApplyThermaltakeProfile(); };
         pixelLabel.Visibility = activeRgbController?.Manufacturer == "Thermaltake" ? Visibility.Visible : Visibility.Collapsed;
         ttLedCount.Visibility = pixelLabel.Visibility;
+        pixelLabel.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(nameof(Visibility)) { Source = ttLedCount });
         effectOptions.Children.Add(pixelLabel);
         effectOptions.Children.Add(ttLedCount);
         ttPixelLabel = Txt(Tr("Thermaltake — kolory diod (#RRGGBB, oddzielone przecinkami)", "Thermaltake — LED colors (#RRGGBB, comma-separated)"), 12, false);

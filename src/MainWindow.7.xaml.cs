@@ -135,16 +135,14 @@ public partial class MainWindow : Window
                 if (c < rows[r].Count)
                 {
                     tile = GlowTile(rows[r][c].Label, rows[r][c].Value, tileHeight, false);
-                    // The texture kind comes only from row and column, not from the metric itself.
-                    // Each list must keep its add order (CPU, motherboard, GPU in row 0; CPU, GPU,
-                    // RAM in row 3). If an earlier entry is skipped, later entries shift left and
-                    // pick up the wrong kind.
+                    // The texture kind comes from the row and the entry's title, so an entry that
+                    // shifts left when an earlier one is skipped keeps its own kind.
                     var metricKind = r switch
                     {
-                        0 => c switch { 0 => "cpu", 1 => "motherboard", _ => "gpu" },
+                        0 => rows[r][c].Label == MetricTitle("Motherboard") ? "motherboard" : rows[r][c].Label.StartsWith("GPU", StringComparison.Ordinal) ? "gpu" : "cpu",
                         1 => "disk",
                         2 => rows[r][c].Label.Contains("pump", StringComparison.OrdinalIgnoreCase) || rows[r][c].Label.Contains("pompy", StringComparison.OrdinalIgnoreCase) ? "pump" : rows[r][c].Label.Contains("GPU", StringComparison.OrdinalIgnoreCase) ? "gpu" : "fan",
-                        3 => c switch { 0 => "cpu", 1 => "gpu", _ => "ram" },
+                        3 => rows[r][c].Label == MetricTitle("RAM Usage") ? "ram" : rows[r][c].Label.Contains("GPU", StringComparison.Ordinal) ? "gpu" : "cpu",
                         _ => "cpu"
                     };
                     // The texture is applied to a scratch Border and only its background is copied

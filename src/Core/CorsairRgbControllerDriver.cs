@@ -60,58 +60,58 @@ public sealed class CorsairCommanderCoreRgbControllerDriver : IRgbControllerDriv
             // resends the last colours of every other port instead of clearing them.
             if (!Frames.TryGetValue(d.Path, out var stored))
                 Frames[d.Path] = stored = new byte[(6 * LedsPerPort + firstLed) * 3];
-            // The copy is edited outside the lock; the stored frame is replaced only after the
-            // whole write succeeds.
+            // The copy is edited and sent under the same lock, so two calls on other ports of one
+            // device never start from the same old frame; the stored frame is replaced only after
+            // the whole write succeeds.
             frame = (byte[])stored.Clone();
-        }
-        for (var i = 0; i < LedsPerPort; i++)
-        {
-            // Byte offset of LED i on this port, three bytes per LED; e.g. CORE port 2, LED 5
-            // gives (34 + 68 + 5) * 3 = 321.
-            var o = (firstLed + (port * LedsPerPort) + i) * 3;
-            frame[o] = A(r); frame[o + 1] = A(g); frame[o + 2] = A(b);
-        }
-
-        // The same lock serialises whole command sequences, so two calls never interleave packets
-        // on one device.
-        lock (Gate)
-        using (var handle = CreateFile(d.Path, 0xC0000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero))
-        {
-            if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Nie można otworzyć Commander CORE.");
-            using var stream = new FileStream(handle, FileAccess.ReadWrite, (int)d.OutputLength, false);
-            Exchange(stream, d, new byte[] { 1, 3, 0, 2 });
-            Exchange(stream, d, new byte[] { 5, 1, LedsPerPort });
-            Exchange(stream, d, new byte[] { 0x0D, LedsPerPort, 2 });
-            try
+            for (var i = 0; i < LedsPerPort; i++)
             {
-                var colors = new byte[frame.Length + 2];
-                colors[0] = 0x12;
-                Buffer.BlockCopy(frame, 0, colors, 2, frame.Length);
-                // The first message carries at most OutputLength - 10 colour bytes; the rest
-                // follows in chunks of OutputLength - 4.
-                var first = Math.Min(colors.Length, (int)d.OutputLength - 10);
-                var firstMessage = new byte[6 + first];
-                firstMessage[0] = 6;
-                firstMessage[1] = LedsPerPort;
-                // Total payload length, little-endian; e.g. CORE: (7 * 34) * 3 + 2 = 716 bytes,
-                // sent as 0xCC, 0x02.
-                firstMessage[2] = (byte)colors.Length;
-                firstMessage[3] = (byte)(colors.Length >> 8);
-                Buffer.BlockCopy(colors, 0, firstMessage, 6, first);
-                Exchange(stream, d, firstMessage);
-                for (var offset = first; offset < colors.Length;)
-                {
-                    var chunk = Math.Min(colors.Length - offset, (int)d.OutputLength - 4);
-                    var message = new byte[2 + chunk];
-                    message[0] = 7;
-                    message[1] = LedsPerPort;
-                    Buffer.BlockCopy(colors, offset, message, 2, chunk);
-                    Exchange(stream, d, message);
-                    offset += chunk;
-                }
+                // Byte offset of LED i on this port, three bytes per LED; e.g. CORE port 2, LED 5
+                // gives (34 + 68 + 5) * 3 = 321.
+                var o = (firstLed + (port * LedsPerPort) + i) * 3;
+                frame[o] = A(r); frame[o + 1] = A(g); frame[o + 2] = A(b);
             }
-            finally { Exchange(stream, d, new byte[] { 5, 1, LedsPerPort }); }
-            Frames[d.Path] = (byte[])frame.Clone();
+
+            // The same lock serialises whole command sequences, so two calls never interleave packets
+            // on one device.
+            using (var handle = CreateFile(d.Path, 0xC0000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero))
+            {
+                if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Nie można otworzyć Commander CORE.");
+                using var stream = new FileStream(handle, FileAccess.ReadWrite, (int)d.OutputLength, false);
+                Exchange(stream, d, new byte[] { 1, 3, 0, 2 });
+                Exchange(stream, d, new byte[] { 5, 1, LedsPerPort });
+                Exchange(stream, d, new byte[] { 0x0D, LedsPerPort, 2 });
+                try
+                {
+                    var colors = new byte[frame.Length + 2];
+                    colors[0] = 0x12;
+                    Buffer.BlockCopy(frame, 0, colors, 2, frame.Length);
+                    // The first message carries at most OutputLength - 10 colour bytes; the rest
+                    // follows in chunks of OutputLength - 4.
+                    var first = Math.Min(colors.Length, (int)d.OutputLength - 10);
+                    var firstMessage = new byte[6 + first];
+                    firstMessage[0] = 6;
+                    firstMessage[1] = LedsPerPort;
+                    // Total payload length, little-endian; e.g. CORE: (7 * 34) * 3 + 2 = 716 bytes,
+                    // sent as 0xCC, 0x02.
+                    firstMessage[2] = (byte)colors.Length;
+                    firstMessage[3] = (byte)(colors.Length >> 8);
+                    Buffer.BlockCopy(colors, 0, firstMessage, 6, first);
+                    Exchange(stream, d, firstMessage);
+                    for (var offset = first; offset < colors.Length;)
+                    {
+                        var chunk = Math.Min(colors.Length - offset, (int)d.OutputLength - 4);
+                        var message = new byte[2 + chunk];
+                        message[0] = 7;
+                        message[1] = LedsPerPort;
+                        Buffer.BlockCopy(colors, offset, message, 2, chunk);
+                        Exchange(stream, d, message);
+                        offset += chunk;
+                    }
+                }
+                finally { Exchange(stream, d, new byte[] { 5, 1, LedsPerPort }); }
+                Frames[d.Path] = (byte[])frame.Clone();
+            }
         }
     }
 

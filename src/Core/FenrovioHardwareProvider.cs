@@ -32,13 +32,14 @@ namespace NortaTia.Core
                 return;
 
             amdFallbackAttempted = true;
+            CpuTool.Hardware.AmdLegacy.AmdLegacySensorEngine? engine = null;
 
             try
             {
                 if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                     return;
 
-                var engine = new CpuTool.Hardware.AmdLegacy.AmdLegacySensorEngine();
+                engine = new CpuTool.Hardware.AmdLegacy.AmdLegacySensorEngine();
 
                 if (engine.Start())
                 {
@@ -51,9 +52,9 @@ namespace NortaTia.Core
             }
             catch
             {
-                // amdFallback is only assigned after Start succeeds, so in practice it is still
-                // null here; an engine that threw is not disposed by this block.
-                amdFallback?.Dispose();
+                // amdFallback is only assigned after Start succeeds, so the engine that threw is
+                // disposed through its local.
+                engine?.Dispose();
                 amdFallback = null;
             }
         }
@@ -64,6 +65,7 @@ namespace NortaTia.Core
                 return;
 
             intelFallbackAttempted = true;
+            CpuTool.Hardware.IntelLegacy.IntelLegacySensorEngine? engine = null;
 
             try
             {
@@ -76,7 +78,7 @@ namespace NortaTia.Core
                 }
 
                 // The engine is sized to the logical processor count the runtime reports.
-                var engine = new CpuTool.Hardware.IntelLegacy.IntelLegacySensorEngine(
+                engine = new CpuTool.Hardware.IntelLegacy.IntelLegacySensorEngine(
                     Environment.ProcessorCount);
 
                 if (engine.Start())
@@ -90,7 +92,7 @@ namespace NortaTia.Core
             }
             catch (Exception)
             {
-                intelFallback?.Dispose();
+                engine?.Dispose();
                 intelFallback = null;
             }
         }
@@ -434,8 +436,13 @@ namespace NortaTia.Core
                     }
                 }
 
+                // The first device to use a key keeps it; a later one, such as a second drive, adds
+                // its place in the hardware list, so its readings do not share another's key.
+                var keyOwners = new Dictionary<string, IHardware>();
+                var hardwareNumber = 0;
                 foreach (var hardware in All())
                 {
+                    hardwareNumber++;
                     foreach (var s in hardware.Sensors)
                     {
                         if (s.Value is not float v || !float.IsFinite(v)) continue;
@@ -474,9 +481,12 @@ namespace NortaTia.Core
                         };
 
                         // The key is built from kind, type and sensor index, for example
-                        // "cpu.temp.2". Two sensors of the same type on devices of the same kind,
-                        // such as two drives, can therefore share a key.
-                        result.Add(new Metric(hardwareKind + "." + sensorKind + "." + s.Index, s.Name, v, unit));
+                        // "cpu.temp.2"; a second drive's first temperature is "disk.temp.0.5" when
+                        // it is the fifth hardware.
+                        var key = hardwareKind + "." + sensorKind + "." + s.Index;
+                        if (keyOwners.TryGetValue(key, out var owner) && owner != hardware) key += "." + hardwareNumber;
+                        else keyOwners[key] = hardware;
+                        result.Add(new Metric(key, s.Name, v, unit));
 
                         // The chosen board sensor is also emitted under a fixed key, but only if
                         // it still passes the filters of this pass.

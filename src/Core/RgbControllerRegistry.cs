@@ -49,8 +49,8 @@ public static class RgbControllerRegistry
             .Where(c => !seen.Any(id => id.StartsWith("USB:" + c.VendorId + ":" + c.ProductId + ":", StringComparison.OrdinalIgnoreCase)))
             .Select(c => new RgbControllerInfo($"USB:{c.VendorId}:{c.ProductId}:{c.InstanceId}", VendorName(c.VendorId), c.Name, false, RgbCapabilities.None, Array.Empty<RgbChannel>(), "Wykryto urządzenie USB; brak zweryfikowanego sterownika NortaTia."));
         // Aura candidates come first, then Quad, then the generic USB ones; supported controllers
-        // are not part of the result.
-        return DiscoverAsusAuraCandidates().Concat(DiscoverThermaltakeQuadCandidates()).Concat(candidates).ToArray();
+        // are not part of the result, so an Aura device that its driver controls is left out.
+        return DiscoverAsusAuraCandidates().Where(c => !supported.Any(s => s.Controllable && s.Id.Equals(c.Id, StringComparison.OrdinalIgnoreCase))).Concat(DiscoverThermaltakeQuadCandidates()).Concat(candidates).ToArray();
     }
 
     private static string VendorName(string vid) => vid.ToUpperInvariant() switch

@@ -13,11 +13,13 @@ public class MonitoringTests
     [Fact]
     public void ReadMetrics_KeysEachSensorByKindTypeAndIndex()
     {
-        using var tree = HwmonTree.Desktop();
+        // A second drive whose temperature has the same index as the first one's.
+        using var tree = HwmonTree.Desktop().Chip(5, "nvme", ("temp1_input", "50000"), ("temp1_label", "Composite"));
         using var provider = new FenrovioHardwareProvider(HwmonTree.Open());
 
         var metrics = Read(provider);
 
+        Assert.Equal([40.0, 50.0], metrics.Values.Where(m => m.Key.StartsWith("disk.temp.0")).Select(m => m.Value!.Value).Order());
         Assert.Equal(("Package id 0", 45.0, "°C"), (metrics["cpu.temp.0"].Label, metrics["cpu.temp.0"].Value, metrics["cpu.temp.0"].Unit));
         Assert.Equal(("CPU Fan", 1200.0, "RPM"), (metrics["mb.rpm.0"].Label, metrics["mb.rpm.0"].Value, metrics["mb.rpm.0"].Unit));
         Assert.Equal((1.2, "V"), (Math.Round(metrics["mb.voltage.1"].Value!.Value, 3), metrics["mb.voltage.1"].Unit));
