@@ -329,16 +329,20 @@ public partial class MainWindow : Window
         if (!Path.GetExtension(icon).Equals(".ico", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Folder icons require an ICO file.");
         var ini = Path.Combine(folder, "desktop.ini");
-        // An existing desktop.ini is backed up once per change, overwriting any earlier backup, so
-        // RestoreFolderIcon can put it back. The copy keeps the file's attributes, so a restore
-        // gives back the hidden or system file it found; as writing over a hidden or system file
-        // is refused, an old backup's attributes are reset before it is overwritten, and the
-        // file's own after it is copied.
+        // An existing desktop.ini that this code did not write is backed up, overwriting any
+        // earlier backup, so RestoreFolderIcon can put it back; a second change leaves the user's
+        // backup as it is. The copy keeps the file's attributes, so a restore gives back the
+        // hidden or system file it found; as writing over a hidden or system file is refused, an
+        // old backup's attributes are reset before it is overwritten, and the file's own after it
+        // is copied.
         var backup = ini + ".nortatia.bak";
         if (File.Exists(ini))
         {
-            if (File.Exists(backup)) File.SetAttributes(backup, FileAttributes.Normal);
-            File.Copy(ini, backup, true);
+            if (!File.ReadAllText(ini).Contains("; NortaTia managed", StringComparison.Ordinal))
+            {
+                if (File.Exists(backup)) File.SetAttributes(backup, FileAttributes.Normal);
+                File.Copy(ini, backup, true);
+            }
             File.SetAttributes(ini, FileAttributes.Normal);
         }
         // The marker comment lets RestoreFolderIcon delete only files this code wrote when no

@@ -421,12 +421,13 @@ public partial class MainWindow
             // Indices above 24 on a controller that is not Thermaltake go to the preset effect
             // path, and its result is returned as is.
             if (effects.SelectedIndex > 24 && !ThermaltakeActive()) return TryStartPresetEffect(effects.SelectedIndex);
-            // The flags are set before runEffect, which writes only while an effect is active.
+            // The flags are set before runEffect, which writes only while an effect is active. A
+            // failed write shows its error in effectStatus, and then the effect is not reported set.
             CaptureControllerMemory();
             effectActive = true;
             staticActive = false;
             runEffect();
-            return true;
+            return effectStatus.Visibility != Visibility.Visible;
         };
         // Writes once right away, then restarts the 180 ms live timer. Calls close together push
         // the timer back, so only one follow-up write runs after the last change.

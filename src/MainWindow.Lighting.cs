@@ -236,7 +236,9 @@ public partial class MainWindow
     private bool TryStartCoolerCooldown()
     {
         if (DateTime.UtcNow < coolerCooldownUntil) return false;
-        coolerCooldownUntil = DateTime.UtcNow + CoolerCooldown;
+        // The cooldown begins once this click's handlers are done, as Apply effect runs the lease
+        // and cooldown checks twice before its one write.
+        Dispatcher.BeginInvoke(() => coolerCooldownUntil = DateTime.UtcNow + CoolerCooldown);
         return true;
     }
 }

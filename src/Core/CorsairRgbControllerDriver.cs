@@ -79,8 +79,10 @@ public sealed class CorsairCommanderCoreRgbControllerDriver : IRgbControllerDriv
                 if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Nie można otworzyć Commander CORE.");
                 using var stream = new FileStream(handle, FileAccess.ReadWrite, (int)d.OutputLength, false);
                 Exchange(stream, d, new byte[] { 1, 3, 0, 2 });
-                Exchange(stream, d, new byte[] { 5, 1, LedsPerPort });
-                Exchange(stream, d, new byte[] { 0x0D, LedsPerPort, 2 });
+                // Handle 0 is closed, then opened on the colour endpoint; every write below goes to
+                // handle 0.
+                Exchange(stream, d, new byte[] { 5, 1, 0 });
+                Exchange(stream, d, new byte[] { 0x0D, 0, RgbEndpoint });
                 try
                 {
                     var colors = new byte[frame.Length + 2];
@@ -91,7 +93,7 @@ public sealed class CorsairCommanderCoreRgbControllerDriver : IRgbControllerDriv
                     var first = Math.Min(colors.Length, (int)d.OutputLength - 10);
                     var firstMessage = new byte[6 + first];
                     firstMessage[0] = 6;
-                    firstMessage[1] = LedsPerPort;
+                    firstMessage[1] = 0;
                     // Total payload length, little-endian; e.g. CORE: (7 * 34) * 3 + 2 = 716 bytes,
                     // sent as 0xCC, 0x02.
                     firstMessage[2] = (byte)colors.Length;
@@ -103,13 +105,13 @@ public sealed class CorsairCommanderCoreRgbControllerDriver : IRgbControllerDriv
                         var chunk = Math.Min(colors.Length - offset, (int)d.OutputLength - 4);
                         var message = new byte[2 + chunk];
                         message[0] = 7;
-                        message[1] = LedsPerPort;
+                        message[1] = 0;
                         Buffer.BlockCopy(colors, offset, message, 2, chunk);
                         Exchange(stream, d, message);
                         offset += chunk;
                     }
                 }
-                finally { Exchange(stream, d, new byte[] { 5, 1, LedsPerPort }); }
+                finally { Exchange(stream, d, new byte[] { 5, 1, 0 }); }
                 Frames[d.Path] = (byte[])frame.Clone();
             }
         }
