@@ -120,10 +120,10 @@ public partial class MainWindow
     {
         // First throws if the selected theme is not in ThemeCatalog.All.
         var current = NortaTia.Core.ThemeCatalog.All.First(x => x.Name == selectedTheme);
-        var trained = key.ToLowerInvariant();
+        var lowerKey = key.ToLowerInvariant();
         // Matching is by substring, in priority order. "sys" is checked only inside the fan
         // branch, and any key that matches nothing falls back to "cpu".
-        var type = trained.Contains("gpu") ? "gpu" : trained.Contains("ram") || trained.Contains("memory") ? "ram" : trained.Contains("ssd") || trained.Contains("disk") ? "ssd" : trained.Contains("pump") ? "pump" : trained.Contains("fan") || trained.Contains("rpm") ? trained.Contains("sys") ? "sysfan" : "fan" : trained.Contains("motherboard") || trained.Contains("board") ? "motherboard" : "cpu";
+        var type = lowerKey.Contains("gpu") ? "gpu" : lowerKey.Contains("ram") || lowerKey.Contains("memory") ? "ram" : lowerKey.Contains("ssd") || lowerKey.Contains("disk") ? "ssd" : lowerKey.Contains("pump") ? "pump" : lowerKey.Contains("fan") || lowerKey.Contains("rpm") ? lowerKey.Contains("sys") ? "sysfan" : "fan" : lowerKey.Contains("motherboard") || lowerKey.Contains("board") ? "motherboard" : "cpu";
         var panelColor = Core.ThemeCatalog.Brush(current.Panel).Color;
         var component = ReferenceImage(ThemeAsset($"clean_{type}"));
         var group = new DrawingGroup();

@@ -20,7 +20,7 @@ public partial class MainWindow
     private void Lighting()
     {
         var root = new StackPanel { Margin = new Thickness(0, 0, 16, 0) };
-        lightingPage = new bh(this);
+        lightingPage = new LightingPage(this);
         // Guards queueColorUpdate from saving while settings are being restored:
         // SelectRgbController and RestoreControllerSettings raise it while they fill the controls.
         restoringLightingSettings = false;
@@ -58,16 +58,16 @@ public partial class MainWindow
         // hex and hex2 get several TextChanged handlers in this method. They run in the order they
         // were added, so the value is parsed first, then the preview and device write, then the
         // RAM zone check, and the save last.
-        hex.TextChanged += (_, _) => ApplyHexValue();
+        hex.TextChanged += Hex_TextChanged;
         // Focus on hex2 also fires the richer handler added further down. Both set activeColor, so
         // the order between them has no effect.
         hex2.GotKeyboardFocus += (_, _) => activeColor = 2;
         hex.GotKeyboardFocus += (_, _) => activeColor = 1;
-        hex2.TextChanged += (_, _) => ApplyHex2Value();
+        hex2.TextChanged += Hex2_TextChanged;
         preview2.Cursor = System.Windows.Input.Cursors.Hand;
-        preview2.MouseLeftButtonUp += (_, _) => Color2Dialog();
+        preview2.MouseLeftButtonUp += PickColor2_Click;
         preview.Cursor = System.Windows.Input.Cursors.Hand;
-        preview.MouseLeftButtonUp += (_, _) => ColorDialog();
+        preview.MouseLeftButtonUp += PickColor1_Click;
         // Palette of 24 hue columns by 8 rows, 192 swatches in all.
         var palette = new System.Windows.Controls.Primitives.UniformGrid { Columns = 24, Rows = 8, HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, Margin = new Thickness(0, 4, 0, 10) };
         for (var r = 0; r < 8; r++)
@@ -130,7 +130,7 @@ public partial class MainWindow
         System.Windows.Controls.Grid.SetColumn(tileTwo, 1);
         colorGrid.Children.Add(tileOne);
         colorGrid.Children.Add(tileTwo);
-        UpdateColorTiles();
+        UpdateTileSelection();
         brightness = new System.Windows.Controls.Slider { Minimum = 0, Maximum = 100, Value = 80, MinWidth = 220, MaxWidth = 430, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         var bb = new System.Windows.Controls.WrapPanel { Margin = new Thickness(0, 70, 0, 8), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
         // Placeholders so the controller SelectionChanged lambda can be written before the real
@@ -145,7 +145,7 @@ public partial class MainWindow
             // the mode and effect list are refreshed. The list holds the controllers' names, in
             // the order of availableControllers.
             activeRgbController = availableControllers.ElementAtOrDefault(controllerChoice.SelectedIndex);
-            RefreshControllerZones();
+            SelectRgbController(controllerChoice.SelectedIndex);
             // With the protection mode on, a PRISM HID or Kraken programming controller stays
             // visible in the list but is not made active.
             if (RuntimeState.ProtectPrism() && activeRgbController?.Type == RgbControllerType.PrismHid) activeRgbController = null;
@@ -171,7 +171,7 @@ public partial class MainWindow
         var liveWriteBusy = false;
         var apply = Btn(Tr("Ustaw kolor", "Apply color"), () => {
             if (RuntimeState.ProtectPrism()) return;
-            if (NzxtleaseBlocked()) return;
+            if (NzxtLeaseBlocked()) return;
             // For a Kraken in programming mode, every write path needs the confirmation and a
             // successfully started cooldown first. Otherwise it logs and returns.
             if (activeRgbController?.Type == RgbControllerType.NzxtKrakenProgramming) if (!CallbackDialog(AppText.CooldownProgrammingConfirm, UiMode.Caution) || !TryStartCoolerCooldown()) { AppendLog("Sterowanie diodami CPU wyłączone w cooldownie."); return; }
@@ -187,7 +187,7 @@ public partial class MainWindow
         });
         var off = Btn(Tr("Wyłącz RGB", "Turn off RGB"), () => {
             if (RuntimeState.ProtectPrism()) return;
-            if (NzxtleaseBlocked()) return;
+            if (NzxtLeaseBlocked()) return;
             if (activeRgbController?.Type == RgbControllerType.NzxtKrakenProgramming && (!CallbackDialog(AppText.CooldownProgrammingConfirm, UiMode.Caution) || !TryStartCoolerCooldown())) { AppendLog("Sterowanie diodami CPU wyłączone w cooldownie."); return; }
             rgbOff = true;
             effectActive = false;
@@ -290,7 +290,7 @@ public partial class MainWindow
         thermaltakeTrioModes = [("Wyłączony",0,false),("Statyczny",1,false),("Indywidualne LED",8,false)];
         razerModes = [("Wyłączony",0,false),("Statyczny",1,false),("Oddychanie",2,false),("Cykl kolorów",3,true),("Tęczowa fala",4,true)];
         // Replaces the empty placeholder that the controller SelectionChanged handler calls.
-        refreshVendorEffects = RefreshVendorEffects;
+        refreshVendorEffects = RefreshModes;
         refreshVendorEffects();
 
         restoreControllerSettings = RestoreControllerSettings;
@@ -313,7 +313,7 @@ public partial class MainWindow
         // pixel label below starts collapsed.
         RefreshTtLedCounts();
         // A profile presets the port's LED count where it is known, then the count is applied.
-        ttProfile.SelectionChanged += (sender, e) => { Profile_SelectionChanged(sender, e); ApplyThermaltakeProfile(); };
+        ttProfile.SelectionChanged += (sender, e) => { Profile_SelectionChanged(sender, e); ConfigureThermaltakeLedLayout(); };
         pixelLabel.Visibility = activeRgbController?.Manufacturer == "Thermaltake" ? Visibility.Visible : Visibility.Collapsed;
         ttLedCount.Visibility = pixelLabel.Visibility;
         pixelLabel.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(nameof(Visibility)) { Source = ttLedCount });
@@ -322,8 +322,8 @@ public partial class MainWindow
         ttPixelLabel = Txt(Tr("Thermaltake — kolory diod (#RRGGBB, oddzielone przecinkami)", "Thermaltake — LED colors (#RRGGBB, comma-separated)"), 12, false);
         ttPixels = new System.Windows.Controls.TextBox { Text = "#FF0000, #00FF00, #0000FF", MinHeight = 58, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 2, 0, 10) };
         effectOptions.Children.Add(ttPixelLabel); effectOptions.Children.Add(ttPixels);
-        effects.SelectionChanged += (_, _) => { SyncEffectSpeedMode(); RefreshTtDescription(); };
-        RefreshTtDescription();
+        effects.SelectionChanged += (_, _) => { SyncEffectSpeedMode(); RefreshPixelState(); };
+        RefreshPixelState();
         var effectPreviewLabel = Txt(Tr("Podgląd efektu", "Effect preview"), 14, true);
         effectPreviewLabel.Margin = new Thickness(0, 16, 0, 0);
         effectOptions.Children.Add(effectPreviewLabel);
@@ -335,9 +335,9 @@ public partial class MainWindow
         previewHost.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(9,12,25)); previewHost.Child = ledPreview;
         // ttProfile has two SelectionChanged handlers: first the profile is applied, then the
         // effect list and preview geometry are rebuilt.
-        ttProfile.SelectionChanged += (_, _) => { RefreshVendorEffects(); UpdatePreviewGeometry(); };
-        ttLedCount.SelectionChanged += (_, _) => { RefreshVendorEffects(); ApplyThermaltakeProfile(); UpdatePreviewGeometry(); };
-        SyncTtPixelMode();
+        ttProfile.SelectionChanged += (_, _) => { RefreshModes(); RefreshPreview(); };
+        ttLedCount.SelectionChanged += (_, _) => { RefreshModes(); ConfigureThermaltakeLedLayout(); RefreshPreview(); };
+        RefreshPixelState();
         effectOptions.Children.Add(previewHost);
         previewPhase = 0;
         previewTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(45) };
@@ -347,10 +347,10 @@ public partial class MainWindow
         refreshVendorEffects = () => { var selected = effects.SelectedIndex; oldRefreshVendorEffects(); effects.SelectedIndex = Math.Min(selected, effects.Items.Count - 1); };
         // One step every 45 ms adds 0.035 to the phase, about 0.78 per second. The timer runs only
         // while the preview is loaded.
-        previewTimer.Tick += (_, _) => { previewPhase += 0.035; UpdateEffectPreview(); };
+        previewTimer.Tick += (_, _) => { previewPhase += 0.035; lightingPage.RenderPreview(); };
         previewHost.Loaded += (_, _) => previewTimer.Start();
         previewHost.Unloaded += (_, _) => previewTimer.Stop();
-        effects.SelectionChanged += ApplyEffect;
+        effects.SelectionChanged += lightingPage.OnEffectSelectionReset;
         hex.TextChanged += (_, _) => {
             ApplyHexValue();
             ApplyLivePreview();
@@ -365,15 +365,15 @@ public partial class MainWindow
             ApplyLivePreview();
             if (staticActive) runEffect();
         };
-        ttPixels.TextChanged += (_, _) => UpdatePreviewTopology();
-        brightness.ValueChanged += (_, _) => SyncFanSpeedToBrightness();
+        ttPixels.TextChanged += (_, _) => lightingPage.RenderPreview();
+        brightness.ValueChanged += (_, _) => lightingPage.QueueLiveUpdate();
         speed.ValueChanged += lightingPage.OnSpeedChangedLive;
         ttPixels.TextChanged += lightingPage.OnPixelsChangedLive;
         SyncEffectSpeedMode();
         var effectRow = new System.Windows.Controls.WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 10, 0, 8) };
         var runBtn = Btn(Tr("Ustaw efekt", "Apply effect"), () => {
             if (RuntimeState.ProtectPrism()) return;
-            if (NzxtleaseBlocked()) return; if (activeRgbController?.Type == RgbControllerType.NzxtKrakenProgramming && (!CallbackDialog(AppText.CooldownProgrammingConfirm, UiMode.Caution) || !TryStartCoolerCooldown())) { AppendLog("Sterowanie diodami CPU wyłączone w cooldownie."); return; }
+            if (NzxtLeaseBlocked()) return; if (activeRgbController?.Type == RgbControllerType.NzxtKrakenProgramming && (!CallbackDialog(AppText.CooldownProgrammingConfirm, UiMode.Caution) || !TryStartCoolerCooldown())) { AppendLog("Sterowanie diodami CPU wyłączone w cooldownie."); return; }
             var ok = applySelectedEffect();
             if (ok)
             {
@@ -396,7 +396,7 @@ public partial class MainWindow
         // Returns true when an effect was started and recorded. A false return lets the Run button
         // log the Thermaltake pixel error.
         applySelectedEffect = () => {
-            if (NzxtleaseBlocked()) return false;
+            if (NzxtLeaseBlocked()) return false;
             if (activeRgbController?.Type == RgbControllerType.NzxtKrakenProgramming) {
                 if (!CallbackDialog(AppText.CooldownProgrammingConfirm, UiMode.Caution) || !TryStartCoolerCooldown()) {
                     AppendLog("Sterowanie diodami CPU wyłączone w cooldownie.");
@@ -409,7 +409,7 @@ public partial class MainWindow
             // first re-reading the hex fields.
             if (effects.SelectedIndex > 24 && !ThermaltakeActive() && !(activeRgbController?.Manufacturer == "Lian Li Industrial" && effects.SelectedItem is ComboBoxItem asusItem && asusItem.Tag is int { } asusMode && asusMode >= 0) && !(effects.SelectedIndex is >= 17 and <= 19 or >= 20 and <= 33))
             {
-                CaptureControllerMemory();
+                PersistLightingSettings();
                 effectActive = true;
                 staticActive = false;
                 runEffect();
@@ -417,13 +417,13 @@ public partial class MainWindow
             }
             // Re-reads both hex fields and the Thermaltake profile before writing, so the write
             // uses what is shown on screen.
-            ApplyHexValue(); ApplyHex2Value(); ApplyLivePreview(); ApplyThermaltakeProfile();
+            ApplyHexValue(); ApplyHex2Value(); ApplyLivePreview(); ConfigureThermaltakeLedLayout();
             // Indices above 24 on a controller that is not Thermaltake go to the preset effect
             // path, and its result is returned as is.
             if (effects.SelectedIndex > 24 && !ThermaltakeActive()) return TryStartPresetEffect(effects.SelectedIndex);
             // The flags are set before runEffect, which writes only while an effect is active. A
             // failed write shows its error in effectStatus, and then the effect is not reported set.
-            CaptureControllerMemory();
+            PersistLightingSettings();
             effectActive = true;
             staticActive = false;
             runEffect();
@@ -455,8 +455,8 @@ public partial class MainWindow
                 var started = DateTime.UtcNow;
                 WriteActiveRgb(new RgbControllerDevice(activeRgbController!), false);
                 var finished = DateTime.UtcNow;
-                var message = Genesis1164LiveTiming.FormatSample(started, finished, activeRgbController?.Vendor == RgbVendor.Razer);
-                if (!string.IsNullOrWhiteSpace(message)) AppendLidLog(message);
+                var message = RgbLiveWriteTiming.FormatSample(started, finished, activeRgbController?.Vendor == RgbVendor.Razer);
+                if (!string.IsNullOrWhiteSpace(message)) Log.Info(message);
             }
             catch (Exception e) { AppendLog(Tr("Efekt RGB: ", "RGB effect: ") + e.Message); }
             finally { liveWriteBusy = false; Interlocked.Exchange(ref liveSpeedRunning, 0); }
@@ -469,14 +469,14 @@ public partial class MainWindow
         };
         lightingPage.runEffect = runEffect;
         lightingPage.queueColorUpdate = queueColorUpdate;
-        hex.TextChanged += (_, _) => ConfineZoneToRam();
-        hex2.TextChanged += (_, _) => ConfineZoneToRam();
-        brightness.ValueChanged += (_, _) => ConfineZoneToRam();
-        speed.ValueChanged += (_, _) => ConfineZoneToRam();
-        ttLedCount.SelectionChanged += (_, _) => ConfineZoneToRam();
-        ttPixels.TextChanged += (_, _) => ConfineZoneToRam();
-        effects.SelectionChanged += (_, _) => ConfineZoneToRam();
-        zone.SelectionChanged += (_, _) => ConfineZoneToRam();
+        hex.TextChanged += (_, _) => KeepZoneSelected();
+        hex2.TextChanged += (_, _) => KeepZoneSelected();
+        brightness.ValueChanged += (_, _) => KeepZoneSelected();
+        speed.ValueChanged += (_, _) => KeepZoneSelected();
+        ttLedCount.SelectionChanged += (_, _) => KeepZoneSelected();
+        ttPixels.TextChanged += (_, _) => KeepZoneSelected();
+        effects.SelectionChanged += (_, _) => KeepZoneSelected();
+        zone.SelectionChanged += (_, _) => KeepZoneSelected();
         effectOptions.Unloaded += (_, _) => { liveTimer.Stop(); };
         StyleButton(runBtn, true);
 
@@ -509,12 +509,12 @@ public partial class MainWindow
         System.Windows.Controls.Grid.SetColumn(leftStack, 2); tools.Children.Add(leftStack); root.Children.Add(tools);
         // The save handlers are added last, after every other handler on these controls, so a save
         // runs after that change has been applied.
-        hex.TextChanged += (_, _) => Save();
-        hex2.TextChanged += (_, _) => Save();
-        brightness.ValueChanged += (_, _) => Save();
-        speed.ValueChanged += (_, _) => Save();
-        effects.SelectionChanged += (_, _) => { Save(); RefreshControllerMode(); };
-        zone.SelectionChanged += (_, _) => Save();
+        hex.TextChanged += (_, _) => PersistLightingSettings();
+        hex2.TextChanged += (_, _) => PersistLightingSettings();
+        brightness.ValueChanged += (_, _) => PersistLightingSettings();
+        speed.ValueChanged += (_, _) => PersistLightingSettings();
+        effects.SelectionChanged += (_, _) => { PersistLightingSettings(); RefreshControllerMode(); };
+        zone.SelectionChanged += (_, _) => PersistLightingSettings();
         // Finds the controllers only after every control and handler exists. Picking one restores
         // its saved settings, so the restored values fire the normal change handlers.
         DiscoverRgb();

@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         restoringLightingSettings = true;
         activeRgbController = index >= 0 && index < availableControllers.Length ? availableControllers[index] : null;
         RefreshTtLedCounts();
-        RefreshVendorEffects();
+        RefreshModes();
         zone.Items.Clear();
         if (activeRgbController is { Channels.Count: > 0 } selected)
         {
@@ -211,9 +211,9 @@ public partial class MainWindow : Window
     private bool rgbOff;
     private void ApplyRgb(bool off)
     {
-        // Any selected effect other than a static colour is handled by ApplySelectedEffect. Only
+        // Any selected effect other than a static colour is handled by the page's RunEffectIfAnimated. Only
         // when that returns false, or when switching off, does the static path below run.
-        if (!off && ApplySelectedEffect()) return;
+        if (!off && lightingPage.RunEffectIfAnimated()) return;
         StopRgbEffect();
         try
         {
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
     /// Only the Corsair USB ids 0C1C and 0C2A get the core mode list. Other Corsair devices fall
     /// through to the general Corsair list.
     /// </summary>
-    private bool IsCorsair => activeRgbController?.Manufacturer == "Corsair" && activeRgbController.Id.StartsWith("USB:1B1C:", StringComparison.OrdinalIgnoreCase)
+    private bool IsCorsairCommanderCore => activeRgbController?.Manufacturer == "Corsair" && activeRgbController.Id.StartsWith("USB:1B1C:", StringComparison.OrdinalIgnoreCase)
         && (activeRgbController.Id.StartsWith("USB:1B1C:0C1C:", StringComparison.OrdinalIgnoreCase) || activeRgbController.Id.StartsWith("USB:1B1C:0C2A:", StringComparison.OrdinalIgnoreCase));
     /// <summary>
     /// The order matters. The Riing Trio name check comes before the Thermaltake manufacturer
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
         activeRgbController?.Manufacturer == "ASUS" ? asusModes :
         activeRgbController?.Manufacturer == "Gigabyte" ? gigabyteModes :
         activeRgbController?.Manufacturer == "ASRock" ? asrockModes :
-        IsCorsair ? corsairCoreModes :
+        IsCorsairCommanderCore ? corsairCoreModes :
         activeRgbController?.Manufacturer == "Corsair" ? corsairModes : nativeModes;
     private void RefreshModes()
     {

@@ -148,12 +148,12 @@ public partial class MainWindow
         rightArea.Children.Add(Txt(Tr("Krzywa temperatury — przeciągnij punkty", "Temperature curve — drag points"), 14, false));
         rightArea.Children.Add(curveChart);
 
-        var pagetchBlock = new Grid { Margin = new Thickness(0, 2, 0, 0) };
-        pagetchBlock.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(370) });
-        pagetchBlock.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var pageGrid = new Grid { Margin = new Thickness(0, 2, 0, 0) };
+        pageGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(370) });
+        pageGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         Grid.SetColumn(left, 0); Grid.SetColumn(rightArea, 1);
-        pagetchBlock.Children.Add(left); pagetchBlock.Children.Add(rightArea);
-        Border cfgPanel = Card(pagetchBlock);
+        pageGrid.Children.Add(left); pageGrid.Children.Add(rightArea);
+        Border cfgPanel = Card(pageGrid);
 
         // The handler is attached after the initial selection is set. The enabled states below
         // mirror what ModeChanged presumably sets, so a freshly built page matches the saved mode.

@@ -72,7 +72,7 @@ public partial class MainWindow
                     case 242: c = Color.FromRgb((byte)Math.Round((state.color.R * (1-w)) + (state.color2.R * w)), (byte)Math.Round((state.color.G * (1-w)) + (state.color2.G * w)), (byte)Math.Round((state.color.B * (1-w)) + (state.color2.B * w))); break;
                     // The hue advances 45 degrees per unit of t and wraps at 360, so the colour
                     // cycles through the spectrum.
-                    case 243: c = NortaTia.MainWindow.ColorFromHue(t * 45d % 360d, 1d); break;
+                    case 243: c = RainbowColor(t * 45d % 360d, 1d); break;
                     // Colours alternate every 6 frames, keyed on the frame count rather than on t,
                     // while brightness pulses between 12% and 100% of the chosen level.
                     case 244: c = frame % 12 < 6 ? state.color : state.color2; k = (byte)Math.Clamp((int)Math.Round(state.brightnessPercent * (0.12d + (0.88d * w))), 0, 100); break;

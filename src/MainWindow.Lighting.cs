@@ -14,7 +14,7 @@ namespace NortaTia;
 public partial class MainWindow
 {
     // The Lighting page's controls and state. Lighting() builds them again each time the page
-    // opens; MainWindow.5.cs and the page's state object bh act on them.
+    // opens; the window's lighting methods and the page's state object LightingPage act on them.
     private TextBlock device = null!;
     private TextBlock status = null!;
     private ComboBox controllerChoice = null!;
@@ -70,31 +70,11 @@ public partial class MainWindow
     /// <summary>
     /// The page's state object, made again with each build of the page.
     /// </summary>
-    private bh lightingPage = null!;
+    private LightingPage lightingPage = null!;
 
-    private static Color ColorFromHue(double hue, double value) => RainbowColor(hue, value);
-    private bool ApplySelectedEffect() => lightingPage.RunEffectIfAnimated();
-    private void RefreshVendorEffects() => RefreshModes();
     private void ApplyHexValue() => Hex_TextChanged(hex, null!);
     private void ApplyHex2Value() => Hex2_TextChanged(hex2, null!);
-    private void ColorDialog() => PickColor1_Click(preview, null!);
-    private void Color2Dialog() => PickColor2_Click(preview2, null!);
-    private void UpdateColorTiles() => UpdateTileSelection();
-    private void RefreshControllerZones() => SelectRgbController(controllerChoice.SelectedIndex);
-    private void Save() => PersistLightingSettings();
-    private void CaptureControllerMemory() => PersistLightingSettings();
-    private void UpdateEffectPreview() => lightingPage.RenderPreview();
-    private void UpdatePreviewTopology() => lightingPage.RenderPreview();
-    private void UpdatePreviewGeometry() => RefreshPreview();
-    private void SyncTtPixelMode() => RefreshPixelState();
-    private void RefreshTtDescription() => RefreshPixelState();
-    private void ApplyThermaltakeProfile() => ConfigureThermaltakeLedLayout();
-    private void ApplyEffect(object sender, SelectionChangedEventArgs e) => lightingPage.OnEffectSelectionReset(sender, e);
     private bool ThermaltakeActive() => activeRgbController?.Manufacturer == "Thermaltake";
-    /// <summary>
-    /// Brightness edits reach the device through the same debounced live write as colour edits.
-    /// </summary>
-    private void SyncFanSpeedToBrightness() => lightingPage.QueueLiveUpdate();
 
     /// <summary>
     /// Redraws the effect preview and queues the live write that an applied colour or effect gets
@@ -169,7 +149,7 @@ public partial class MainWindow
     /// <summary>
     /// Keeps the zone on a listed channel, so SelectedChannels always has one to write to.
     /// </summary>
-    private void ConfineZoneToRam()
+    private void KeepZoneSelected()
     {
         if (zone.SelectedIndex < 0 && zone.Items.Count > 0) zone.SelectedIndex = 0;
     }
@@ -218,17 +198,12 @@ public partial class MainWindow
         Log.Info(message);
     }
 
-    /// <summary>
-    /// Live write timings go to the diagnostic log only.
-    /// </summary>
-    private void AppendLidLog(string message) => Log.Info(message);
-
     private bool CallbackDialog(string message, UiMode mode) => ConfirmThemed(mode == UiMode.Caution ? "⚠ " + message : message);
 
     /// <summary>
     /// While a Kraken write still holds the pump's controller, further writes to it are held back.
     /// </summary>
-    private bool NzxtleaseBlocked() => activeRgbController?.Type == RgbControllerType.NzxtKrakenProgramming && DateTime.UtcNow < coolerCooldownUntil;
+    private bool NzxtLeaseBlocked() => activeRgbController?.Type == RgbControllerType.NzxtKrakenProgramming && DateTime.UtcNow < coolerCooldownUntil;
 
     /// <summary>
     /// False while a cooldown still runs; otherwise starts one and lets the write through.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Threading;
 using NortaTia.Core;
 
@@ -11,7 +10,7 @@ namespace NortaTia
     {
         /// <summary>
         /// What the software effect animations read from the Lighting page while they run. The
-        /// page's state object bh is the one that provides it.
+        /// page's state object LightingPage is the one that provides it.
         /// </summary>
         private interface LightingPageState
         {
@@ -21,53 +20,37 @@ namespace NortaTia
         }
 
         /// <summary>
-        /// The half of bh that ties it to its window: its controls and flags are the window's own
-        /// lighting fields, and its jobs are the window's lighting methods.
+        /// The half of LightingPage that ties it to its window: its controls and flags are the
+        /// window's own lighting fields, and its jobs are the window's lighting methods.
         /// </summary>
-        private sealed partial class bh : LightingPageState
+        private sealed partial class LightingPage : LightingPageState
         {
-            internal readonly MainWindow aba;
+            internal LightingPage(MainWindow window) { owner = window; }
 
-            internal bh(MainWindow window) { aba = window; }
+            public MainWindow owner { get; }
+            public RgbControllerInfo? activeRgbController => owner.activeRgbController;
+            public Slider speed => owner.speed;
 
-            public MainWindow owner => aba;
-            public RgbControllerInfo? activeRgbController => aba.activeRgbController;
-            public Slider speed => aba.speed;
-
-            internal TextBox hex => aba.hex;
-            internal TextBox hex2 => aba.hex2;
-            internal int activeColor => aba.activeColor;
-            private ComboBox effects => aba.effects;
-            private Slider brightness => aba.brightness;
-            private double previewPhase { get => aba.previewPhase; set => aba.previewPhase = value; }
-            private List<System.Windows.Controls.Border> previewLeds => aba.previewLeds;
-            private TextBox ttPixels => aba.ttPixels;
-            private DispatcherTimer previewTimer => aba.previewTimer;
-            private DispatcherTimer liveTimer => aba.liveTimer;
-            private TextBlock effectStatus => aba.effectStatus;
-            private bool effectActive { get => aba.effectActive; set => aba.effectActive = value; }
-            private bool staticActive { get => aba.staticActive; set => aba.staticActive = value; }
-            private bool rgbOff { get => aba.rgbOff; set => aba.rgbOff = value; }
-            private Action oldRefreshVendorEffects => aba.RefreshVendorEffects;
+            internal TextBox hex => owner.hex;
+            internal TextBox hex2 => owner.hex2;
+            internal int activeColor => owner.activeColor;
+            private ComboBox effects => owner.effects;
+            private Slider brightness => owner.brightness;
+            private double previewPhase { get => owner.previewPhase; set => owner.previewPhase = value; }
+            private List<Border> previewLeds => owner.previewLeds;
+            private TextBox ttPixels => owner.ttPixels;
+            private DispatcherTimer previewTimer => owner.previewTimer;
+            private DispatcherTimer liveTimer => owner.liveTimer;
+            private TextBlock effectStatus => owner.effectStatus;
+            private bool effectActive { get => owner.effectActive; set => owner.effectActive = value; }
+            private bool staticActive { get => owner.staticActive; set => owner.staticActive = value; }
+            private bool rgbOff { get => owner.rgbOff; set => owner.rgbOff = value; }
 
             // Lighting() hands over its own write and save delegates once it has built them.
             internal Action runEffect = () => { };
             internal Action queueColorUpdate = () => { };
             // Guards this object's live writes only; Lighting() keeps its own flag for its timer.
             private bool liveWriteBusy;
-
-            private static Color hv(double hue, double value) => RainbowColor(hue, value);
-            private static Color hw(Color a, Color b, double fraction) => BlendColors(a, b, fraction);
-            private bool acd() => aba.IsCorsair;
-            private string? acc() => aba.SelectedEffect();
-            private IEnumerable<(string Name, byte Mode, bool Rainbow)> ace() => aba.RgbModes();
-            private void aco() => aba.ConfigureThermaltakeLedLayout();
-            private IReadOnlyList<(byte R, byte G, byte B)> acm() => aba.CollectFailSafePixelColors();
-            private IEnumerable<string> abc() => aba.SelectedChannels();
-            private void abs(string zone, byte mode, Color color, Color color2, byte brightness, byte speedLevel, bool rainbow) =>
-                aba.ApplySelectedRgbEffect(zone, mode, color, color2, brightness, speedLevel, rainbow);
-            private void abr(string zone, Color color, byte brightness) => aba.ApplySelectedRgbColor(zone, color, brightness);
-            private void acg() => aba.PersistLightingSettings();
         }
     }
 }

@@ -12,7 +12,7 @@ namespace NortaTia
 {
     public partial class MainWindow
     {
-        private sealed partial class bh
+        private sealed partial class LightingPage
         {
             /// <summary>
             /// Repaints every preview LED from the current controls. Vendor is matched by exact
@@ -88,10 +88,10 @@ namespace NortaTia
                                 intensity = 0d;
                                 break;
                             case 2:
-                                shade = hv(pos * 360d - phase * 85d, 1d);
+                                shade = RainbowColor(pos * 360d - phase * 85d, 1d);
                                 break;
                             case 3:
-                                shade = hv(phase * 75d, 1d);
+                                shade = RainbowColor(phase * 75d, 1d);
                                 break;
                             case 4:
                                 // A bright spot moves back and forth along pos. It is squared to
@@ -124,10 +124,10 @@ namespace NortaTia
                                 intensity = 0.12 + 0.88 * pulse;
                                 break;
                             case 3:
-                                shade = hv(phase * 65d, 1d);
+                                shade = RainbowColor(phase * 65d, 1d);
                                 break;
                             case 4:
-                                shade = hv(pos * 360d - phase * 80d, 1d);
+                                shade = RainbowColor(pos * 360d - phase * 80d, 1d);
                                 break;
                             case 5:
                                 // Alternating blocks of 4 LEDs in the primary and secondary
@@ -143,7 +143,7 @@ namespace NortaTia
                                 intensity = Math.Pow(Math.Max(0d, 1d - Math.Abs(pos - phase * 0.15 % 1d) * 5d), 2d);
                                 break;
                             case 8:
-                                shade = hw(primary, secondary, pulse);
+                                shade = BlendColors(primary, secondary, pulse);
                                 break;
                             case 9:
                                 // Fills up to N of every 12 LEDs, with N growing with phase. Unlit
@@ -151,10 +151,10 @@ namespace NortaTia
                                 intensity = led % 12 < (int)(phase * 3d) % 12 ? 1d : 0.08;
                                 break;
                             case 10:
-                                shade = hv(led * 31 + phase * 65d, 1d);
+                                shade = RainbowColor(led * 31 + phase * 65d, 1d);
                                 break;
                             case 11:
-                                shade = hv(phase * 70d, 1d);
+                                shade = RainbowColor(phase * 70d, 1d);
                                 break;
                             case 12:
                                 intensity = Math.Pow(Math.Max(0d, 1d - Math.Abs(pos - phase * 0.18 % 1d) * 8d), 2d);
@@ -175,16 +175,16 @@ namespace NortaTia
                                 intensity = Math.Pow(pulse, 3d);
                                 break;
                             case 4:
-                                shade = hw(primary, secondary, pulse);
+                                shade = BlendColors(primary, secondary, pulse);
                                 break;
                             case 5:
-                                shade = hv(phase * 80d, 1d);
+                                shade = RainbowColor(phase * 80d, 1d);
                                 break;
                             case 6:
-                                shade = hv(pos * 360d - phase * 85d, 1d);
+                                shade = RainbowColor(pos * 360d - phase * 85d, 1d);
                                 break;
                             case 7:
-                                shade = hv(phase * 70d, 1d);
+                                shade = RainbowColor(phase * 70d, 1d);
                                 intensity = 0.2 + 0.8 * pulse;
                                 break;
                             case 8:
@@ -224,10 +224,10 @@ namespace NortaTia
                                 intensity = 0.12 + 0.88 * pulse;
                                 break;
                             case 3:
-                                shade = hv(phase * 70d, 1d);
+                                shade = RainbowColor(phase * 70d, 1d);
                                 break;
                             case 4:
-                                shade = hv(pos * 360d - phase * 75d, 1d);
+                                shade = RainbowColor(pos * 360d - phase * 75d, 1d);
                                 break;
                             case 5:
                                 // The π factor makes this strobe toggle every 1/12 phase unit.
@@ -244,7 +244,7 @@ namespace NortaTia
                                 break;
                             case 9:
                                 intensity = 0.12 + 0.88 * (0.5 + 0.5 * Math.Sin(pos * 12d - phase * 5d));
-                                shade = hw(primary, secondary, 0.5 + 0.5 * Math.Sin(pos * 12d - phase * 5d));
+                                shade = BlendColors(primary, secondary, 0.5 + 0.5 * Math.Sin(pos * 12d - phase * 5d));
                                 break;
                         }
                     }
@@ -267,11 +267,11 @@ namespace NortaTia
                                 intensity = Math.Sin(phase * 12d * Math.PI) > 0d || Math.Sin(phase * 12d * Math.PI - 1.6) > 0.8 ? 1d : 0d;
                                 break;
                             case 5:
-                                shade = hv(phase * 70d, 1d);
+                                shade = RainbowColor(phase * 70d, 1d);
                                 break;
                         }
                     }
-                    else if (isCorsair && acd())
+                    else if (isCorsair && owner.IsCorsairCommanderCore)
                     {
                         switch (effect)
                         {
@@ -285,10 +285,10 @@ namespace NortaTia
                                 intensity = Math.Sin(phase * 12d * Math.PI) > 0d ? 1d : 0d;
                                 break;
                             case 4:
-                                shade = hw(primary, secondary, 0.5 + 0.5 * Math.Sin(phase * 3d));
+                                shade = BlendColors(primary, secondary, 0.5 + 0.5 * Math.Sin(phase * 3d));
                                 break;
                             case 5:
-                                shade = hv(phase * 70d, 1d);
+                                shade = RainbowColor(phase * 70d, 1d);
                                 break;
                             case 6:
                                 // Swaps between the two colours every phase unit while breathing.
@@ -305,17 +305,17 @@ namespace NortaTia
                                 intensity = 0d;
                                 break;
                             case 2:
-                                shade = hv(pos * 360d - phase * 75d, 1d);
+                                shade = RainbowColor(pos * 360d - phase * 75d, 1d);
                                 break;
                             case 3:
-                                shade = hw(primary, secondary, pulse);
+                                shade = BlendColors(primary, secondary, pulse);
                                 break;
                             case 4:
                                 intensity = 0.1 + 0.9 * pulse;
-                                shade = hw(primary, secondary, phase % 2d < 1d ? 0d : 1d);
+                                shade = BlendColors(primary, secondary, phase % 2d < 1d ? 0d : 1d);
                                 break;
                             case 5:
-                                shade = hw(primary, secondary, 0.5 + 0.5 * Math.Sin(pos * 15d - phase * 5d));
+                                shade = BlendColors(primary, secondary, 0.5 + 0.5 * Math.Sin(pos * 15d - phase * 5d));
                                 break;
                             case 6:
                                 intensity = Math.Pow(Math.Max(0d, Math.Sin(pos * 12d - phase * 7d)), 8d);
@@ -333,7 +333,7 @@ namespace NortaTia
                                 intensity = pos < phase * 0.12 % 1d ? 1d : 0.05;
                                 break;
                             case 10:
-                                shade = hv(pos * 360d + phase * 45d, 1d);
+                                shade = RainbowColor(pos * 360d + phase * 45d, 1d);
                                 break;
                         }
                     }
@@ -351,16 +351,16 @@ namespace NortaTia
                                 intensity = Math.Sin(phase * 12d * Math.PI) > 0d ? 1d : 0d;
                                 break;
                             case 4:
-                                shade = hv(phase * 70d, 1d);
+                                shade = RainbowColor(phase * 70d, 1d);
                                 break;
                             case 5:
-                                shade = hv(Math.Floor(phase * 2d) * 71d + led * 37, 1d);
+                                shade = RainbowColor(Math.Floor(phase * 2d) * 71d + led * 37, 1d);
                                 break;
                             case 6:
-                                shade = hv(pos * 360d - phase * 90d, 1d);
+                                shade = RainbowColor(pos * 360d - phase * 90d, 1d);
                                 break;
                             case 7:
-                                shade = hv(100d + phase * 60d + pos * 100d, 1d);
+                                shade = RainbowColor(100d + phase * 60d + pos * 100d, 1d);
                                 break;
                             case 8:
                                 // Stepped ramp of 8 levels with a floor of 0.1, capped at full.
@@ -373,14 +373,14 @@ namespace NortaTia
                                 intensity = Math.Pow(Math.Max(0d, Math.Sin(pos * 15d - phase * 5d)), 5d);
                                 break;
                             case 11:
-                                shade = hv(phase * 90d + pos * 180d, 1d);
+                                shade = RainbowColor(phase * 90d + pos * 180d, 1d);
                                 break;
                             case 12:
-                                shade = hv(190d + pos * 70d + phase * 40d, 1d);
+                                shade = RainbowColor(190d + pos * 70d + phase * 40d, 1d);
                                 intensity = 0.4 + 0.6 * pulse;
                                 break;
                             case 13:
-                                shade = hv(pos * 360d - phase * 75d, 1d);
+                                shade = RainbowColor(pos * 360d - phase * 75d, 1d);
                                 break;
                         }
                     }
@@ -407,10 +407,10 @@ namespace NortaTia
                                 // phase % 1.3 lets the comet run past pos 1 before restarting,
                                 // which leaves a short dark gap between passes.
                                 intensity = Math.Pow(Math.Max(0d, 1d - Math.Abs((pos - phase % 1.3) * 3d)), 2d);
-                                shade = hw(primary, secondary, 0.55);
+                                shade = BlendColors(primary, secondary, 0.55);
                                 break;
                             case 6:
-                                shade = hv(pos * 360d + phase * 65d, 1d);
+                                shade = RainbowColor(pos * 360d + phase * 65d, 1d);
                                 break;
                             case 7:
                                 // Two comets run toward each other from opposite ends; each LED
@@ -418,36 +418,36 @@ namespace NortaTia
                                 intensity = Math.Max(
                                     Math.Pow(Math.Max(0d, 1d - Math.Abs(pos - phase % 1.3) * 4d), 2d),
                                     Math.Pow(Math.Max(0d, 1d - Math.Abs(pos - (1d - phase % 1.3)) * 4d), 2d));
-                                shade = hv(pos * 360d + phase * 75d, 1d);
+                                shade = RainbowColor(pos * 360d + phase * 75d, 1d);
                                 break;
                             case 8:
                                 intensity = 0.35 + 0.65 * Math.Pow(pulse, 3d);
                                 break;
                             case 9:
-                                shade = hv(Math.Floor(phase * 0.7) * 55d, 1d);
+                                shade = RainbowColor(Math.Floor(phase * 0.7) * 55d, 1d);
                                 break;
                             case 10:
                                 double wave = Math.Sin((pos - phase * 0.3) * Math.PI * 2d);
                                 intensity = 0.35 + 0.65 * wave * wave;
-                                shade = hw(primary, secondary, 0.5 + 0.5 * wave);
+                                shade = BlendColors(primary, secondary, 0.5 + 0.5 * wave);
                                 break;
                             case 11:
-                                shade = hv((pos - phase * 0.12) * 360d, 1d);
+                                shade = RainbowColor((pos - phase * 0.12) * 360d, 1d);
                                 break;
                             case 12:
                                 intensity = Math.Pow(Math.Max(0d, 1d - Math.Abs(pos - (0.5 + 0.5 * Math.Sin(phase * 2d))) * 3d), 2d);
-                                shade = hw(primary, secondary, 0.65);
+                                shade = BlendColors(primary, secondary, 0.65);
                                 break;
                             case 13:
-                                shade = hv(pos * 360d + phase * 90d, 1d);
+                                shade = RainbowColor(pos * 360d + phase * 90d, 1d);
                                 intensity = pulse > 0.5 ? 1d : 0.07;
                                 break;
                             case 14:
-                                shade = hv(pos * 360d + phase * 55d, 1d);
+                                shade = RainbowColor(pos * 360d + phase * 55d, 1d);
                                 intensity = 0.2 + 0.8 * Math.Pow(Math.Max(0d, Math.Sin(pos * 18d - phase * 4d)), 2d);
                                 break;
                             case 15:
-                                shade = hv(pos * 360d + phase * 70d, 1d);
+                                shade = RainbowColor(pos * 360d + phase * 70d, 1d);
                                 intensity = 0.3 + 0.7 * Math.Abs(Math.Sin(pos * 12d - phase * 5d));
                                 break;
                             case 16:
@@ -458,7 +458,7 @@ namespace NortaTia
                                 intensity = step == 0 || step == 2 ? 1d : 0.025;
                                 break;
                             case 17:
-                                shade = hv((Math.Floor(pos * 12d) + Math.Floor(phase * 2d)) * 30d, 1d);
+                                shade = RainbowColor((Math.Floor(pos * 12d) + Math.Floor(phase * 2d)) * 30d, 1d);
                                 break;
                         }
                     }
@@ -478,7 +478,7 @@ namespace NortaTia
             /// </summary>
             internal void RefreshVendorEffectsAndPreview()
             {
-                oldRefreshVendorEffects();
+                owner.RefreshModes();
                 previewPhase = 0d;
                 RenderPreview();
             }
@@ -561,7 +561,7 @@ namespace NortaTia
             /// </summary>
             internal bool RunEffectIfAnimated()
             {
-                if ((acc() ?? "Statyczny") == "Statyczny")
+                if ((owner.SelectedEffect() ?? "Statyczny") == "Statyczny")
                 {
                     return false;
                 }
@@ -575,13 +575,13 @@ namespace NortaTia
             /// </summary>
             internal void ApplyEffect()
             {
-                aba.StopRgbEffect();
+                owner.StopRgbEffect();
                 try
                 {
-                    string selected = acc() ?? "Statyczny";
+                    string selected = owner.SelectedEffect() ?? "Statyczny";
                     // First throws if the selected name is not in the mode list. That error is
                     // shown through the catch below.
-                    var mode = ace().First(m => m.Item1 == selected);
+                    var mode = owner.RgbModes().First(m => m.Item1 == selected);
                     // Both colours are validated strictly here, unlike the preview's fallbacks, so
                     // malformed input never reaches a driver.
                     if (!Regex.IsMatch(hex.Text.Trim(), "^#[0-9a-fA-F]{6}$"))
@@ -595,14 +595,14 @@ namespace NortaTia
                     }
                     Color color2 = (Color)ColorConverter.ConvertFromString(hex2.Text.Trim());
                     byte brightnessPercent = (byte)Math.Clamp((int)Math.Round(brightness.Value), 0, 100);
-                    aco();
+                    owner.ConfigureThermaltakeLedLayout();
                     // The Thermaltake per-LED mode sends explicit pixel colours instead of a mode
                     // number. It returns early because it sets the active flags itself.
                     if (activeRgbController?.Manufacturer == "Thermaltake" && mode.Item2 == 8)
                     {
-                        var ledColors = acm();
+                        var ledColors = owner.CollectFailSafePixelColors();
                         IRgbControllerDriver ttDriver = RgbControllerRegistry.GetDriver(activeRgbController);
-                        foreach (string zone in abc())
+                        foreach (string zone in owner.SelectedChannels())
                         {
                             // Only these three driver types support per-LED colours. Any other
                             // Thermaltake driver aborts the whole apply with an error.
@@ -630,35 +630,35 @@ namespace NortaTia
                     RgbEffectState effectState = new RgbEffectState { selected = selected, color = color, color2 = color2, brightnessPercent = brightnessPercent, mode = mode, page = this };
                     // Modes 240–244 are software animations. A 300 ms timer writes a static colour
                     // each frame instead of using a hardware mode.
-                    if (acd() && mode.Item2 >= 240 && mode.Item2 <= 244)
+                    if (owner.IsCorsairCommanderCore && mode.Item2 >= 240 && mode.Item2 <= 244)
                     {
                         // Controller, driver and zones are captured at start. The tick checks the
                         // controller Id so a switch to another device stops the animation instead
                         // of writing to it.
                         RgbControllerInfo controller = activeRgbController;
                         IRgbControllerDriver driver = RgbControllerRegistry.GetDriver(controller);
-                        string[] targetZones = abc().ToArray();
+                        string[] targetZones = owner.SelectedChannels().ToArray();
                         DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
                         timer.Tick += new RgbStaticEffectAnimation { controller = controller, driver = driver, targetZones = targetZones, state = effectState }.OnTick;
-                        aba.rgbEffectTimer = timer;
+                        owner.rgbEffectTimer = timer;
                         timer.Start();
                     }
                     else if (activeRgbController?.Manufacturer == "ASUS" && mode.Item2 >= 240 && mode.Item2 <= 244)
                     {
-                        string[] targetZones = abc().ToArray();
+                        string[] targetZones = owner.SelectedChannels().ToArray();
                         DispatcherTimer timer = new DispatcherTimer();
                         // A higher speed gives a shorter interval, held between 220 and 650 ms.
                         // For example, speed 50 gives 450 ms.
                         timer.Interval = TimeSpan.FromMilliseconds(Math.Clamp(650 - (int)(speed.Value * 4d), 220, 650));
                         timer.Tick += new AuraSoftwareEffectAnimation { targetZones = targetZones, state = effectState }.OnTick;
-                        aba.rgbEffectTimer = timer;
+                        owner.rgbEffectTimer = timer;
                         timer.Start();
                     }
                     else
                     {
-                        foreach (string zone in abc())
+                        foreach (string zone in owner.SelectedChannels())
                         {
-                            abs(zone, mode.Item2, color, color2, brightnessPercent, speedLevel, mode.Item3);
+                            owner.ApplySelectedRgbEffect(zone, mode.Item2, color, color2, brightnessPercent, speedLevel, mode.Item3);
                         }
                     }
                     // Reached only if every zone write succeeded. A throw leaves the active flags
@@ -682,7 +682,7 @@ namespace NortaTia
                 liveTimer.Stop();
                 // Skips if a write is still running, nothing was applied, the lights are off, or
                 // the Lighting page is not shown.
-                if ((liveWriteBusy || !effectActive && !staticActive) | rgbOff || aba.current != "Lighting")
+                if ((liveWriteBusy || !effectActive && !staticActive) | rgbOff || owner.current != "Lighting")
                 {
                     return;
                 }
@@ -695,23 +695,23 @@ namespace NortaTia
                         // A software animation already reads live settings every tick, so a
                         // hardware write here is skipped. The finally block still clears the busy
                         // flag.
-                        if (aba.rgbEffectTimer != null)
+                        if (owner.rgbEffectTimer != null)
                         {
                             return;
                         }
-                        string selected = acc() ?? "Statyczny";
-                        var mode = ace().First(m => m.Item1 == selected);
+                        string selected = owner.SelectedEffect() ?? "Statyczny";
+                        var mode = owner.RgbModes().First(m => m.Item1 == selected);
                         // Unlike ApplyEffect there is no regex check. A partial hex value throws,
                         // and the message shows in effectStatus until the next good write.
                         Color color = (Color)ColorConverter.ConvertFromString(hex.Text.Trim());
                         Color color2 = (Color)ColorConverter.ConvertFromString(hex2.Text.Trim());
                         byte speedLevel = (byte)(speed.Value < 34d ? 0 : speed.Value < 67d ? 50 : 100);
-                        aco();
+                        owner.ConfigureThermaltakeLedLayout();
                         if (activeRgbController?.Manufacturer == "Thermaltake" && mode.Item2 == 8)
                         {
-                            var ledColors = acm();
+                            var ledColors = owner.CollectFailSafePixelColors();
                             IRgbControllerDriver ttDriver = RgbControllerRegistry.GetDriver(activeRgbController);
-                            foreach (string zone in abc())
+                            foreach (string zone in owner.SelectedChannels())
                             {
                                 if (ttDriver is ThermaltakeRiingPlusRgbControllerDriver riingPlus)
                                     riingPlus.SetLedColors(activeRgbController, zone, ledColors, brightnessPercent);
@@ -725,9 +725,9 @@ namespace NortaTia
                         }
                         else
                         {
-                            foreach (string zone in abc())
+                            foreach (string zone in owner.SelectedChannels())
                             {
-                                abs(zone, mode.Item2, color, color2, brightnessPercent, speedLevel, mode.Item3);
+                                owner.ApplySelectedRgbEffect(zone, mode.Item2, color, color2, brightnessPercent, speedLevel, mode.Item3);
                             }
                         }
                     }
@@ -735,9 +735,9 @@ namespace NortaTia
                     {
                         // In static mode only the primary colour and brightness are sent.
                         Color color = (Color)ColorConverter.ConvertFromString(hex.Text.Trim());
-                        foreach (string zone in abc())
+                        foreach (string zone in owner.SelectedChannels())
                         {
-                            abr(zone, color, brightnessPercent);
+                            owner.ApplySelectedRgbColor(zone, color, brightnessPercent);
                         }
                     }
                     effectStatus.Text = "";
@@ -790,7 +790,7 @@ namespace NortaTia
             /// </summary>
             internal void OnEffectSelectionReset(object sender, SelectionChangedEventArgs e)
             {
-                aba.StopRgbEffect();
+                owner.StopRgbEffect();
                 effectActive = false;
                 liveTimer.Stop();
             }
@@ -801,7 +801,7 @@ namespace NortaTia
             /// </summary>
             internal void OnControllerSelectionReset(object sender, SelectionChangedEventArgs e)
             {
-                aba.StopRgbEffect();
+                owner.StopRgbEffect();
                 effectActive = false;
                 staticActive = false;
                 liveTimer.Stop();
@@ -814,32 +814,32 @@ namespace NortaTia
 
             internal void SaveOnHexChanged(object sender, TextChangedEventArgs e)
             {
-                acg();
+                owner.PersistLightingSettings();
             }
 
             internal void SaveOnHex2Changed(object sender, TextChangedEventArgs e)
             {
-                acg();
+                owner.PersistLightingSettings();
             }
 
             internal void SaveOnBrightnessChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
             {
-                acg();
+                owner.PersistLightingSettings();
             }
 
             internal void SaveOnSpeedChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
             {
-                acg();
+                owner.PersistLightingSettings();
             }
 
             internal void SaveOnEffectChanged(object sender, SelectionChangedEventArgs e)
             {
-                acg();
+                owner.PersistLightingSettings();
             }
 
             internal void SaveOnZoneChanged(object sender, SelectionChangedEventArgs e)
             {
-                acg();
+                owner.PersistLightingSettings();
             }
         }
 
@@ -850,7 +850,7 @@ namespace NortaTia
         private sealed class SwatchClickHandler
         {
             public Color color;
-            public bh owner;
+            public LightingPage owner;
 
             internal void OnSwatchClicked(object sender, MouseButtonEventArgs e)
             {

@@ -4,7 +4,7 @@ namespace NortaTia.Core
     /// Formats the timing of one live RGB write for the log. Only writes slower than the live
     /// timer's 180 ms step get a line, as those are the ones that make edits lag.
     /// </summary>
-    public static class Genesis1164LiveTiming
+    public static class RgbLiveWriteTiming
     {
         private const double SlowWriteMilliseconds = 180;
 
