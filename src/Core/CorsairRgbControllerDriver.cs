@@ -25,7 +25,7 @@ public sealed class CorsairCommanderCoreRgbControllerDriver : IRgbControllerDriv
     /// of 97 or 1025 bytes.
     /// </summary>
     private static IEnumerable<RgbUsbHidDiscovery.HidInfo> Devices()
-        => RgbUsbHidDiscovery.Scan(false, false, true, false, false, false, false, false).Where(d => d.VendorId == 0x1B1C && (d.ProductId is 0x0C1C or 0x0C2A) && (d.OutputLength is 97 or 1025) && d.InputLength >= 96 && d.UsagePage == 0xFF42 && d.Usage == 1);
+        => RgbUsbHidDiscovery.Scan(corsairOnly: true).Where(d => d.VendorId == 0x1B1C && (d.ProductId is 0x0C1C or 0x0C2A) && (d.OutputLength is 97 or 1025) && d.InputLength >= 96 && d.UsagePage == 0xFF42 && d.Usage == 1);
 
     public IReadOnlyList<RgbControllerInfo> Discover()
         => Devices().Select(d => new RgbControllerInfo(
@@ -48,7 +48,7 @@ public sealed class CorsairCommanderCoreRgbControllerDriver : IRgbControllerDriv
             throw new InvalidOperationException("Nieprawidłowy port Commander CORE.");
         // Scales a channel by brightness in percent; integer division rounds down, so 200 at 50
         // gives 100. Effect 255 forces every LED to zero.
-        byte A(byte c) => effectId == 255 ? (byte)0 : (byte)Math.Clamp(c * brightness / 100, 0, 255);
+        byte Scale(byte c) => effectId == 255 ? (byte)0 : (byte)Math.Clamp(c * brightness / 100, 0, 255);
         var d = Devices().FirstOrDefault(x => Id(x).Equals(controller.Id, StringComparison.OrdinalIgnoreCase)) ?? throw new IOException("Kontroler Commander CORE nie jest dostępny.");
         // The CORE (0x0C1C) frame starts with one extra block of 34 LEDs ahead of port 0, so port
         // p begins at LED 34 + 34p; the XT starts port 0 at LED 0.
@@ -69,7 +69,7 @@ public sealed class CorsairCommanderCoreRgbControllerDriver : IRgbControllerDriv
                 // Byte offset of LED i on this port, three bytes per LED; e.g. CORE port 2, LED 5
                 // gives (34 + 68 + 5) * 3 = 321.
                 var o = (firstLed + (port * LedsPerPort) + i) * 3;
-                frame[o] = A(r); frame[o + 1] = A(g); frame[o + 2] = A(b);
+                frame[o] = Scale(r); frame[o + 1] = Scale(g); frame[o + 2] = Scale(b);
             }
 
             // The same lock serialises whole command sequences, so two calls never interleave packets
@@ -77,7 +77,7 @@ public sealed class CorsairCommanderCoreRgbControllerDriver : IRgbControllerDriv
             using (var handle = CreateFile(d.Path, 0xC0000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero))
             {
                 if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Nie można otworzyć Commander CORE.");
-                using var stream = new FileStream(handle, FileAccess.ReadWrite, (int)d.OutputLength, false);
+                using var stream = new FileStream(handle, FileAccess.ReadWrite, d.OutputLength, false);
                 Exchange(stream, d, new byte[] { 1, 3, 0, 2 });
                 // Handle 0 is closed, then opened on the colour endpoint; every write below goes to
                 // handle 0.
@@ -90,7 +90,7 @@ public sealed class CorsairCommanderCoreRgbControllerDriver : IRgbControllerDriv
                     Buffer.BlockCopy(frame, 0, colors, 2, frame.Length);
                     // The first message carries at most OutputLength - 10 colour bytes; the rest
                     // follows in chunks of OutputLength - 4.
-                    var first = Math.Min(colors.Length, (int)d.OutputLength - 10);
+                    var first = Math.Min(colors.Length, d.OutputLength - 10);
                     var firstMessage = new byte[6 + first];
                     firstMessage[0] = 6;
                     firstMessage[1] = 0;
@@ -102,7 +102,7 @@ public sealed class CorsairCommanderCoreRgbControllerDriver : IRgbControllerDriv
                     Exchange(stream, d, firstMessage);
                     for (var offset = first; offset < colors.Length;)
                     {
-                        var chunk = Math.Min(colors.Length - offset, (int)d.OutputLength - 4);
+                        var chunk = Math.Min(colors.Length - offset, d.OutputLength - 4);
                         var message = new byte[2 + chunk];
                         message[0] = 7;
                         message[1] = 0;
@@ -146,7 +146,7 @@ public sealed class CorsairCommanderProRgbControllerDriver : IRgbControllerDrive
     public string DriverId => "nortatia.corsair.commander-lighting-node-pro";
 
     private static IEnumerable<RgbUsbHidDiscovery.HidInfo> Interfaces()
-        => RgbUsbHidDiscovery.Scan(false, false, true, false, false, false, false, false).Where(d => d.VendorId == 0x1B1C && d.ProductId is 0x0C10 or 0x0C0B or 0x0C1A && d.OutputLength >= 65);
+        => RgbUsbHidDiscovery.Scan(corsairOnly: true).Where(d => d.VendorId == 0x1B1C && d.ProductId is 0x0C10 or 0x0C0B or 0x0C1A && d.OutputLength >= 65);
 
     public IReadOnlyList<RgbControllerInfo> Discover()
         => Interfaces().Select(d => new RgbControllerInfo("USB:1B1C:" + d.ProductId.ToString("X4") + ":" + d.Path, "Corsair", d.ProductId == 0x0C10 ? "Commander PRO" : d.ProductId == 0x0C1A ? "Lighting Node CORE" : "Lighting Node PRO", true, RgbCapabilities.StaticColor | RgbCapabilities.HardwareEffects | RgbCapabilities.TwoColors | RgbCapabilities.Speed, BuildChannels(d.ProductId), "Corsair HID")).ToArray();
@@ -182,7 +182,7 @@ public sealed class CorsairCommanderProRgbControllerDriver : IRgbControllerDrive
     {
         // Scales by brightness in percent with rounding; e.g. 255 at 50 gives 127.5, rounded to
         // even 128.
-        byte S(byte c) => (byte)Math.Clamp((int)Math.Round(c * brightness / 100d), 0, 255);
+        byte Scale(byte c) => (byte)Math.Clamp((int)Math.Round(c * brightness / 100d), 0, 255);
         if (controller.Manufacturer != "Corsair" || !controller.Controllable || !TryParseChannel(channel, out var zone, out var count) || !controller.Channels.Any(c => c.Id == channel))
             throw new InvalidOperationException("Nieprawidłowy kanał Corsair.");
         if (effectId is not (0 or 1 or 2 or 3 or 4 or 6 or 7 or 8 or 9 or 10 or 255)) throw new NotSupportedException("Efekt nie jest obsługiwany przez ten kontroler Corsair.");
@@ -194,13 +194,13 @@ public sealed class CorsairCommanderProRgbControllerDriver : IRgbControllerDrive
         p[5] = speed >= 67 ? (byte)0 : speed >= 34 ? (byte)1 : (byte)2; p[6] = 0x01; p[8] = 0xFF;
         // The first colour is written twice, at bytes 9–11 and 15–17, with the second colour
         // between them.
-        if (effectId != 255) { p[9] = S(r); p[10] = S(g); p[11] = S(b); p[12] = S(r2); p[13] = S(g2); p[14] = S(b2); p[15] = S(r); p[16] = S(g); p[17] = S(b); }
+        if (effectId != 255) { p[9] = Scale(r); p[10] = Scale(g); p[11] = Scale(b); p[12] = Scale(r2); p[13] = Scale(g2); p[14] = Scale(b2); p[15] = Scale(r); p[16] = Scale(g); p[17] = Scale(b); }
         lock (Gate)
-        using (var h = CreateFile(d.Path, 0xC0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero))
+        using (var handle = CreateFile(d.Path, 0xC0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero))
         {
-            if (h.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Nie można otworzyć Corsair HID.");
-            using var stream = new FileStream(h, FileAccess.ReadWrite, (int)d.OutputLength, true);
-            int length = (int)d.OutputLength;
+            if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Nie można otworzyć Corsair HID.");
+            using var stream = new FileStream(handle, FileAccess.ReadWrite, d.OutputLength, true);
+            int length = d.OutputLength;
             // Fixed order: commands 0x37, 0x34 and 0x38 for the zone, then the effect packet, then
             // 0x33 with 0xFF.
             Send(stream, length, 0x37, zone); Send(stream, length, 0x34, zone); Send(stream, length, 0x38, zone, 1); Send(stream, length, p); Send(stream, length, 0x33, 0xFF);
@@ -215,17 +215,17 @@ public sealed class CorsairCommanderProRgbControllerDriver : IRgbControllerDrive
 
     private static void Send(FileStream stream, int length, byte[] payload)
     {
-        var q = new byte[length];
+        var report = new byte[length];
         // Reports under 65 bytes cannot hold the report-ID byte plus the 64-byte payload.
         if (length < 65) throw new IOException("Nieobsługiwany rozmiar raportu Corsair HID.");
         // Byte 0 stays zero as the report ID; the payload starts at byte 1.
-        Array.Copy(payload, 0, q, 1, payload.Length);
+        Array.Copy(payload, 0, report, 1, payload.Length);
         // A write still pending after 900 ms is cancelled and reported as an IOException, so a
         // stalled device cannot block the lock forever.
         using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromMilliseconds(900));
         try
         {
-            stream.WriteAsync(q.AsMemory(), timeout.Token).AsTask().GetAwaiter().GetResult();
+            stream.WriteAsync(report.AsMemory(), timeout.Token).AsTask().GetAwaiter().GetResult();
         }
         catch (OperationCanceledException)
         {

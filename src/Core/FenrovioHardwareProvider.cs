@@ -196,23 +196,23 @@ namespace NortaTia.Core
                     var controls = hardware.Sensors.Where(s => s.SensorType == SensorType.Control && s.Control is not null).ToList();
                     // Controls are ordered CPU fans, then pumps, then the rest, each by index, so
                     // the most important channels claim their fan readings first.
-                    var amd = controls.OrderBy(c => BoardFanKind(c.Name) == "CPU FAN" ? 0 : (BoardFanKind(c.Name) == "PUMP" ? 1 : 2))
-                                      .ThenBy(c => c.Index)
-                                      .ToList();
+                    var orderedControls = controls.OrderBy(c => BoardFanKind(c.Name) == "CPU FAN" ? 0 : (BoardFanKind(c.Name) == "PUMP" ? 1 : 2))
+                                                 .ThenBy(c => c.Index)
+                                                 .ToList();
                     var used = new HashSet<ISensor>();
 
-                    foreach (var control in amd)
+                    foreach (var control in orderedControls)
                     {
                         var fan = MatchFanSensor(control, fans, used);
                         if (fan is not null) used.Add(fan);
                         // A control with no matching fan still appears, with a null speed and
                         // keyed by the control's own id.
-                        result.Add(new FanChannel(fan?.Identifier.ToString() ?? control.Identifier.ToString(), control.Name, fan?.Value is null ? null : fan.Value.Value, true, control.Identifier.ToString()));
+                        result.Add(new FanChannel(fan?.Identifier.ToString() ?? control.Identifier.ToString(), control.Name, fan?.Value, true, control.Identifier.ToString()));
                     }
 
                     // Fan readings that no control claimed are listed as read-only.
                     foreach (var fan in fans.Where(f => !used.Contains(f)))
-                        result.Add(new FanChannel(fan.Identifier.ToString(), fan.Name, fan.Value is null ? null : fan.Value.Value, false, null));
+                        result.Add(new FanChannel(fan.Identifier.ToString(), fan.Name, fan.Value, false, null));
                 }
 
                 foreach (var gpu in All().Where(IsGpu))
@@ -351,15 +351,15 @@ namespace NortaTia.Core
 
                 var selectedSensor = FindBestMotherboardTemperatureSensor();
 
-                // Despite the name, this collects CPU temperatures in (0, 110]; when none exist
-                // the vendor fallbacks below are tried.
-                var mbSensors = All()
+                // CPU temperatures in (0, 110]; when there are none the vendor fallbacks below are
+                // tried.
+                var cpuTemperatureSensors = All()
                    .Where(h => h.HardwareType == HardwareType.Cpu)
                    .SelectMany(h => h.Sensors)
                    .Where(s => s.SensorType == SensorType.Temperature && s.Value is > 0 and <= 110)
                    .ToList();
 
-                if (mbSensors.Count == 0)
+                if (cpuTemperatureSensors.Count == 0)
                 {
                     bool hasIntel = All().Any(h =>
                         h.HardwareType == HardwareType.Cpu &&
@@ -403,7 +403,7 @@ namespace NortaTia.Core
 
                 // Both vendor checks can match the same name, and each may then add its own
                 // "cpu.temp.0" metric.
-                if (mbSensors.Count == 0)
+                if (cpuTemperatureSensors.Count == 0)
                 {
                     bool hasAmd = All().Any(h =>
                         h.HardwareType == HardwareType.Cpu &&

@@ -31,7 +31,7 @@ public sealed class ThermaltakeRiingPlusRgbControllerDriver : IRgbControllerDriv
         // This sums to 4 header bytes, 1 report ID byte and 3 bytes per LED. For example, 64-byte
         // output reports allow 19 LEDs, because 5 + 57 = 62.
         if (5 + colors.Count * 3 > device.OutputLength) throw new NotSupportedException("Liczba diod przekracza pojemność pojedynczego raportu HID.");
-        var percent = Math.Min((int)100, (int)brightness);
+        var percent = Math.Min(100, (int)brightness);
         var command = new List<byte> { 0x32, 0x52, (byte)port, 0x18 };
         foreach (var (r, g, b) in colors)
         {
@@ -48,7 +48,7 @@ public sealed class ThermaltakeRiingPlusRgbControllerDriver : IRgbControllerDriv
             // and OPEN_EXISTING. A fresh handle is used per call and closed when the lock ends.
             using var handle = CreateFile(device.Path, 0xC0000000, 3, 0, 3, 0, 0);
             if (handle.IsInvalid) throw new IOException("Nie można otworzyć kontrolera Thermaltake.");
-            using var stream = new FileStream(handle, FileAccess.ReadWrite, Math.Max(8, (int)device.OutputLength), false);
+            using var stream = new FileStream(handle, FileAccess.ReadWrite, Math.Max(8, device.OutputLength), false);
             // The 0xFE 0x33 command goes first on every call, and the colour command is only sent
             // once it has been acknowledged.
             Exchange(stream, device, [0xfe, 0x33]); Exchange(stream, device, [.. command]);
@@ -61,7 +61,7 @@ public sealed class ThermaltakeRiingPlusRgbControllerDriver : IRgbControllerDriv
     /// The scan keeps vendor 0x264A with products 0x1FA5 to 0x1FB5. It drops interfaces whose
     /// reports are too small for the header and the status byte at offset 3.
     /// </summary>
-    static IEnumerable<RgbUsbHidDiscovery.HidInfo> Devices() => RgbUsbHidDiscovery.Scan(false, false, false, false, false, false, false, true).Where(d => d.VendorId == 0x264a && d.ProductId is >= 0x1fa5 and <= 0x1fb5 && d.OutputLength >= 8 && d.InputLength >= 4);
+    static IEnumerable<RgbUsbHidDiscovery.HidInfo> Devices() => RgbUsbHidDiscovery.Scan(thermaltakeOnly: true).Where(d => d.VendorId == 0x264a && d.ProductId is >= 0x1fa5 and <= 0x1fb5 && d.OutputLength >= 8 && d.InputLength >= 4);
 
     public IReadOnlyList<RgbControllerInfo> Discover() => Devices().Select(d => new RgbControllerInfo($"USB:264A:{d.ProductId:X4}:{d.Path}", "Thermaltake", "Riing Plus USB", true,
         RgbCapabilities.StaticColor | RgbCapabilities.HardwareEffects | RgbCapabilities.Brightness | RgbCapabilities.Speed,
@@ -106,7 +106,7 @@ public sealed class ThermaltakeRiingPlusRgbControllerDriver : IRgbControllerDriv
         {
             using var handle = CreateFile(device.Path, 0xC0000000, 3, 0, 3, 0, 0);
             if (handle.IsInvalid) throw new IOException("Nie można otworzyć kontrolera Thermaltake.");
-            using var stream = new FileStream(handle, FileAccess.ReadWrite, Math.Max(8, (int)device.OutputLength), false);
+            using var stream = new FileStream(handle, FileAccess.ReadWrite, Math.Max(8, device.OutputLength), false);
             Exchange(stream, device, [0xfe, 0x33]);
             Exchange(stream, device, [.. command]);
         }
@@ -155,7 +155,7 @@ public sealed class ThermaltakeDpsgRgbControllerDriver : IRgbControllerDriver
         // This sums to 3 header bytes, 1 report ID byte and 3 bytes per LED, one header byte fewer
         // than the fan hub because there is no port byte.
         if (4 + colors.Count * 3 > device.OutputLength) throw new NotSupportedException("Liczba diod przekracza pojemność pojedynczego raportu HID.");
-        var percent = Math.Min((int)100, (int)brightness);
+        var percent = Math.Min(100, (int)brightness);
         var command = new List<byte> { 0x30, 0x42, 0x18 };
         foreach (var (r, g, b) in colors)
         {
@@ -167,14 +167,14 @@ public sealed class ThermaltakeDpsgRgbControllerDriver : IRgbControllerDriver
         {
             using var handle = CreateFile(device.Path, 0xC0000000, 3, 0, 3, 0, 0);
             if (handle.IsInvalid) throw new IOException("Nie można otworzyć kontrolera Thermaltake.");
-            using var stream = new FileStream(handle, FileAccess.ReadWrite, Math.Max(8, (int)device.OutputLength), false);
+            using var stream = new FileStream(handle, FileAccess.ReadWrite, Math.Max(8, device.OutputLength), false);
             Exchange(stream, device, [0xfe, 0x31], false); Exchange(stream, device, [.. command], true);
         }
     }
 
     public string DriverId => "nortatia.thermaltake.dpsg";
 
-    static IEnumerable<RgbUsbHidDiscovery.HidInfo> Devices() => RgbUsbHidDiscovery.Scan(false, false, false, false, false, false, false, true).Where(d => d.VendorId == 0x264a && d.ProductId == 0x2329 && d.OutputLength >= 8 && d.InputLength >= 4);
+    static IEnumerable<RgbUsbHidDiscovery.HidInfo> Devices() => RgbUsbHidDiscovery.Scan(thermaltakeOnly: true).Where(d => d.VendorId == 0x264a && d.ProductId == 0x2329 && d.OutputLength >= 8 && d.InputLength >= 4);
 
     public IReadOnlyList<RgbControllerInfo> Discover() => Devices().Select(d => new RgbControllerInfo($"USB:264A:{d.ProductId:X4}:{d.Path}", "Thermaltake", "DPSG PSU RGB USB", true,
         RgbCapabilities.StaticColor | RgbCapabilities.HardwareEffects | RgbCapabilities.Brightness | RgbCapabilities.Speed,
@@ -202,7 +202,7 @@ public sealed class ThermaltakeDpsgRgbControllerDriver : IRgbControllerDriver
         {
             using var handle = CreateFile(device.Path, 0xC0000000, 3, 0, 3, 0, 0);
             if (handle.IsInvalid) throw new IOException("Nie można otworzyć kontrolera Thermaltake.");
-            using var stream = new FileStream(handle, FileAccess.ReadWrite, Math.Max(8, (int)device.OutputLength), false);
+            using var stream = new FileStream(handle, FileAccess.ReadWrite, Math.Max(8, device.OutputLength), false);
             Exchange(stream, device, [0xfe, 0x31], false);
             Exchange(stream, device, [.. command], true);
         }

@@ -71,7 +71,7 @@ public static class RgbControllerRegistry
 public sealed class Msi185RgbControllerDriver : IRgbControllerDriver
 {
     public string DriverId => "nortatia.msi.185.1462-7d25";
-    private static (string path, int inputLength) Resolve(RgbControllerInfo controller, string channel)
+    private static (string path, int featureLength) Resolve(RgbControllerInfo controller, string channel)
     {
         if (!controller.Controllable || controller.Manufacturer != "MSI" || !controller.Channels.Any(c => c.Id == channel)) throw new InvalidOperationException("Kanał lub kontroler nie jest obsługiwany.");
         // The match uses the full Id, path included, so only the same physical device is accepted,
@@ -81,9 +81,9 @@ public sealed class Msi185RgbControllerDriver : IRgbControllerDriver
         return (hid.Path, hid.FeatureLength);
     }
     public void SetStatic(RgbControllerInfo controller, string channel, byte r, byte g, byte b, byte brightness)
-    { var h = Resolve(controller, channel); MsiMysticLightStaticDriver.Apply(h.path, h.inputLength, channel, r, g, b, brightness); }
+    { var device = Resolve(controller, channel); MsiMysticLightStaticDriver.Apply(device.path, device.featureLength, channel, r, g, b, brightness); }
     public void SetEffect(RgbControllerInfo controller, string channel, byte effectId, byte r, byte g, byte b, byte r2, byte g2, byte b2, byte brightness, byte speed, bool rainbow)
-    { var h = Resolve(controller, channel); MsiMysticLightStaticDriver.ApplyEffect(h.path, h.inputLength, channel, effectId, r, g, b, r2, g2, b2, brightness, speed, rainbow); }
+    { var device = Resolve(controller, channel); MsiMysticLightStaticDriver.ApplyEffect(device.path, device.featureLength, channel, effectId, r, g, b, r2, g2, b2, brightness, speed, rainbow); }
     public IReadOnlyList<RgbControllerInfo> Discover() =>
         MsiMysticLightHidDiscovery.Scan()
             .Where(d => d.VendorId == 0x1462 && d.ProductId == 0x7D25 && d.FeatureLength >= 185)
