@@ -14,7 +14,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using MessageBox = System.Windows.MessageBox;
 using NortaTia.Core;
 using static NortaTia.Native.NativeMethods;
 

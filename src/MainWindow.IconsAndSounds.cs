@@ -3,7 +3,6 @@ using System.Linq;
 using System.Management;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Runtime.Intrinsics.X86;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Windows;
@@ -15,9 +14,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using LibreHardwareMonitor.Hardware;
-using Forms = System.Windows.Forms;
-using Drawing = System.Drawing;
-using RegistryException = Microsoft.Win32.Registry;
 using MessageBox = System.Windows.MessageBox;
 
 namespace NortaTia;
@@ -80,7 +76,7 @@ public partial class MainWindow : Window
         folderActions.Children.Add(FolderActionButton(Tr("Przywróć", "Restore"), ClearFolderIcon));
         icons.Panel.Children.Add(folderActions);
 
-        using var events = RegistryException.CurrentUser.OpenSubKey(@"AppEvents\Schemes\Apps");
+        using var events = Registry.CurrentUser.OpenSubKey(@"AppEvents\Schemes\Apps");
         var count = 0;
         if (events is not null)
         {
@@ -93,7 +89,7 @@ public partial class MainWindow : Window
                     // Only events with a .Current subkey get a row and count towards the empty
                     // message; the rows' buttons all act on that subkey.
                     var keyPath = $@"AppEvents\Schemes\Apps\{app}\{ev}\.Current";
-                    using var event_ = RegistryException.CurrentUser.OpenSubKey(keyPath);
+                    using var event_ = Registry.CurrentUser.OpenSubKey(keyPath);
                     if (event_ is null) continue;
                     count++;
                     var prefix = app == ".Default" ? ev : $"{app} — {ev}";
@@ -174,8 +170,8 @@ public partial class MainWindow : Window
 
     private static string? ReadEventLabel(string eventName)
     {
-        using var user = RegistryException.CurrentUser.OpenSubKey($@"AppEvents\EventLabels\{eventName}");
-        using var machine = RegistryException.ClassesRoot.OpenSubKey($@"AppEvents\EventLabels\{eventName}");
+        using var user = Registry.CurrentUser.OpenSubKey($@"AppEvents\EventLabels\{eventName}");
+        using var machine = Registry.ClassesRoot.OpenSubKey($@"AppEvents\EventLabels\{eventName}");
         var label = user?.GetValue("") as string ?? machine?.GetValue("") as string;
         // Labels starting with '@' are indirect resource references that are not resolved here, so
         // the raw event name is shown instead.
@@ -184,7 +180,7 @@ public partial class MainWindow : Window
 
     private void MuteAllWindowsSounds()
     {
-        using var events = RegistryException.CurrentUser.OpenSubKey(@"AppEvents\Schemes\Apps");
+        using var events = Registry.CurrentUser.OpenSubKey(@"AppEvents\Schemes\Apps");
         if (events is null) return;
         foreach (var apps in events.GetSubKeyNames())
         {
@@ -193,7 +189,7 @@ public partial class MainWindow : Window
             foreach (var name in app.GetSubKeyNames())
             {
                 var path = $@"AppEvents\Schemes\Apps\{apps}\{name}\.Current";
-                using var event_ = RegistryException.CurrentUser.OpenSubKey(path);
+                using var event_ = Registry.CurrentUser.OpenSubKey(path);
                 // Unlike the page, this walks all apps in registry order; each mute goes through
                 // SaveSound, so the earlier value is kept for Restore.
                 if (event_ is not null) SaveSound(path, "");
@@ -206,8 +202,8 @@ public partial class MainWindow : Window
         try
         {
             var path = @"CLSID\" + clsid + @"\DefaultIcon";
-            using var user = RegistryException.CurrentUser.OpenSubKey(@"Software\Classes\" + path);
-            using var machine = RegistryException.ClassesRoot.OpenSubKey(path);
+            using var user = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + path);
+            using var machine = Registry.ClassesRoot.OpenSubKey(path);
             // The per-user value under Software\Classes wins over the machine-wide ClassesRoot
             // one; either may be missing, and an empty or whitespace value falls through to the
             // shell lookup.
@@ -296,13 +292,13 @@ public partial class MainWindow : Window
 
     private static string? ReadDefault(string path)
     {
-        using var key = RegistryException.CurrentUser.OpenSubKey(path);
+        using var key = Registry.CurrentUser.OpenSubKey(path);
         return key?.GetValue("") as string;
     }
 
     private void RestoreRegistryIcon(string path)
     {
-        using var key = RegistryException.CurrentUser.CreateSubKey(path, true);
+        using var key = Registry.CurrentUser.CreateSubKey(path, true);
         if (key is null) return;
         // A recorded null means the value did not exist before, so it is deleted rather than set;
         // with no record at all the override is simply removed, letting the machine default show.
@@ -316,7 +312,7 @@ public partial class MainWindow : Window
         // or changes never overwrite it and Restore returns to what the user had when this session
         // started. A missing value is stored as null.
         if (!soundPrevious.ContainsKey(path)) soundPrevious[path] = ReadDefault(path);
-        using var key = RegistryException.CurrentUser.CreateSubKey(path, true);
+        using var key = Registry.CurrentUser.CreateSubKey(path, true);
         // Stored as ExpandString so paths containing environment variables keep working; an empty
         // string means no sound.
         key?.SetValue("", file, RegistryValueKind.ExpandString);

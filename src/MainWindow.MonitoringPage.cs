@@ -14,11 +14,9 @@ using System.Windows.Media.Animation;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Timers;
-using Forms = System.Windows.Forms;
 using Microsoft.Win32;
 using LibreHardwareMonitor.Hardware;
 using NortaTia.Core;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace NortaTia;
 

@@ -16,11 +16,8 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using NortaTia.Core;
 using Microsoft.Win32;
-using Drawing = System.Drawing;
 using Controls = System.Windows.Controls;
-using Forms = System.Windows.Forms;
 using LibreHardwareMonitor.Hardware;
-using WpfSlider = System.Windows.Controls.Slider;
 namespace NortaTia;
 public partial class MainWindow
 {
@@ -43,7 +40,7 @@ public partial class MainWindow
         public string[] targetZones;
         public NortaTia.Core.IRgbControllerDriver driver;
         public RgbEffectState state;
-        public void OnTick(object? a, EventArgs __) {
+        public void OnTick(object? sender, EventArgs e) {
             // The animation stops itself as soon as the user leaves the Lighting page or picks
             // another controller, so a stale timer never keeps writing to a controller that is no
             // longer shown.
@@ -89,7 +86,7 @@ public partial class MainWindow
         public int frame;
         public string[] targetZones;
         public RgbEffectState state;
-        public void OnTick(object? a, EventArgs __) {
+        public void OnTick(object? sender, EventArgs e) {
             // This animation only runs while an ASUS controller is active, and it stops otherwise.
             if (state.page.owner.current != "Lighting" || state.page.activeRgbController?.Manufacturer != "ASUS") { state.page.owner.StopRgbEffect(); return; }
             try {
@@ -161,10 +158,10 @@ public partial class MainWindow
             for (; count < 7; count++) { var placeholder = owner.GlowTile("", "", 105, false); placeholder.Child = null; placeholder.Opacity = .16; placeholder.Effect = null; placeholder.IsHitTestVisible = false; grid.Children.Add(placeholder); }
             owner.Add(grid);
         }
-        public void OnSliderChanged(object? a, System.Windows.RoutedPropertyChangedEventArgs<double> __) {
+        public void OnSliderChanged(object? sender, System.Windows.RoutedPropertyChangedEventArgs<double> e) {
             percent.Text = ((int)Math.Round(slider.Value)).ToString();
         }
-        public void OnPercentCommitted(object? a, System.Windows.RoutedEventArgs __) {
+        public void OnPercentCommitted(object? sender, System.Windows.RoutedEventArgs e) {
             // Typed values are clamped to the slider range, and text that is not a number is
             // replaced by the current slider value.
             if (int.TryParse(percent.Text, out var value)) slider.Value = Math.Clamp(value, (int)slider.Minimum, (int)slider.Maximum);
@@ -217,7 +214,7 @@ public partial class MainWindow
         public bool IsSelectedTheme(NortaTia.Core.AppTheme t) {
             return t.Name == owner.selectedTheme;
         }
-        public void OnModeChanged(object? a, SelectionChangedEventArgs __) {
+        public void OnModeChanged(object? sender, SelectionChangedEventArgs e) {
             var selectedMode = mode.SelectedItem as string;
             slider.IsEnabled = canControl && selectedMode == "Manual";
             percent.IsEnabled = slider.IsEnabled;
@@ -283,15 +280,15 @@ public partial class MainWindow
         public int index;
         public System.Windows.Shapes.Ellipse dot;
         public FanCurveEditor editor;
-        public void OnMouseDown(object? a, System.Windows.Input.MouseButtonEventArgs e) {
+        public void OnMouseDown(object? sender, System.Windows.Input.MouseButtonEventArgs e) {
             // Capturing the mouse keeps move events coming to this dot while the pointer leaves it
             // during a drag.
             editor.dragged = index; dot.CaptureMouse(); e.Handled = true;
         }
-        public void OnMouseUp(object? a, System.Windows.Input.MouseButtonEventArgs e) {
+        public void OnMouseUp(object? sender, System.Windows.Input.MouseButtonEventArgs e) {
             editor.dragged = -1; dot.ReleaseMouseCapture(); e.Handled = true;
         }
-        public void OnMouseMove(object? a, System.Windows.Input.MouseEventArgs e) {
+        public void OnMouseMove(object? sender, System.Windows.Input.MouseEventArgs e) {
             if (editor.dragged != index || e.LeftButton != System.Windows.Input.MouseButtonState.Pressed) return;
             // This inverts the y mapping used by Redraw, so y = 98.5 maps back to 50%. Dragging
             // above or below the chart clamps to 100 or 0.

@@ -21,18 +21,10 @@ using Color = System.Windows.Media.Color;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
 using Point = System.Windows.Point;
-using MessageBox = System.Windows.MessageBox;
 using System.Net.Http;
 using NortaTia.Core;
-using Binding = System.Windows.Data.Binding;
-using DataFormats = System.Windows.DataFormats;
-using DragDropEffects = System.Windows.DragDropEffects;
-using Forms = System.Windows.Forms;
-using PlacementMode = System.Windows.Controls.Primitives.PlacementMode;
-using ColorConverter = System.Windows.Media.ColorConverter;
 using TextBox = System.Windows.Controls.TextBox;
 using Button = System.Windows.Controls.Button;
-using Path = System.IO.Path;
 
 namespace NortaTia;
 
@@ -135,7 +127,7 @@ public partial class MainWindow : Window
     /// Settings are saved before the RGB effect stops and the tray icon goes, so the stored
     /// lighting state is the one the user last saw rather than the stopped one.
     /// </summary>
-    private void OnWindowClosing(object? a, System.ComponentModel.CancelEventArgs __)
+    private void OnWindowClosing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
         SaveAppSettings();
         SaveLightingSettings();
@@ -143,7 +135,7 @@ public partial class MainWindow : Window
         DisposeTrayIcon();
     }
 
-    private void OnWindowStateChanged(object? a, System.EventArgs __)
+    private void OnWindowStateChanged(object? sender, System.EventArgs e)
     {
         // Home is rebuilt on every state change, including minimize and restore, so its layout
         // matches the new window size.
@@ -151,7 +143,7 @@ public partial class MainWindow : Window
         if (current == "Home") ShowPage();
     }
 
-    private void OnWindowSizeChanged(object a, System.Windows.SizeChangedEventArgs __)
+    private void OnWindowSizeChanged(object sender, System.Windows.SizeChangedEventArgs e)
     {
         // Only Home is rebuilt, and only after a notable height change.
         if (current == "Home")
@@ -168,7 +160,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnRefreshTimerTick(object? a, System.EventArgs __)
+    private void OnRefreshTimerTick(object? sender, System.EventArgs e)
     {
         RefreshHardware();
         // Home and Monitoring are rebuilt with fresh readings; any other page picks them
@@ -178,7 +170,7 @@ public partial class MainWindow : Window
         else if (current == "Cooling") UpdateCoolingRpmLabels();
     }
 
-    private void OnWindowShown(object? a, System.EventArgs __)
+    private void OnWindowShown(object? sender, System.EventArgs e)
     {
         // Starting minimized needs both the setting and a "--startup" argument in any letter case,
         // so a manual launch always opens the window normally.
@@ -193,7 +185,7 @@ public partial class MainWindow : Window
     /// Hardware is restored only after the refresh timer stops, so no tick can read or drive a fan
     /// mid-teardown. Only PWM controls this session touched go back to their defaults.
     /// </summary>
-    private void OnWindowClosed(object? a, System.EventArgs __)
+    private void OnWindowClosed(object? sender, System.EventArgs e)
     {
         wallpaperTimer?.Stop();
         refreshTimer.Stop();

@@ -14,8 +14,6 @@ using System.Windows.Forms;
 using System.Windows.Threading;
 using LibreHardwareMonitor.Hardware;
 using LibreHardwareMonitor.Hardware.Motherboard;
-using WinPoint = System.Windows.Point;
-using WinRect = System.Windows.Rect;
 namespace NortaTia
 {
     public partial class MainWindow : System.Windows.Window
