@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         _ => "Wentylator obudowy"
     } : name;
 
-    private static bool unitIsFahrenheit(string displayedValue) => displayedValue.EndsWith(" °F", StringComparison.Ordinal);
+    private static bool IsFahrenheitValue(string displayedValue) => displayedValue.EndsWith(" °F", StringComparison.Ordinal);
 
     private void AddMonitoringMaximum(Border tile, string key, string displayedValue)
     {
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
         // The stored maximum is always kept in Celsius so a unit switch does not mix scales; 212
         // °F becomes (212 - 32) * 5 / 9 = 100, and it is turned back to Fahrenheit only for
         // display.
-        if (unitIsFahrenheit(displayedValue)) current = (current - 32) * 5 / 9;
+        if (IsFahrenheitValue(displayedValue)) current = (current - 32) * 5 / 9;
 
         // The first reading for a key seeds the maximum; later readings replace it only when
         // strictly higher.

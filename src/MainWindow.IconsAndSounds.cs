@@ -89,14 +89,14 @@ public partial class MainWindow : Window
                     // Only events with a .Current subkey get a row and count towards the empty
                     // message; the rows' buttons all act on that subkey.
                     var keyPath = $@"AppEvents\Schemes\Apps\{app}\{ev}\.Current";
-                    using var event_ = Registry.CurrentUser.OpenSubKey(keyPath);
-                    if (event_ is null) continue;
+                    using var currentKey = Registry.CurrentUser.OpenSubKey(keyPath);
+                    if (currentKey is null) continue;
                     count++;
-                    var prefix = app == ".Default" ? ev : $"{app} — {ev}";
+                    var rawTitle = app == ".Default" ? ev : $"{app} — {ev}";
                     var friendly = ReadEventLabel(ev);
                     // Events under ".Default" show without an app prefix. The friendly label
                     // replaces the raw event name when one is found.
-                    var title = friendly is null ? prefix : app == ".Default" ? friendly : $"{app} — {friendly}";
+                    var title = friendly is null ? rawTitle : app == ".Default" ? friendly : $"{app} — {friendly}";
                     var soundFile = System.IO.Path.GetFileName(Environment.ExpandEnvironmentVariables(ReadDefault(keyPath) ?? ""));
                     var row = MakeEntry(title, string.IsNullOrEmpty(soundFile) ? Tr("Brak dźwięku", "No sound") : soundFile);
                     row.Actions.Children.Add(SmallButton("▶", () => PreviewSound(keyPath)));
@@ -182,17 +182,17 @@ public partial class MainWindow : Window
     {
         using var events = Registry.CurrentUser.OpenSubKey(@"AppEvents\Schemes\Apps");
         if (events is null) return;
-        foreach (var apps in events.GetSubKeyNames())
+        foreach (var appName in events.GetSubKeyNames())
         {
-            using var app = events.OpenSubKey(apps);
-            if (app is null) continue;
-            foreach (var name in app.GetSubKeyNames())
+            using var appKey = events.OpenSubKey(appName);
+            if (appKey is null) continue;
+            foreach (var eventName in appKey.GetSubKeyNames())
             {
-                var path = $@"AppEvents\Schemes\Apps\{apps}\{name}\.Current";
-                using var event_ = Registry.CurrentUser.OpenSubKey(path);
+                var path = $@"AppEvents\Schemes\Apps\{appName}\{eventName}\.Current";
+                using var currentKey = Registry.CurrentUser.OpenSubKey(path);
                 // Unlike the page, this walks all apps in registry order; each mute goes through
                 // SaveSound, so the earlier value is kept for Restore.
-                if (event_ is not null) SaveSound(path, "");
+                if (currentKey is not null) SaveSound(path, "");
             }
         }
     }

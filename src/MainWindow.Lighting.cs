@@ -15,7 +15,7 @@ public partial class MainWindow
 {
     // The Lighting page's controls and state. Lighting() builds them again each time the page
     // opens; the window's lighting methods and the page's state object LightingPage act on them.
-    private TextBlock device = null!;
+    private TextBlock controllerHeading = null!;
     private TextBlock status = null!;
     private ComboBox controllerChoice = null!;
     private ComboBox zone = null!;
@@ -169,7 +169,7 @@ public partial class MainWindow
     /// The Thermaltake per-LED colour error, or "" when the colours are good or the per-LED mode is
     /// not selected.
     /// </summary>
-    private string ttPixelError()
+    private string ThermaltakePixelError()
     {
         if (!PixelMode()) return "";
         try { CollectFailSafePixelColors(); return ""; }

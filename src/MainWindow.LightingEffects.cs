@@ -561,7 +561,7 @@ namespace NortaTia
             /// </summary>
             internal bool RunEffectIfAnimated()
             {
-                if ((owner.SelectedEffect() ?? "Statyczny") == "Statyczny")
+                if (owner.SelectedEffect() == "Statyczny")
                 {
                     return false;
                 }
@@ -578,10 +578,10 @@ namespace NortaTia
                 owner.StopRgbEffect();
                 try
                 {
-                    string selected = owner.SelectedEffect() ?? "Statyczny";
+                    string selected = owner.SelectedEffect();
                     // First throws if the selected name is not in the mode list. That error is
                     // shown through the catch below.
-                    var mode = owner.RgbModes().First(m => m.Item1 == selected);
+                    var mode = owner.RgbModes().First(m => m.Name == selected);
                     // Both colours are validated strictly here, unlike the preview's fallbacks, so
                     // malformed input never reaches a driver.
                     if (!Regex.IsMatch(hex.Text.Trim(), "^#[0-9a-fA-F]{6}$"))
@@ -598,7 +598,7 @@ namespace NortaTia
                     owner.ConfigureThermaltakeLedLayout();
                     // The Thermaltake per-LED mode sends explicit pixel colours instead of a mode
                     // number. It returns early because it sets the active flags itself.
-                    if (activeRgbController?.Manufacturer == "Thermaltake" && mode.Item2 == 8)
+                    if (activeRgbController?.Manufacturer == "Thermaltake" && mode.Mode == 8)
                     {
                         var ledColors = owner.CollectFailSafePixelColors();
                         IRgbControllerDriver ttDriver = RgbControllerRegistry.GetDriver(activeRgbController);
@@ -630,7 +630,7 @@ namespace NortaTia
                     RgbEffectState effectState = new RgbEffectState { selected = selected, color = color, color2 = color2, brightnessPercent = brightnessPercent, mode = mode, page = this };
                     // Modes 240–244 are software animations. A 300 ms timer writes a static colour
                     // each frame instead of using a hardware mode.
-                    if (owner.IsCorsairCommanderCore && mode.Item2 >= 240 && mode.Item2 <= 244)
+                    if (owner.IsCorsairCommanderCore && mode.Mode >= 240 && mode.Mode <= 244)
                     {
                         // Controller, driver and zones are captured at start. The tick checks the
                         // controller Id so a switch to another device stops the animation instead
@@ -643,7 +643,7 @@ namespace NortaTia
                         owner.rgbEffectTimer = timer;
                         timer.Start();
                     }
-                    else if (activeRgbController?.Manufacturer == "ASUS" && mode.Item2 >= 240 && mode.Item2 <= 244)
+                    else if (activeRgbController?.Manufacturer == "ASUS" && mode.Mode >= 240 && mode.Mode <= 244)
                     {
                         string[] targetZones = owner.SelectedChannels().ToArray();
                         DispatcherTimer timer = new DispatcherTimer();
@@ -658,7 +658,7 @@ namespace NortaTia
                     {
                         foreach (string zone in owner.SelectedChannels())
                         {
-                            owner.ApplySelectedRgbEffect(zone, mode.Item2, color, color2, brightnessPercent, speedLevel, mode.Item3);
+                            owner.ApplySelectedRgbEffect(zone, mode.Mode, color, color2, brightnessPercent, speedLevel, mode.Rainbow);
                         }
                     }
                     // Reached only if every zone write succeeded. A throw leaves the active flags
@@ -699,15 +699,15 @@ namespace NortaTia
                         {
                             return;
                         }
-                        string selected = owner.SelectedEffect() ?? "Statyczny";
-                        var mode = owner.RgbModes().First(m => m.Item1 == selected);
+                        string selected = owner.SelectedEffect();
+                        var mode = owner.RgbModes().First(m => m.Name == selected);
                         // Unlike ApplyEffect there is no regex check. A partial hex value throws,
                         // and the message shows in effectStatus until the next good write.
                         Color color = (Color)ColorConverter.ConvertFromString(hex.Text.Trim());
                         Color color2 = (Color)ColorConverter.ConvertFromString(hex2.Text.Trim());
                         byte speedLevel = (byte)(speed.Value < 34d ? 0 : speed.Value < 67d ? 50 : 100);
                         owner.ConfigureThermaltakeLedLayout();
-                        if (activeRgbController?.Manufacturer == "Thermaltake" && mode.Item2 == 8)
+                        if (activeRgbController?.Manufacturer == "Thermaltake" && mode.Mode == 8)
                         {
                             var ledColors = owner.CollectFailSafePixelColors();
                             IRgbControllerDriver ttDriver = RgbControllerRegistry.GetDriver(activeRgbController);
@@ -727,7 +727,7 @@ namespace NortaTia
                         {
                             foreach (string zone in owner.SelectedChannels())
                             {
-                                owner.ApplySelectedRgbEffect(zone, mode.Item2, color, color2, brightnessPercent, speedLevel, mode.Item3);
+                                owner.ApplySelectedRgbEffect(zone, mode.Mode, color, color2, brightnessPercent, speedLevel, mode.Rainbow);
                             }
                         }
                     }

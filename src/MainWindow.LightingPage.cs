@@ -24,7 +24,7 @@ public partial class MainWindow
         // Guards queueColorUpdate from saving while settings are being restored:
         // SelectRgbController and RestoreControllerSettings raise it while they fill the controls.
         restoringLightingSettings = false;
-        device = Txt(Tr("Kontrolery RGB/ARGB", "RGB/ARGB controllers"), 16, true);
+        controllerHeading = Txt(Tr("Kontrolery RGB/ARGB", "RGB/ARGB controllers"), 16, true);
         status = Txt(Tr("Sprawdzanie połączenia...", "Checking connection..."), 13, false);
         status.TextWrapping = TextWrapping.Wrap;
         status.Visibility = Visibility.Collapsed;
@@ -132,7 +132,7 @@ public partial class MainWindow
         colorGrid.Children.Add(tileTwo);
         UpdateTileSelection();
         brightness = new System.Windows.Controls.Slider { Minimum = 0, Maximum = 100, Value = 80, MinWidth = 220, MaxWidth = 430, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-        var bb = new System.Windows.Controls.WrapPanel { Margin = new Thickness(0, 70, 0, 8), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+        var colorButtons = new System.Windows.Controls.WrapPanel { Margin = new Thickness(0, 70, 0, 8), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
         // Placeholders so the controller SelectionChanged lambda can be written before the real
         // delegates exist. They are reassigned near the effect lists and after
         // RestoreControllerSettings is defined.
@@ -201,12 +201,12 @@ public partial class MainWindow
             AppendLog(Tr("RGB wyłączony dla wybranego kontrolera.", "RGB turned off for the selected controller."));
         });
         StyleButton(apply, true); StyleButton(off, false);
-        bb.Children.Add(apply);
-        bb.Children.Add(off);
-        // Gives the same spacing to every button added to bb so far.
-        foreach (var btn in bb.Children.OfType<Button>()) btn.Margin = new Thickness(0, 0, 10, 8);
+        colorButtons.Children.Add(apply);
+        colorButtons.Children.Add(off);
+        // Gives the same spacing to every button added to colorButtons so far.
+        foreach (var btn in colorButtons.Children.OfType<Button>()) btn.Margin = new Thickness(0, 0, 10, 8);
         var left = new StackPanel();
-        left.Children.Add(device);
+        left.Children.Add(controllerHeading);
         left.Children.Add(status);
         left.Children.Add(controllerChoice);
         left.Children.Add(zone);
@@ -220,18 +220,18 @@ public partial class MainWindow
         tools.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
         tools.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(16) });
         tools.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1.15, GridUnitType.Star), MinWidth = 255 });
-        var left2 = new System.Windows.Controls.Grid();
-        left2.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        left2.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
+        var leftColumn = new System.Windows.Controls.Grid();
+        leftColumn.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        leftColumn.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
         var basicCard = Card(left);
         basicCard.Margin = new Thickness(0);
         System.Windows.Controls.Grid.SetRow(basicCard, 0);
-        left2.Children.Add(basicCard);
-        bb.Margin = new Thickness(0, 18, 0, 0);
-        System.Windows.Controls.Grid.SetRow(bb, 1);
-        left2.Children.Add(bb);
-        System.Windows.Controls.Grid.SetColumn(left2, 0);
-        tools.Children.Add(left2);
+        leftColumn.Children.Add(basicCard);
+        colorButtons.Margin = new Thickness(0, 18, 0, 0);
+        System.Windows.Controls.Grid.SetRow(colorButtons, 1);
+        leftColumn.Children.Add(colorButtons);
+        System.Windows.Controls.Grid.SetColumn(leftColumn, 0);
+        tools.Children.Add(leftColumn);
 
         var effectOptions = new StackPanel();
         effectOptions.Children.Add(Txt(Tr("Efekty RGB", "RGB effects"), 18, true));
@@ -295,18 +295,18 @@ public partial class MainWindow
 
         restoreControllerSettings = RestoreControllerSettings;
         effectOptions.Children.Add(effects);
-        var tt = Txt("Thermaltake Riing Plus — urządzenie podłączone do portu", 12, false);
+        var ttProfileLabel = Txt("Thermaltake Riing Plus — urządzenie podłączone do portu", 12, false);
         ttProfile = new System.Windows.Controls.ComboBox { Margin = new Thickness(0, 2, 0, 10), MinHeight = 30 };
         foreach (var item in new[] { "Inne / ręczna konfiguracja", "Pacific Lumi Plus — pasek LED", "Pacific W4 / W5 / W6 — blok CPU", "Pacific PR22-D5 Plus — pompa / rezerwuar", "Pacific RL360 / CL360 Plus — zestaw chłodzenia" })
             ttProfile.Items.Add(item);
         ttProfile.SelectedIndex = 0;
-        tt.Visibility = ThermaltakeActive() ? Visibility.Visible : Visibility.Collapsed;
-        ttProfile.Visibility = tt.Visibility;
+        ttProfileLabel.Visibility = ThermaltakeActive() ? Visibility.Visible : Visibility.Collapsed;
+        ttProfile.Visibility = ttProfileLabel.Visibility;
         // The label then follows its list, which RefreshControllerMode shows for a Thermaltake controller.
-        tt.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(nameof(Visibility)) { Source = ttProfile });
-        effectOptions.Children.Add(tt);
+        ttProfileLabel.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(nameof(Visibility)) { Source = ttProfile });
+        effectOptions.Children.Add(ttProfileLabel);
         effectOptions.Children.Add(ttProfile);
-        var pixelLabel = Txt("Thermaltake — liczba LED na porcie", 12, false);
+        var ttLedCountLabel = Txt("Thermaltake — liczba LED na porcie", 12, false);
         ttLedCount = new System.Windows.Controls.ComboBox { Margin = new Thickness(0, 2, 0, 10), MinHeight = 30 };
         // This runs while building the page, and activeRgbController was set to null above. So the
         // list offered here is 9, 12 and 18 until SelectRgbController picks a Riing Trio, and the
@@ -314,10 +314,10 @@ public partial class MainWindow
         RefreshTtLedCounts();
         // A profile presets the port's LED count where it is known, then the count is applied.
         ttProfile.SelectionChanged += (sender, e) => { Profile_SelectionChanged(sender, e); ConfigureThermaltakeLedLayout(); };
-        pixelLabel.Visibility = activeRgbController?.Manufacturer == "Thermaltake" ? Visibility.Visible : Visibility.Collapsed;
-        ttLedCount.Visibility = pixelLabel.Visibility;
-        pixelLabel.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(nameof(Visibility)) { Source = ttLedCount });
-        effectOptions.Children.Add(pixelLabel);
+        ttLedCountLabel.Visibility = activeRgbController?.Manufacturer == "Thermaltake" ? Visibility.Visible : Visibility.Collapsed;
+        ttLedCount.Visibility = ttLedCountLabel.Visibility;
+        ttLedCountLabel.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(nameof(Visibility)) { Source = ttLedCount });
+        effectOptions.Children.Add(ttLedCountLabel);
         effectOptions.Children.Add(ttLedCount);
         ttPixelLabel = Txt(Tr("Thermaltake — kolory diod (#RRGGBB, oddzielone przecinkami)", "Thermaltake — LED colors (#RRGGBB, comma-separated)"), 12, false);
         ttPixels = new System.Windows.Controls.TextBox { Text = "#FF0000, #00FF00, #0000FF", MinHeight = 58, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 2, 0, 10) };
@@ -382,8 +382,8 @@ public partial class MainWindow
                 StoreOperation("Efekt RGB: " + effectName);
                 AppendLog(Tr("Efekt RGB ustawiony:\n", "RGB effect set:\n") + effects.Text);
             }
-            else if (effectStatus.Visibility != Visibility.Visible && !string.IsNullOrWhiteSpace(ttPixelError()))
-                AppendLog("Efekt RGB: " + ttPixelError());
+            else if (effectStatus.Visibility != Visibility.Visible && !string.IsNullOrWhiteSpace(ThermaltakePixelError()))
+                AppendLog("Efekt RGB: " + ThermaltakePixelError());
         });
         runBtn.Margin = new Thickness(0, 0, 8, 8);
         effectRow.Children.Add(runBtn);
@@ -407,7 +407,7 @@ public partial class MainWindow
             // The last term excludes every index from 17 to 33, so this branch can only be taken
             // for indices above 33 with none of the other exceptions. It starts the effect without
             // first re-reading the hex fields.
-            if (effects.SelectedIndex > 24 && !ThermaltakeActive() && !(activeRgbController?.Manufacturer == "Lian Li Industrial" && effects.SelectedItem is ComboBoxItem asusItem && asusItem.Tag is int { } asusMode && asusMode >= 0) && !(effects.SelectedIndex is >= 17 and <= 19 or >= 20 and <= 33))
+            if (effects.SelectedIndex > 24 && !ThermaltakeActive() && !(activeRgbController?.Manufacturer == "Lian Li Industrial" && effects.SelectedItem is ComboBoxItem selectedItem && selectedItem.Tag is int { } itemMode && itemMode >= 0) && !(effects.SelectedIndex is >= 17 and <= 19 or >= 20 and <= 33))
             {
                 PersistLightingSettings();
                 effectActive = true;
@@ -482,8 +482,8 @@ public partial class MainWindow
 
         var effectCard = Card(effectOptions);
         effectCard.Margin = new Thickness(0, 0, 0, 16);
-        var leftStack = new StackPanel { VerticalAlignment = VerticalAlignment.Top };
-        leftStack.Children.Add(effectCard);
+        var rightStack = new StackPanel { VerticalAlignment = VerticalAlignment.Top };
+        rightStack.Children.Add(effectCard);
 
         var optionsStack = new StackPanel();
         optionsStack.Children.Add(Txt(Tr("Parametry świecenia", "Lighting parameters"), 18, true));
@@ -502,11 +502,11 @@ public partial class MainWindow
         optionsStack.Children.Add(speed);
         var parametersCard = Card(optionsStack);
         parametersCard.Margin = new Thickness(0);
-        leftStack.Children.Add(parametersCard);
+        rightStack.Children.Add(parametersCard);
         // The left column's minimum height follows the right stack's height, so the Apply buttons
         // line up with the bottom of the parameters card.
-        left2.SetBinding(FrameworkElement.MinHeightProperty, new Binding("ActualHeight") { Source = leftStack, Mode = BindingMode.OneWay });
-        System.Windows.Controls.Grid.SetColumn(leftStack, 2); tools.Children.Add(leftStack); root.Children.Add(tools);
+        leftColumn.SetBinding(FrameworkElement.MinHeightProperty, new Binding("ActualHeight") { Source = rightStack, Mode = BindingMode.OneWay });
+        System.Windows.Controls.Grid.SetColumn(rightStack, 2); tools.Children.Add(rightStack); root.Children.Add(tools);
         // The save handlers are added last, after every other handler on these controls, so a save
         // runs after that change has been applied.
         hex.TextChanged += (_, _) => PersistLightingSettings();

@@ -26,10 +26,10 @@ public partial class MainWindow
         public string selected;
         public System.Windows.Media.Color color;
         public byte brightnessPercent;
-        public (string Name, byte Value, bool Enabled) mode;
+        public (string Name, byte Mode, bool Rainbow) mode;
         public System.Windows.Media.Color color2;
         public LightingPageState page;
-        public bool IsSelectedMode((string Name, byte Value, bool Enabled) m) {
+        public bool IsSelectedMode((string Name, byte Mode, bool Rainbow) m) {
             return m.Name == selected;
         }
     }
@@ -56,7 +56,7 @@ public partial class MainWindow
                 double w = (1d + Math.Sin(t * 2.5d)) / 2d;
                 Color c = state.color;
                 byte k = state.brightnessPercent;
-                switch (state.mode.Value) {
+                switch (state.mode.Mode) {
                     // Brightness pulses between 8% and 100% of the chosen level. With a level of
                     // 80, w = 0 gives round(6.4) = 6 and w = 1 gives 80. The clamp keeps k within
                     // 0..100.
@@ -98,7 +98,7 @@ public partial class MainWindow
                     // Zones whose text does not parse as a byte are skipped. The unparsed text is
                     // what gets passed to the driver. Software pixels are only sent when the
                     // registered driver is the ASUS Aura USB driver.
-                    if (byte.TryParse(zoneText, out byte zone) && RgbControllerRegistry.GetDriver(state.page.activeRgbController) is AsusAuraUsbRgbControllerDriver driver) driver.SetSoftwarePixels(state.page.activeRgbController, zoneText, state.mode.Value, state.color, state.color2, state.brightnessPercent, phase);
+                    if (byte.TryParse(zoneText, out byte zone) && RgbControllerRegistry.GetDriver(state.page.activeRgbController) is AsusAuraUsbRgbControllerDriver driver) driver.SetSoftwarePixels(state.page.activeRgbController, zoneText, state.mode.Mode, state.color, state.color2, state.brightnessPercent, phase);
                 }
             } catch { state.page.owner.StopRgbEffect(); }
         }

@@ -211,7 +211,7 @@ public partial class MainWindow : Window
         var target = settingsMonitorId;
         // Settings are cached per monitor (or globally when the id is null). Disk is read only on
         // the first request.
-        if (target != null && monitorSchedules.TryGetValue(target, out var shared)) return shared;
+        if (target != null && monitorSchedules.TryGetValue(target, out var cached)) return cached;
         if (target == null && wallpaperSchedule != null) return wallpaperSchedule;
         WallpaperScheduleSettings? s = null;
         try

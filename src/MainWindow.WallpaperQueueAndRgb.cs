@@ -119,12 +119,12 @@ public partial class MainWindow : Window
     }
     private void UpdateTileSelection()
     {
-        foreach (var tile in new[] { (tileOne, activeColor == 1), (tileTwo, activeColor == 2) })
+        foreach (var (tile, active) in new[] { (tileOne, activeColor == 1), (tileTwo, activeColor == 2) })
         {
-            tile.Item1.Background = new SolidColorBrush(tileAccent) { Opacity = tile.Item2 ? 0.23 : 0.035 };
-            tile.Item1.BorderBrush = new SolidColorBrush(tile.Item2 ? tileAccent : Color.FromArgb(90, tileAccent.R, tileAccent.G, tileAccent.B));
-            tile.Item1.BorderThickness = new Thickness(tile.Item2 ? 2.5 : 1);
-            tile.Item1.Effect = tile.Item2 ? new DropShadowEffect { Color = tileAccent, BlurRadius = 16, ShadowDepth = 0, Opacity = .5 } : null;
+            tile.Background = new SolidColorBrush(tileAccent) { Opacity = active ? 0.23 : 0.035 };
+            tile.BorderBrush = new SolidColorBrush(active ? tileAccent : Color.FromArgb(90, tileAccent.R, tileAccent.G, tileAccent.B));
+            tile.BorderThickness = new Thickness(active ? 2.5 : 1);
+            tile.Effect = active ? new DropShadowEffect { Color = tileAccent, BlurRadius = 16, ShadowDepth = 0, Opacity = .5 } : null;
         }
     }
     private void Tile1_MouseDown(object sender, MouseButtonEventArgs e) { activeColor = 1; UpdateTileSelection(); }
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
                 zone.Items.Add(channel.Id);
             zone.SelectedIndex = 0;
             zone.IsEnabled = true;
-            device.Text = selected.Manufacturer + " — " + selected.Name;
+            controllerHeading.Text = selected.Manufacturer + " — " + selected.Name;
             status.Text = "";
             status.Visibility = Visibility.Collapsed;
             restoringLightingSettings = false;
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         else
         {
             zone.IsEnabled = false;
-            device.Text = "Kontrolery RGB/ARGB";
+            controllerHeading.Text = "Kontrolery RGB/ARGB";
             status.Text = Tr("Brak obsługiwanego kontrolera RGB.", "No supported RGB controller.");
             status.Visibility = Visibility.Visible;
             restoringLightingSettings = false;

@@ -24,14 +24,14 @@ namespace NortaTia
         /// </summary>
         private static void SetWindowsStartup(bool enabled)
         {
-            dynamic service = OpenStartupTaskFolder();
+            dynamic folder = OpenStartupTaskFolder();
             if (!enabled)
             {
                 try
                 {
                     // 0x80070002 is the file-not-found HRESULT, so deleting a task that was never
                     // registered counts as success.
-                    service.DeleteTask(StartupTaskName, 0);
+                    folder.DeleteTask(StartupTaskName, 0);
                 }
                 catch (System.Runtime.InteropServices.COMException ex) when (ex.HResult == unchecked((int)0x80070002))
                 {
@@ -50,13 +50,13 @@ namespace NortaTia
                 throw new InvalidOperationException(
                     "Autostart requires a published NortaTia executable, not dotnet run.");
             }
-            var identity = (WindowsIdentity.GetCurrent().User?.Value
-                ?? throw new InvalidOperationException("Current Windows user SID is unavailable."));
+            var userSid = WindowsIdentity.GetCurrent().User?.Value
+                ?? throw new InvalidOperationException("Current Windows user SID is unavailable.");
             dynamic scheduler = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"));
             scheduler.Connect();
             dynamic task = scheduler.NewTask(0);
             task.RegistrationInfo.Description = "NortaTia RGB - elevated startup for the current user";
-            task.Principal.UserId = identity;
+            task.Principal.UserId = userSid;
             // Logon type 3 runs with the user's interactive token, so the app appears on the
             // signed-in desktop.
             task.Principal.LogonType = 3;
@@ -73,24 +73,24 @@ namespace NortaTia
             // Value 2 ignores a new start while an instance is already running.
             task.Settings.MultipleInstances = 2;
             // Trigger type 9 fires at logon, limited to this SID below.
-            dynamic triggers = task.Triggers.Create(9);
-            triggers.UserId = identity;
-            triggers.Enabled = true;
-            dynamic actions = task.Actions.Create(0);
-            actions.Path = executablePath;
-            actions.Arguments = "--startup";
-            actions.WorkingDirectory = Path.GetDirectoryName(executablePath);
+            dynamic trigger = task.Triggers.Create(9);
+            trigger.UserId = userSid;
+            trigger.Enabled = true;
+            dynamic action = task.Actions.Create(0);
+            action.Path = executablePath;
+            action.Arguments = "--startup";
+            action.WorkingDirectory = Path.GetDirectoryName(executablePath);
             // Flag 6 creates the task or overwrites an existing definition, so enabling twice does
             // not fail.
             const int createOrUpdate = 6;
-            const int interactiveTokenElevated = 3;
-            service.RegisterTaskDefinition(
+            const int interactiveTokenLogon = 3;
+            folder.RegisterTaskDefinition(
                 StartupTaskName,
                 task,
                 createOrUpdate,
                 null,
                 null,
-                interactiveTokenElevated,
+                interactiveTokenLogon,
                 null);
             RemoveLegacyRunEntry();
         }
