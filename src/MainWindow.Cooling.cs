@@ -22,7 +22,7 @@ public partial class MainWindow
     private ComboBox source = null!;
     private int[] curve = [];
     private UIElement curveChart = null!;
-    private ComboBox load = null!;
+    private ComboBox profileChoice = null!;
 
     /// <summary>
     /// The page's handlers live in CoolingPageState, which holds the same fields; it is filled
@@ -32,18 +32,18 @@ public partial class MainWindow
     {
         owner = this, gpuSelected = gpuSelected, controlId = controlId, canControl = canControl,
         mode = mode, slider = slider, percent = percent, fixedSource = fixedSource,
-        selectableSource = selectableSource, source = source, curve = curve, curveChart = curveChart, load = load
+        selectableSource = selectableSource, source = source, curve = curve, curveChart = curveChart, profileChoice = profileChoice
     };
 
-    private void ReportFanChannels(IEnumerable<(string id, string label, double? rpm)> rows) => CoolingPage.AddFanTiles(rows);
+    private void AddFanTiles(IEnumerable<(string id, string label, double? rpm)> rows) => CoolingPage.AddFanTiles(rows);
     private void SliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => CoolingPage.OnSliderChanged(sender, e);
     private void ApplyPercentBox() => CoolingPage.OnPercentCommitted(percent, new RoutedEventArgs());
     private void ModeChanged(object sender, SelectionChangedEventArgs e) => CoolingPage.OnModeChanged(sender, e);
-    private void Apply() => CoolingPage.ApplyFanMode();
-    private void SaveCurveAs() => CoolingPage.SaveProfile();
-    private void LoadCurve() => CoolingPage.LoadProfile();
-    private void DeleteCurve() => CoolingPage.DeleteProfile();
-    private void ResetFan() => CoolingPage.RestoreAllAuto();
+    private void ApplyFanMode() => CoolingPage.ApplyFanMode();
+    private void SaveProfileAs() => CoolingPage.SaveProfile();
+    private void LoadSelectedProfile() => CoolingPage.LoadProfile();
+    private void DeleteSelectedProfile() => CoolingPage.DeleteProfile();
+    private void RestoreAllFansAuto() => CoolingPage.RestoreAllAuto();
 
     private void UpdateCurve(Canvas canvas, Polyline line, Ellipse[] markers, TextBlock[] values, int[] speeds) =>
         new FanCurveEditor { canvas = canvas, line = line, markers = markers, values = values, speeds = speeds }.Redraw();

@@ -66,8 +66,8 @@ public partial class MainWindow
         selectedFan = selectedApiFan?.Name ?? allRows.FirstOrDefault(row => row.id == selectedFanId).label ?? "";
         coolingRpmLabels.Clear();
         // The label list is cleared first so that only the rows reported here keep RPM labels.
-        ReportFanChannels(systemRows.Take(7));
-        ReportFanChannels(sensorRows.Take(7));
+        AddFanTiles(systemRows.Take(7));
+        AddFanTiles(sensorRows.Take(7));
 
         gpuSelected = selectedFanId == "gpu.group";
         // Saved settings are looked up by control id when there is one, otherwise by the row id.
@@ -101,7 +101,7 @@ public partial class MainWindow
         curve = fanCurves.TryGetValue(key, out int[]? saved) ? saved : fanCurves[key] = DefaultFanCurve();
         curveChart = FanCurveChart(curve);
 
-        Button apply = Btn(Tr("Zastosuj ustawienia", "Apply settings"), Apply);
+        Button apply = Btn(Tr("Zastosuj ustawienia", "Apply settings"), ApplyFanMode);
         var left = new StackPanel { Margin = new Thickness(0, 0, 24, 0) };
         left.Children.Add(Txt(Tr("Sterowanie: ", "Control: ") + FanTitle(selectedFan), 21, true));
         left.Children.Add(Txt(Tr("Tryb sterowania", "Control mode"), 15, false)); left.Children.Add(mode);
@@ -156,40 +156,39 @@ public partial class MainWindow
         Border cfgPanel = Card(pageGrid);
 
         // The handler is attached after the initial selection is set. The enabled states below
-        // mirror what ModeChanged presumably sets, so a freshly built page matches the saved mode.
+        // mirror what ModeChanged sets, so a freshly built page matches the saved mode.
         mode!.SelectionChanged += ModeChanged;
         slider.IsEnabled = canControl && savedMode == "Manual";
         percent.IsEnabled = slider.IsEnabled;
-        // Both sides of the non-short-circuit & are bool, so the result is the same as with &&.
-        source.IsEnabled = canControl & selectableSource && savedMode == "Curve";
+        source.IsEnabled = canControl && selectableSource && savedMode == "Curve";
         curveChart.IsEnabled = canControl && savedMode == "Curve";
         apply.IsEnabled = canControl;
 
         cfgPanel.MinHeight = 0; Add(cfgPanel);
 
-        Button save = Btn(Tr("Zapisz profil jako…", "Save profile as…"), SaveCurveAs);
+        Button save = Btn(Tr("Zapisz profil jako…", "Save profile as…"), SaveProfileAs);
         // Selects the first profile when profiles exist. An empty list gets index -1 and a
         // placeholder text on top.
-        load = new ComboBox { Width = 230, Height = 39, MinHeight = 39, VerticalAlignment = VerticalAlignment.Center, ItemsSource = coolingProfiles, SelectedIndex = coolingProfiles.Count == 0 ? -1 : 0, Margin = new Thickness(8, 0, 8, 0) };
+        profileChoice = new ComboBox { Width = 230, Height = 39, MinHeight = 39, VerticalAlignment = VerticalAlignment.Center, ItemsSource = coolingProfiles, SelectedIndex = coolingProfiles.Count == 0 ? -1 : 0, Margin = new Thickness(8, 0, 8, 0) };
         var profileSelect = new Grid { VerticalAlignment = VerticalAlignment.Center };
-        profileSelect.Children.Add(load);
+        profileSelect.Children.Add(profileChoice);
         // The placeholder ignores hit tests so clicks still reach the combo box underneath.
         if (coolingProfiles.Count == 0) profileSelect.Children.Add(new TextBlock { Text = Tr("brak profili", "no profiles"), Opacity = 0.72, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(22, 0, 30, 0), IsHitTestVisible = false, Foreground = (Brush)FindResource("TextBrush") });
-        Button open = Btn(Tr("Wczytaj profil", "Load profile"), LoadCurve), drop = Btn(Tr("Usuń profil", "Delete profile"), DeleteCurve);
+        Button open = Btn(Tr("Wczytaj profil", "Load profile"), LoadSelectedProfile), drop = Btn(Tr("Usuń profil", "Delete profile"), DeleteSelectedProfile);
         // Load and delete are disabled when there are no profiles, so their handlers never run on
         // an empty list.
         open.IsEnabled = coolingProfiles.Count > 0; drop.IsEnabled = coolingProfiles.Count > 0;
-        Button reset = Btn(Tr("Przywróć domyślne", "Restore defaults"), ResetFan);
+        Button reset = Btn(Tr("Przywróć domyślne", "Restore defaults"), RestoreAllFansAuto);
 
         foreach (Button b in new[] { save, open, drop, reset }) { b.Height = 39; b.MinHeight = 39; b.VerticalAlignment = VerticalAlignment.Center; b.Margin = new Thickness(0); }
         Color profileAccent = ThemeCatalog.Brush(ThemeCatalog.All.First(t => t.Name == selectedTheme).Accent).Color;
         // The profile buttons use a dark tint of the accent at about 90% opacity. For example, an
         // accent red of 200 gives (int)(60+16.8)=76.
-        Color softProfileText = Color.FromArgb(230, (byte)Math.Clamp((int)(profileAccent.R * 0.30 + 16.8), 0, 255), (byte)Math.Clamp((int)(profileAccent.G * 0.30 + 21), 0, 255), (byte)Math.Clamp((int)(profileAccent.B * 0.30 + 30.8), 0, 255));
+        Color profileButtonBackground = Color.FromArgb(230, (byte)Math.Clamp((int)(profileAccent.R * 0.30 + 16.8), 0, 255), (byte)Math.Clamp((int)(profileAccent.G * 0.30 + 21), 0, 255), (byte)Math.Clamp((int)(profileAccent.B * 0.30 + 30.8), 0, 255));
         foreach (Button b in new[] { save, open, drop })
         {
             b.FontWeight = FontWeights.SemiBold; b.Foreground = (Brush)FindResource("TextBrush");
-            b.Background = new SolidColorBrush(softProfileText);
+            b.Background = new SolidColorBrush(profileButtonBackground);
             b.BorderBrush = new SolidColorBrush(profileAccent); b.BorderThickness = new Thickness(1.3); b.Padding = new Thickness(14,7,14,7); b.MinWidth = 150;
         }
         reset.MinWidth = 190; reset.Padding = new Thickness(18,7,18,7); reset.FontWeight = FontWeights.SemiBold; reset.Foreground = Brushes.White;

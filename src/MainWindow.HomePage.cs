@@ -66,7 +66,7 @@ public partial class MainWindow
         {
             var value = FormatMetricValue(metric);
             var card = Card(Txt(MetricTitle(metric.Label), 18, true), Txt(value, 39, true));
-            card.MinHeight = cardHeight; card.Margin = new Thickness(0, 0, 14, expandedView ? 17 : 17);
+            card.MinHeight = cardHeight; card.Margin = new Thickness(0, 0, 14, 17);
             // The Motherboard card is textured by its label rather than its key.
             ApplyMetricTexture(card, metric.Label == "Motherboard" ? "motherboard" : metric.Key);
             // The card content is detached before it is re-parented, because a WPF element can

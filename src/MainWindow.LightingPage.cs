@@ -237,7 +237,7 @@ public partial class MainWindow
         effectOptions.Children.Add(Txt(Tr("Efekty RGB", "RGB effects"), 18, true));
         effects = new System.Windows.Controls.ComboBox { Margin = new Thickness(0, 8, 0, 10), MinHeight = 34 };
         // Each entry is a display name, a device mode code and a flag. The flag is set on the
-        // rainbow and cycling modes, which presumably do not use the chosen colors. The codes are
+        // rainbow and cycling modes, which do not use the chosen colors. The codes are
         // vendor values and do not follow the list order, for example Corsair uses 255 for off.
         nativeModes =
         [

@@ -49,26 +49,26 @@ public partial class MainWindow : Window
             .ToArray();
         // The memory temperature is the first GPU sensor whose name mentions memory, mem junction
         // or vram.
-        var temperatureHotSpot = gpuSensors.FirstOrDefault(s => s.Name.Contains("memory", StringComparison.OrdinalIgnoreCase)
+        var gpuMemorySensor = gpuSensors.FirstOrDefault(s => s.Name.Contains("memory", StringComparison.OrdinalIgnoreCase)
             || s.Name.Contains("mem junction", StringComparison.OrdinalIgnoreCase)
             || s.Name.Contains("vram", StringComparison.OrdinalIgnoreCase));
         // Among the GPU temperature sensors, this takes the value of the one with the highest
-        // positive IndexOf. It stays null when none qualifies.
-        var hotSpot = gpuSensors.Where(static s => IndexOf(s) > 0)
-            .OrderByDescending(IndexOf).FirstOrDefault()?.Value;
+        // positive HotspotSensorScore. It stays null when none qualifies.
+        var hotSpot = gpuSensors.Where(static s => HotspotSensorScore(s) > 0)
+            .OrderByDescending(HotspotSensorScore).FirstOrDefault()?.Value;
         // The fallback reads each GPU in turn and stops at the first finite, positive hot-spot
         // value.
         if (hotSpot == null)
         {
             foreach (var g in hardware.Where(h => h.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel))
             {
-                var ext = new HFO.Hardware.SensorSnapshot();
-                HFO.Hardware.GpuSensors.Read(g, ext);
-                if (ext.GpuHotspot is { } hs && float.IsFinite(hs) && hs > 0) { hotSpot = hs; break; }
+                var hfoSnapshot = new HFO.Hardware.SensorSnapshot();
+                HFO.Hardware.GpuSensors.Read(g, hfoSnapshot);
+                if (hfoSnapshot.GpuHotspot is { } hs && float.IsFinite(hs) && hs > 0) { hotSpot = hs; break; }
             }
         }
 
-        if (temperatureHotSpot?.Value is { } memoryTemperature)
+        if (gpuMemorySensor?.Value is { } memoryTemperature)
             temps.Add((Tr("GPU 2 — pamięć", "GPU 2 — memory"), FormatTemperature(memoryTemperature)));
         if (hotSpot is { } hotSpotValue && float.IsFinite(hotSpotValue) && hotSpotValue > 0)
             temps.Add((Tr("GPU 3 — Hot Spot", "GPU 3 — hot spot"), FormatTemperature(hotSpotValue)));
@@ -91,9 +91,9 @@ public partial class MainWindow : Window
 
         // Only GPU fans with a finite, non-negative RPM count, and the fastest one is shown. A
         // detected GPU with no such reading still gets a "— RPM" tile.
-        var gpuFan = liveFans.Where(IsGpuFan).Where(f => f.Rpm is { } rpm && double.IsFinite(rpm) && rpm >= 0).ToArray();
-        if (gpuFan.Length > 0)
-            fans.Add((Tr("Wentylator GPU", "GPU fan"), gpuFan.Max(f => f.Rpm!.Value).ToString("0") + " RPM"));
+        var gpuFans = liveFans.Where(IsGpuFan).Where(f => f.Rpm is { } rpm && double.IsFinite(rpm) && rpm >= 0).ToArray();
+        if (gpuFans.Length > 0)
+            fans.Add((Tr("Wentylator GPU", "GPU fan"), gpuFans.Max(f => f.Rpm!.Value).ToString("0") + " RPM"));
         else if (hardware.Any(h => h.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel))
             fans.Add((Tr("Wentylator GPU", "GPU fan"), "— RPM"));
 

@@ -50,7 +50,7 @@ public partial class MainWindow
                 frame = b;
                 // t grows linearly with the frame count, and the speed slider scales the step. For
                 // example, speed 55 gives 0.16 + 0.5 = 0.66 per frame, so frame 10 gives t = 6.6.
-                double t = b * (0.16 + ((RangeBase)state.page.speed).Value / 110d);
+                double t = b * (0.16 + state.page.speed.Value / 110d);
                 // w swings smoothly between 0 and 1, and every mode below that pulses or blends
                 // uses it as its weight.
                 double w = (1d + Math.Sin(t * 2.5d)) / 2d;
@@ -92,7 +92,7 @@ public partial class MainWindow
             try {
                 // frame is incremented before use, so the first tick already has a non-zero phase.
                 // Speed 65 gives 0.15 + 0.5 = 0.65 per frame.
-                double phase = ++frame * (0.15d + ((RangeBase)state.page.speed).Value / 130d);
+                double phase = ++frame * (0.15d + state.page.speed.Value / 130d);
                 foreach (string zoneText in targetZones) {
                     if (state.page.activeRgbController is null) break;
                     // Zones whose text does not parse as a byte are skipped. The unparsed text is
@@ -117,7 +117,7 @@ public partial class MainWindow
         public int[] curve;
         public bool selectableSource;
         public UIElement curveChart;
-        public System.Windows.Controls.ComboBox load;
+        public System.Windows.Controls.ComboBox profileChoice;
         public bool IsCpuOrPumpFan(NortaTia.Core.FenrovioHardwareProvider.FanChannel f) {
             return !owner.IsGpuFan(f) && (NortaTia.MainWindow.IsCpuFan(f.Name) || NortaTia.MainWindow.IsPumpFan(f.Name));
         }
@@ -225,10 +225,10 @@ public partial class MainWindow
             if (owner.SaveCoolingProfile()) owner.ShowPage();
         }
         public void LoadProfile() {
-            if (load.SelectedItem is string name && owner.LoadCoolingProfile(name)) owner.ShowPage();
+            if (profileChoice.SelectedItem is string name && owner.LoadCoolingProfile(name)) owner.ShowPage();
         }
         public void DeleteProfile() {
-            if (load.SelectedItem is string name && owner.DeleteCoolingProfile(name)) owner.ShowPage();
+            if (profileChoice.SelectedItem is string name && owner.DeleteCoolingProfile(name)) owner.ShowPage();
         }
         public void RestoreAllAuto() {
             if (!owner.ConfirmThemed(owner.Tr("Przywrócić automatyczne sterowanie WSZYSTKICH obsługiwanych wentylatorów i pompy?", "Restore automatic control of ALL supported fans and pumps?"))) return;
@@ -251,7 +251,7 @@ public partial class MainWindow
                 else failures.Add("GPU: " + error);
             }
             owner.RefreshHardware(); owner.ShowPage();
-            if (failures.Count > 0) System.Windows.MessageBox.Show(owner.Tr("Nie udało się przywrócić części kanałów:\n", "Some channels could not be restored:\n") + string.Join("\n", failures), StartupRegistryName);
+            if (failures.Count > 0) System.Windows.MessageBox.Show(owner.Tr("Nie udało się przywrócić części kanałów:\n", "Some channels could not be restored:\n") + string.Join("\n", failures), AppName);
         }
         public bool IsCurrentTheme(NortaTia.Core.AppTheme t) {
             return t.Name == owner.selectedTheme;

@@ -18,9 +18,6 @@ using Computer = LibreHardwareMonitor.Hardware.Computer;
 
 namespace NortaTia
 {
-    /// <summary>
-    /// Logika interakcji dla klasy MainWindow.xaml
-    /// </summary>
     public partial class MainWindow : Window
     {
         private void ChangeStartup(bool enabled, CheckBox checkbox)
@@ -47,7 +44,7 @@ namespace NortaTia
 
                 MessageBox.Show(
                     Tr("Nie udało się zmienić autostartu: ", "Could not change startup: ") + ex.Message,
-                    StartupRegistryName,
+                    AppName,
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
             }
@@ -116,7 +113,7 @@ namespace NortaTia
             catch (Exception ex)
             {
                 MessageBox.Show(Tr("Nie udało się wyłączyć autostartu: ", "Could not disable startup: ") + ex.Message,
-                    StartupRegistryName, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppName, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
             selectedTheme = "Chameleon Purple";

@@ -30,7 +30,7 @@ namespace NortaTia;
 
 public partial class MainWindow : Window
 {
-    #region Desktop Personalization
+    #region Theme
     private Window CreateThemeDialog(string title, double width, double height)
     {
         // The window is borderless and transparent, so the rounded Border set as Content supplies
@@ -350,7 +350,7 @@ public partial class MainWindow : Window
     /// defaults to one of these strings.
     /// </summary>
     private static readonly string[] WallpaperIntervals = ["1 sekunda", "10 sekund", "30 sekund", "60 sekund", "10 minut", "30 minut", "1 godzina", "3 godziny", "6 godzin", "12 godzin", "1 dzień", "1 tydzień"];
-    /// <summary>Folders rendered in the Wallpapers browsing grid.</summary>
+    /// <summary>The wallpaper folders a manifest entry may name.</summary>
     private static readonly HashSet<string> ServerWallpaperFolders = new(["abstract", "animals", "cities", "geometric", "landscapes", "other", "space", "tech", "vehicles"], StringComparer.OrdinalIgnoreCase);
     private static readonly Uri WallpaperServerBase = new("https://wallpapers-host.example/updates/wallpapers/");
     /// <summary>Built-in desktop icons with their shell CLSIDs.</summary>

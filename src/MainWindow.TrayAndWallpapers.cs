@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         menu.Items.Add(language == "PL" ? "Otwórz NortaTia" : "Open NortaTia", null, (_, _) => Dispatcher.BeginInvoke(RestoreFromTray));
         menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
         menu.Items.Add(language == "PL" ? "Zakończ" : "Exit", null, (_, _) => Dispatcher.BeginInvoke(() => Close()));
-        trayIcon = new System.Windows.Forms.NotifyIcon { Icon = icon, Text = StartupRegistryName, ContextMenuStrip = menu, Visible = true };
+        trayIcon = new System.Windows.Forms.NotifyIcon { Icon = icon, Text = AppName, ContextMenuStrip = menu, Visible = true };
         trayIcon.DoubleClick += (_, _) => Dispatcher.BeginInvoke(RestoreFromTray);
     }
 

@@ -276,7 +276,7 @@ public partial class MainWindow : Window
     {
         var previous = SelectedEffect();
         effects.Items.Clear();
-        foreach (var (name, _, _) in RgbModes()) effects.Items.Add(new ComboBoxItem { Content = language == "PL" ? name : T(name), Tag = name });
+        foreach (var (name, _, _) in RgbModes()) effects.Items.Add(new ComboBoxItem { Content = language == "PL" ? name : TranslateEffectName(name), Tag = name });
         // The previous effect is kept when the new mode list has the same name. Otherwise the
         // first mode is selected.
         var index = RgbModes().ToList().FindIndex(m => m.Name == previous);

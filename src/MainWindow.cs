@@ -30,9 +30,10 @@ public partial class MainWindow : Window
 {
 
 /// <summary>
-/// Value name in the HKCU Run key; it is used only to find and delete that entry.
+/// The app's name: the window title, the tray text and the dialogs' caption, and the value name
+/// of the old HKCU Run key entry.
 /// </summary>
-private const string StartupRegistryName = "NortaTia RGB";
+private const string AppName = "NortaTia RGB";
 /// <summary>
 /// Set while the startup checkbox is updated from code, so its change handler can tell that apart
 /// from a click.
@@ -190,7 +191,7 @@ private void InitializeComponent()
     root.Children.Add(NavStack);
     root.Children.Add(body);
     Content = root;
-    Title = StartupRegistryName;
+    Title = AppName;
 }
 /// <summary>
 /// Settings are stored per user under local, non-roaming app data.
@@ -243,7 +244,7 @@ private static bool IsRegisteredForStartup()
     }
 }
 /// <summary>
-/// Startup is now handled through the scheduled task, so the Run entry under StartupRegistryName is
+/// Startup is now handled through the scheduled task, so the Run entry under AppName is
 /// removed to keep Windows from launching the app twice.
 /// </summary>
 private static void RemoveLegacyRunEntry()
@@ -256,6 +257,6 @@ private static void RemoveLegacyRunEntry()
             "Cannot access Windows startup registry key.");
     // Passing false makes deleting a value that is already gone a no-op, so this can run on every
     // startup change without checking first.
-    run.DeleteValue(StartupRegistryName, false);
+    run.DeleteValue(AppName, false);
 }
 }
