@@ -166,26 +166,26 @@ public partial class MainWindow : Window
         // can report why it is empty.
         if (detectedMonitors.Count == 0)
         {
-            var unsupported = Btn(Tr("Tapety","Wallpapers"), () => { personalizationSection="Tapety"; ShowPage(); });
-            unsupported.MinWidth=175; unsupported.MinHeight=64;
-            unsupported.MaxHeight=64;
-            unsupported.Height=64; unsupported.Padding=new Thickness(0); unsupported.VerticalAlignment=VerticalAlignment.Top; unsupported.FontSize=16;
-            unsupported.Margin=new Thickness(0,0,12,0);
-            unsupported.ToolTip=detectError==null
+            var wallpapersButton = Btn(Tr("Tapety","Wallpapers"), () => { personalizationSection="Tapety"; ShowPage(); });
+            wallpapersButton.MinWidth=175; wallpapersButton.MinHeight=64;
+            wallpapersButton.MaxHeight=64;
+            wallpapersButton.Height=64; wallpapersButton.Padding=new Thickness(0); wallpapersButton.VerticalAlignment=VerticalAlignment.Top; wallpapersButton.FontSize=16;
+            wallpapersButton.Margin=new Thickness(0,0,12,0);
+            wallpapersButton.ToolTip=detectError==null
                 ? Tr("Windows nie udostępnił listy monitorów.", "Windows did not provide a monitor list.")
                 : Tr("Błąd wykrywania monitorów: ", "Monitor detection error: ") + detectError;
-            if (personalizationSection=="Tapety") { unsupported.SetResourceReference(Control.BorderBrushProperty,"AccentBrush"); unsupported.BorderThickness=new Thickness(2); }
-            topNav.Children.Add(unsupported);
+            if (personalizationSection=="Tapety") { wallpapersButton.SetResourceReference(Control.BorderBrushProperty,"AccentBrush"); wallpapersButton.BorderThickness=new Thickness(2); }
+            topNav.Children.Add(wallpapersButton);
         }
 
-        var stylesBtn = Btn(Tr("Ikony i dźwięki","Icons and sounds"), () => { personalizationSection="Ikony i dźwięki"; ShowPage(); });
-        stylesBtn.MinWidth=230; stylesBtn.MinHeight=64;
-        stylesBtn.MaxHeight=64;
-        stylesBtn.Height=64; stylesBtn.Padding=new Thickness(0); stylesBtn.VerticalAlignment=VerticalAlignment.Top;
-        stylesBtn.Margin=new Thickness(0);
-        stylesBtn.FontSize=16; stylesBtn.FontWeight=personalizationSection=="Ikony i dźwięki"?FontWeights.Bold:FontWeights.Normal;
-        if (personalizationSection=="Ikony i dźwięki") { stylesBtn.SetResourceReference(Control.BorderBrushProperty,"AccentBrush"); stylesBtn.BorderThickness=new Thickness(2); }
-        topNav.Children.Add(stylesBtn);
+        var iconsAndSoundsButton = Btn(Tr("Ikony i dźwięki","Icons and sounds"), () => { personalizationSection="Ikony i dźwięki"; ShowPage(); });
+        iconsAndSoundsButton.MinWidth=230; iconsAndSoundsButton.MinHeight=64;
+        iconsAndSoundsButton.MaxHeight=64;
+        iconsAndSoundsButton.Height=64; iconsAndSoundsButton.Padding=new Thickness(0); iconsAndSoundsButton.VerticalAlignment=VerticalAlignment.Top;
+        iconsAndSoundsButton.Margin=new Thickness(0);
+        iconsAndSoundsButton.FontSize=16; iconsAndSoundsButton.FontWeight=personalizationSection=="Ikony i dźwięki"?FontWeights.Bold:FontWeights.Normal;
+        if (personalizationSection=="Ikony i dźwięki") { iconsAndSoundsButton.SetResourceReference(Control.BorderBrushProperty,"AccentBrush"); iconsAndSoundsButton.BorderThickness=new Thickness(2); }
+        topNav.Children.Add(iconsAndSoundsButton);
 
         // The wallpaper page receives the navigation bar and places it itself, so it is not added
         // here in that case.

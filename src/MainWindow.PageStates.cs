@@ -143,13 +143,13 @@ public partial class MainWindow
             int count = 0;
             // At most 7 fans get tiles, and any further entries are not shown.
             foreach (var fan in entries.Take(7)) {
-                string local = fan.Label; string title = owner.FanTitle(local); string value = fan.Rpm is double rpm && double.IsFinite(rpm) ? rpm.ToString("0") + " RPM" : "— RPM";
+                string label = fan.Label; string title = owner.FanTitle(label); string value = fan.Rpm is double rpm && double.IsFinite(rpm) ? rpm.ToString("0") + " RPM" : "— RPM";
                 var tile = owner.GlowTile(title, value, 105, owner.selectedFanId == fan.Id);
                 // The last TextBlock of the tile is kept per fan id so the RPM text can be updated
                 // later without rebuilding the page.
                 if (tile.Child is System.Windows.Controls.StackPanel stack && stack.Children.OfType<System.Windows.Controls.TextBlock>().LastOrDefault() is System.Windows.Controls.TextBlock rpmText) owner.coolingRpmLabels[fan.Id] = rpmText;
                 var button = new System.Windows.Controls.Button { Content = tile, Padding = new System.Windows.Thickness(0), BorderThickness = new System.Windows.Thickness(0), Background = System.Windows.Media.Brushes.Transparent, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch };
-                button.Click += (_, __) => { owner.selectedFanId = fan.Id; owner.selectedFan = local; owner.ShowPage(); };
+                button.Click += (_, __) => { owner.selectedFanId = fan.Id; owner.selectedFan = label; owner.ShowPage(); };
                 grid.Children.Add(button);
                 count++;
             }

@@ -354,7 +354,7 @@ public partial class MainWindow : Window
     private static readonly HashSet<string> ServerWallpaperFolders = new(["abstract", "animals", "cities", "geometric", "landscapes", "other", "space", "tech", "vehicles"], StringComparer.OrdinalIgnoreCase);
     private static readonly Uri WallpaperServerBase = new("https://wallpapers-host.example/updates/wallpapers/");
     /// <summary>Built-in desktop icons with their shell CLSIDs.</summary>
-    private static readonly (string Display, string PrimaryCls, string FallbackCls)[] DesktopIcons =
+    private static readonly (string Polish, string English, string Clsid)[] DesktopIcons =
     [
         ("Ten komputer", "This PC", "{20D04FE0-3AEA-1069-A2D8-08002B30309D}"),
         ("Kosz", "Recycle Bin", "{645FF040-5081-101B-9F08-00AA002F954E}"),
